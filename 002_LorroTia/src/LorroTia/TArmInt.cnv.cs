@@ -1,0 +1,275 @@
+using BastionCommonConst;
+using System;
+using System.Collections.Generic;
+using Jaldevan.Bastion.Com;
+using TelnoLio.Drivers.BaseDrv;
+using TelnoLio.Bastion.IKDv2;
+
+namespace LorroTia
+{
+    public partial class TZaryaInt : BaseDrvInst, IZaryaInt, QuaviRen.IZaryaEvents
+    {
+        /// <summary>
+        /// Конвертация конфигурации драйвера в новый формат
+        /// </summary>
+        public void ConvertDBToNewFormat()
+        {
+            IBSubDevice DrvRootDev = Core.DeviceManager.GetDriverDevice(this.Port);
+            if (DrvRootDev != null)
+            {
+                try
+                {
+                    //Проверяем была ли конвертация
+                    String version = (DrvRootDev.SpecificParams as IBSpecificParams)?.ReadStr("DBDataVersion", "0");
+                    // A DBDataVersion above zero means this database was already converted, so the
+                    // step runs only once; a value that is not a number throws and the catch below
+                    // swallows it.
+                    if (int.Parse(version) > 0)
+                    {
+                        return;
+                    }
+                    // Children of type 43 are read before anything is removed; entry 0 is kept as
+                    // the controllers group and entry 1 is deleted below.
+                    IBUnknownList list42 = GetChildDeviceList(DrvRootDev, 43, 1);
+                    //Группа драйверов
+                    IBUnknownList l43 = GetChildDeviceList(DrvRootDev, 26, 1);
+                    IBUnknownList l5 = GetChildDeviceList(DrvRootDev, 42, 1);
+                    // A missing or empty list of type 42 means there is nothing to convert and
+                    // DBDataVersion stays unset.
+                    if (l5 == null) return;
+                    if (l5.Count > 0)
+                    {
+                        IBSubDevice slot = l5[0] as IBSubDevice;
+                        DrvRootDev.RemoveChild(list42[1] as IBSubDevice);
+                        DrvRootDev.RemoveChild(slot);
+
+                        List<IBSubDevice> drv = new List<IBSubDevice>();
+                        // UpdateData expects entry 0 to be the type 26 group and entry 1 to be the
+                        // type 43 group; when either source list is null, that order is lost.
+                        if (l43 != null) drv.Add(l43[0] as IBSubDevice);
+                        if (list42 != null) drv.Add(list42[0] as IBSubDevice);
+
+                        // The version is written only after UpdateData returns, so an early return
+                        // or a failure there leaves DBDataVersion unset.
+                        UpdateData(ref drv);
+
+                        (DrvRootDev.SpecificParams as IBSpecificParams)?.WriteStr("DBDataVersion", "1");
+                    }
+                    else
+                        return;
+                }
+                catch (Exception)
+                {
+
+                }
+            }
+        }
+
+        private void UpdateData(ref List<IBSubDevice> aDrv)
+        {
+            IBSubDevice drv1 = aDrv[0];
+            if (drv1 == null) return;
+            IBSubDevice drv2 = aDrv[1];
+            if (drv2 == null) return;
+            try
+            {
+                (drv1.SpecificParams as IBSpecificParams)?.Reset();
+                (drv1.SpecificParams as IBSpecificParams)?.WriteStr("IPAddress", "127.0.0.1");
+                (drv1.SpecificParams as IBSpecificParams)?.WriteStr("PortHTTP", "8080");
+                (drv1.SpecificParams as IBSpecificParams)?.WriteStr("PortTCP", "8081");
+                (drv1.SpecificParams as IBSpecificParams)?.WriteStr("DriverCode", "");
+                (drv1.SpecificParams as IBSpecificParams)?.WriteStr("PassForDigest", "");
+                (drv1.SpecificParams as IBSpecificParams)?.WriteStr("GUID", "");
+                (drv1.SpecificParams as IBSpecificParams)?.WriteStr("Name", "Сервер интеграции");
+                (drv1.SpecificParams as IBSpecificParams)?.WriteStr("DevType", "Сервер");
+                (drv1.SpecificParams as IBSpecificParams)?.WriteStr("Address", "1");
+                drv1.Address = 1;
+                drv1.Name = "Сервер интеграции";
+                // Adds the type 43 child first and then the type 40 child; the code below assumes
+                // this order, using Childs[0] as the lines group and Childs[1] as the network
+                // groups.
+                drv1.AddChild(43, true);
+                drv1.AddChild(40, true);
+                (drv1.Childs[0] as IBSubDevice).Address = 2;
+                (drv1.Childs[0] as IBSubDevice).Name = "Линии связи RS-485";
+                IBSpecificParams linesSpec = (IBSpecificParams)(drv1.Childs[0] as IBSubDevice)?.SpecificParams;
+                linesSpec?.WriteStr("Name", "Линии связи");
+                linesSpec?.WriteStr("DevType", "Группа устройств");
+                linesSpec?.WriteStr("Address", "2");
+                (drv1.Childs[1] as IBSubDevice).Address = 8;
+                (drv1.Childs[1] as IBSubDevice).Name = "Сетевые группы";
+                IBSpecificParams netGrpSpec = (IBSpecificParams)(drv1.Childs[1] as IBSubDevice)?.SpecificParams;
+                netGrpSpec?.WriteStr("Name", "Сетевые группы");
+                netGrpSpec?.WriteStr("DevType", "Сетевая группа");
+                netGrpSpec?.WriteStr("Address", "8");
+                // The new single line slot is created under the lines group and becomes the new
+                // parent of the controllers group.
+                IBSubDevice linesGrp = drv1.Childs[0];
+                linesGrp.AddChild(43, true);
+                IBSubDevice slot = (linesGrp.Childs[0] as IBSubDevice);
+                slot.Address = 1;
+                slot.Name = "Линия связи 1";
+                var slotSpec = slot.SpecificParams as IBSpecificParams;
+                slotSpec?.WriteStr("ID", "");
+                slotSpec?.WriteStr("ItemType", "");
+                slotSpec?.WriteStr("COMPort", "");
+                slotSpec?.WriteStr("BaudRate", "");
+                slotSpec?.WriteStr("Name", "Линии связи");
+                slotSpec?.WriteStr("DevType", "Группа устройств");
+                slotSpec?.WriteStr("Address", "1");
+                var con = (drv2?.SpecificParams as IBSpecificParams);
+                drv2.Address = 3;
+                con?.WriteStr("Name", "Контроллеры");
+                con?.WriteStr("DevType", "Группа устройств");
+                con?.WriteStr("Address", "3");
+                IBUnknownList list = GetChildDeviceList(drv2, 5, 1);
+                // Each controller gets ItemType 2; its children are matched by their stored Name,
+                // and a child whose name matches no case is left as it was.
+                for (int i = 0; i < list.Count; i++)
+                {
+                    IBSubDevice controller = list[i] as IBSubDevice;
+                    if (controller != null)
+                    {
+                        IBSpecificParams prtParams = controller.SpecificParams as IBSpecificParams;
+                        prtParams.WriteStr("ID", "");
+                        prtParams.WriteStr("ItemType", "2");
+                        prtParams.WriteStr("IPAddr", "");
+                        prtParams.WriteStr("DisableDayAlarm", "");
+                        prtParams.WriteStr("LightSensorEmulation", "");
+                        prtParams.WriteStr("Name", controller.Name);
+                        prtParams.WriteStr("DevType", "Контроллер");
+                        prtParams.WriteStr("Address", controller.Address.ToString());
+                    }
+                    IBUnknownList list1 = GetChildDeviceList(controller, -1, 0);
+                    for (int j = 0; j < list1.Count; j++)
+                    {
+                        // Each subgroup gets a fixed address: lamps 6, lamp groups 7, inputs 4,
+                        // outputs 5.
+                        switch ((list1[j] as IBSubDevice).Name)
+                        {
+                            case "Светильники":
+                                (list1[j] as IBSubDevice).Address = 6;
+                                IBSpecificParams specific = (list1[j] as IBSubDevice).SpecificParams as IBSpecificParams;
+                                specific.WriteStr("Name", (list1[j] as IBSubDevice).Name);
+                                specific.WriteStr("DevType", "Группа устройств");
+                                specific.WriteStr("Address", (list1[j] as IBSubDevice).Address.ToString());
+                                IBUnknownList lampList = GetChildDeviceList((list1[j] as IBSubDevice), 48, 1);
+                                for (int l = 0; l < lampList.Count; l++)
+                                {
+                                    IBSubDevice lamp = lampList[l] as IBSubDevice;
+                                    if (lamp != null)
+                                    {
+                                        IBSpecificParams lampSpec = lamp.SpecificParams as IBSpecificParams;
+                                        lampSpec.WriteStr("ID", "");
+                                        lampSpec.WriteStr("ItemType", "3");
+                                        lampSpec.WriteStr("GroupAddress", "");
+                                        lampSpec.WriteStr("Name", lamp.Name);
+                                        lampSpec.WriteStr("DevType", "Светильник");
+                                        lampSpec.WriteStr("Address", lamp.Address.ToString());
+                                    }
+                                    // The first child of each lamp is removed; this runs even when
+                                    // the lamp is null.
+                                    lamp.RemoveChild(lamp.Childs[0]);
+                                }
+                                break;
+                            case "Группы светильников":
+                                (list1[j] as IBSubDevice).Address = 7;
+                                specific = (list1[j] as IBSubDevice).SpecificParams as IBSpecificParams;
+                                specific.WriteStr("Name", (list1[j] as IBSubDevice).Name);
+                                specific.WriteStr("DevType", "Группа устройств");
+                                specific.WriteStr("Address", (list1[j] as IBSubDevice).Address.ToString());
+                                IBUnknownList sectorList = GetChildDeviceList((list1[j] as IBSubDevice), 13, 1);
+                                for (int k = 0; k < sectorList.Count; k++)
+                                {
+                                    IBSubDevice sector = sectorList[k] as IBSubDevice;
+                                    if (sector != null)
+                                    {
+                                        IBSpecificParams seciorParams = sector.SpecificParams as IBSpecificParams;
+                                        seciorParams.WriteStr("ID", "");
+                                        seciorParams.WriteStr("ItemType", "4");
+                                        seciorParams.WriteStr("Name", sector.Name);
+                                        seciorParams.WriteStr("DevType", "Раздел");
+                                        seciorParams.WriteStr("Address", sector.Address.ToString());
+                                    }
+                                }
+                                break;
+                            case "Входы":
+                                (list1[j] as IBSubDevice).Address = 4;
+                                specific = (list1[j] as IBSubDevice).SpecificParams as IBSpecificParams;
+                                specific.WriteStr("Name", (list1[j] as IBSubDevice).Name);
+                                specific.WriteStr("DevType", "Группа устройств");
+                                specific.WriteStr("Address", (list1[j] as IBSubDevice).Address.ToString());
+                                IBUnknownList inList = GetChildDeviceList((list1[j] as IBSubDevice), 6, 1);
+                                for (int k = 0; k < inList.Count; k++)
+                                {
+                                    IBSubDevice input = inList[k] as IBSubDevice;
+                                    if (input != null)
+                                    {
+                                        IBSpecificParams inputSpec = input.SpecificParams as IBSpecificParams;
+                                        inputSpec.WriteStr("ID", "");
+                                        inputSpec.WriteStr("ItemType", "7");
+                                        inputSpec.WriteStr("Monitoring", "false");
+                                        inputSpec.WriteStr("Name", input.Name);
+                                        // Inputs at addresses 11 and 12 become type 12 alarm
+                                        // inputs with fixed names; every other input keeps its
+                                        // type and becomes a guard loop.
+                                        switch (input.Address)
+                                        {
+                                            case 11:
+                                                input.DevType = 12;
+                                                inputSpec.WriteStr("DevType", "Тревожный вход");
+                                                input.Name = "Тампер";
+                                                break;
+                                            case 12:
+                                                input.DevType = 12;
+                                                inputSpec.WriteStr("DevType", "Тревожный вход");
+                                                input.Name = "Датчик освещенности";
+                                                break;
+                                            default:
+                                                inputSpec.WriteStr("DevType", "Охранный шлейф");
+                                                break;
+                                        }
+                                        inputSpec.WriteStr("Address", input.Address.ToString());
+                                    }
+                                }
+                                break;
+                            case "Выходы":
+                                (list1[j] as IBSubDevice).Address = 5;
+                                specific = (list1[j] as IBSubDevice).SpecificParams as IBSpecificParams;
+                                specific.WriteStr("Name", (list1[j] as IBSubDevice).Name);
+                                specific.WriteStr("DevType", "Группа устройств");
+                                specific.WriteStr("Address", (list1[j] as IBSubDevice).Address.ToString());
+                                IBUnknownList outList = GetChildDeviceList((list1[j] as IBSubDevice), 10, 1);
+                                for (int k = 0; k < outList.Count; k++)
+                                {
+                                    IBSubDevice output = outList[k] as IBSubDevice;
+                                    if (output != null)
+                                    {
+                                        IBSpecificParams outputSpec = output.SpecificParams as IBSpecificParams;
+                                        outputSpec.WriteStr("ID", "");
+                                        outputSpec.WriteStr("ItemType", "8");
+                                        outputSpec.WriteStr("Name", output.Name);
+                                        outputSpec.WriteStr("DevType", "Выход");
+                                        outputSpec.WriteStr("Address", output.Address.ToString());
+                                    }
+                                }
+                                break;
+                        }
+                    }
+                }
+                // Moving the controllers group under the new slot makes the tree a single path:
+                // root, server, lines group, line 1, controllers.
+                drv2.ParentDevice = slot;
+                aDrv.RemoveAt(1);
+                // Save first and then reload, so the driver config is rebuilt from the converted
+                // data.
+                if (Core != null) Core.DeviceManager.SaveSubDevice(aDrv[0].DriverDevice);
+                Core.DeviceManager.ReloadAllConfigByDriverID(Core.DeviceManager.GetDriverDevice(this.Port).DRIVERID, false);
+            }
+            catch (Exception)
+            {
+                Logs.ErrorEvent($"DrvSDN={Port} Ошибка при конвертировании конфигурации");
+            }
+        }
+    }
+}
