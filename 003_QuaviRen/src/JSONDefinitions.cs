@@ -101,3 +101,18 @@ public class ControlCommand
     public int action;
     public int data;
 }
+/// <summary>
+/// Reply to a command request: the time the server carried it out.
+/// </summary>
+public class TCommandReply
+{
+    public DateTime time;
+}
+/// <summary>
+/// Reply of /components/db/config_guid.
+/// </summary>
+public class ConfigGUIDResult
+{
+    public bool success;
+    public string guid;
+}

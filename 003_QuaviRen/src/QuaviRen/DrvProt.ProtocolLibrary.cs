@@ -1,4 +1,3 @@
-using TelnoLio.NDebugCommon;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System;
