@@ -7,8 +7,6 @@ using System.Xml;
 using System.Windows.Forms;
 
 using BastionCommonConst;
-using DriverConfig.EditorDevice;
-using CommonEngineStructs;
 
 namespace DriverConfig
 {

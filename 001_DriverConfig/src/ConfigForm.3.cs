@@ -1,6 +1,5 @@
 using BastionCommonConst;
 using TelnoLio;
-using Jaldevan.Bastion.BDefines;
 using Jaldevan.Bastion.Com;
 using Microsoft.Win32;
 using System;

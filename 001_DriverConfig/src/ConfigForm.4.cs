@@ -4,15 +4,11 @@ using System.Linq;
 using System.Windows.Forms;
 using System.Drawing;
 using System.Xml;
-using Jaldevan.Bastion.Automation;
 using System.Text;
 using System.IO;
 using System.Reflection;
-using Security;
 using BastionCommonConst;
 using TelnoLio.Bastion.IKDv2;
-using TelnoLio.Bastion.GlobalUtils;
-using TelnoLio.Bastion.UI.Components;
 
 namespace DriverConfig
 {
@@ -75,7 +71,7 @@ namespace DriverConfig
     {
       // Reloading runs before the settings are saved, so a reload that throws stops the layout
       // from being saved.
-      for (int i = 0; i < ReloadDrvList.Count; i++) FCore.DeviceManager.ReloadConfig(ReloadDrvList[i], true);
+      for (int i = 0; i < ReloadDrvList.Count; i++) FCore.DeviceManager.ReloadAllConfigByDriverID(ReloadDrvList[i], true);
       // The focused node is stored per driver ID, so each driver reopens at its own node; with no
       // selection the value is null.
       SaveConfigParam(TConst.FocusedNodes+FTree.DrvID.ToString(), TreeView.SelectedNode?.FullPath);

@@ -1,6 +1,5 @@
 using TelnoLio.Bastion.IKDv2.OPSGroup.Config;
 using Jaldevan.Bastion.Com;
-using Jaldevan.Bastion.DriverConfig;
 using System;
 using System.Collections.Generic;
 using System.Threading;

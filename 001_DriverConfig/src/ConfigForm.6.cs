@@ -1,7 +1,6 @@
 using System;
 using System.Windows.Forms;
 using System.Collections.Generic;
-using TelnoLio.Common;
 using TelnoLio.Bastion.IKDv2.OPSGroup.Config;
 using TelnoLio.Bastion.IKDv2.OPSGroup;
 using TelnoLio.Bastion.IKDv2;

@@ -8,7 +8,6 @@ using System.ComponentModel;
 using System.IO;
 using System.Globalization;
 using System.Text.RegularExpressions;
-using TelnoLio.NDebugCommon;
 using BastionCommonConst;
 
 namespace DriverConfig

@@ -1,5 +1,4 @@
 using BastionCommonConst;
-using TelnoLio.BastionCommonConst.ImageIndices;
 using TelnoLio.Bastion.IKDv2.OPSGroup.Config;
 using Jaldevan.Bastion.Com;
 using System;

@@ -5,8 +5,6 @@ using System.Threading;
 using System.Windows.Forms;
 using System.Xml;
 using BastionCommonConst;
-using TelnoLio.BastionCommonConst.ImageIndices;
-using Config;
 
 namespace DriverConfig
 {

@@ -14,7 +14,6 @@ namespace Jaldevan.Bastion.Com
     [ComImport]
     [Guid("43816960-021A-4891-A497-04FDC415F85E")]
     [InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
-    [TypeIdentifier]
     public interface IBCustomDeviceClass
     {
         /// <summary>
@@ -127,7 +126,6 @@ namespace Jaldevan.Bastion.Com
     [ComImport]
     [Guid("E75EE7D2-1328-41DA-8572-9B6F35B35B73")]
     [InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
-    [TypeIdentifier]
     public interface IBDeviceManager
     {
         [return: MarshalAs(UnmanagedType.Interface)]
@@ -151,7 +149,10 @@ namespace Jaldevan.Bastion.Com
 
         [MethodImpl(MethodImplOptions.InternalCall)]
         void ReloadAllConfigByDriverID([In] int aDriverId, [In] bool aLocalCall);
-        
+
+        [return: MarshalAs(UnmanagedType.IUnknown)]
+        [MethodImpl(MethodImplOptions.InternalCall)]
+        object LogicDeviceListByDriverID([In] int aDriverId);
     }
     #endregion
 
@@ -159,7 +160,6 @@ namespace Jaldevan.Bastion.Com
     [ComImport]
     [Guid("F0BE8550-7CEA-437D-A0AD-E2ACE4E8A615")]
     [InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
-    [TypeIdentifier]
     public interface IBDriverInfo
     {
         [return: MarshalAs(UnmanagedType.BStr)]
@@ -195,7 +195,6 @@ namespace Jaldevan.Bastion.Com
     [ComImport]
     [Guid("6A4BC5DC-1FA4-4C09-B477-ED3267BC0902")]
     [InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
-    [TypeIdentifier]
     public interface IBDriverInfo2 : IBDriverInfo
     {
         [return: MarshalAs(UnmanagedType.BStr)]
@@ -230,7 +229,6 @@ namespace Jaldevan.Bastion.Com
     [ComImport]
     [Guid("1C9C495E-8615-4F80-B70F-FA0809653711")]
     [InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
-    [TypeIdentifier]
     public interface IBEventManager
     {
         [MethodImpl(MethodImplOptions.InternalCall)]
@@ -246,7 +244,6 @@ namespace Jaldevan.Bastion.Com
     [ComImport]
     [Guid("6E17B433-F17C-4839-B7AB-2C2FF9CB197C")]
     [InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
-    [TypeIdentifier]
     public interface IBLicenseManager
     {
         /// <summary>
@@ -277,7 +274,6 @@ namespace Jaldevan.Bastion.Com
     [ComImport]
     [Guid("40DBBBEC-7ABE-4E7F-A930-DCBC53E1B9A0")]
     [InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
-    [TypeIdentifier]
     public interface IBNetDriver
     {
         /// <summary>
@@ -331,7 +327,6 @@ namespace Jaldevan.Bastion.Com
     [ComImport]
     [Guid("7EC5EF5B-530C-453E-8B97-272BF6B981CF")]
     [InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
-    [TypeIdentifier]
     public interface IBSubDeviceExtendedState
     {
         /// <summary>
@@ -357,7 +352,6 @@ namespace Jaldevan.Bastion.Com
     /// host's type library.
     /// </summary>
     [Guid("24C52F51-DA77-4623-BC9E-A964EE63392E")]
-    [TypeIdentifier("4A50D04B-5559-40DA-A0A0-311CFEEA46BE", "Jaldevan.Bastion.Com.TControlSource")]
     public enum TControlSource
     {
         cscUser = 0,
@@ -367,55 +361,4 @@ namespace Jaldevan.Bastion.Com
     #endregion
 
 
-}
-
-
-
-namespace LorroTia
-{
-    /// <summary>
-    /// Exposed from .NET to COM, so this GUID and the member order form a public contract with
-    /// native callers.
-    /// </summary>
-    [Guid("7ECC0427-203B-47A8-817D-6C0F7A0B44C6")]
-    [InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
-    [ComVisible(true)]
-    public interface ILorroTiaNet
-    {
-        NetProxy.NetHostProxy NetMessanger { get; }
-    }
-
-
-
-    /// <summary>
-    /// Exposed to COM with a fixed GUID; changing the signature breaks native clients built against
-    /// it.
-    /// </summary>
-    [Guid("F18E1FCE-0152-4C9B-96C3-1B484F568A0D")]
-    [InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
-    [ComVisible(true)]
-    public interface IZaryaInt
-    {
-        void ProcessCommandRequestAsync(NetProxy.NetMessage msg);
-    }
-
-
-    /// <summary>
-    /// Action codes passed as aActionCode; values are not contiguous, as 1 is unused, so do not
-    /// iterate over the range.
-    /// </summary>
-    public static class TCommandConst
-    {
-        /// <summary>
-        /// Zero is Config, so an uninitialised action code reads as a config request.
-        /// </summary>
-        public const int Config = 0;
-        public const int Off = 2;
-        public const int Normal = 3;
-        public const int Alarm = 4;
-        public const int OutOn = 5;
-        public const int OutOff = 6;
-        public const int Arm = 7;
-        public const int Disarm = 8;
-    }
 }

@@ -46,5 +46,19 @@ namespace Jaldevan.Bastion.Com
             [return: MarshalAs(UnmanagedType.Interface)]
             get;
         }
+
+        IBDBManager DBManager
+        {
+            [MethodImpl(MethodImplOptions.InternalCall)]
+            [return: MarshalAs(UnmanagedType.Interface)]
+            get;
+        }
+
+        IBAppEnviron AppEnviron
+        {
+            [MethodImpl(MethodImplOptions.InternalCall)]
+            [return: MarshalAs(UnmanagedType.Interface)]
+            get;
+        }
     }
 }
