@@ -1,0 +1,46 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Windows.Forms;
+using Bastion.Core;
+
+namespace Zarya.Tests
+{
+    /// <summary>
+    /// Helpers for the tests: a fresh copy of the seed database, and a hook that acts on the
+    /// windows the code opens modally.
+    /// </summary>
+    static class TUi
+    {
+        public static TBastionCore NewCore()
+        {
+            string LPath = Path.GetTempFileName();
+            File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Seed.xml"), LPath, true);
+            return new TBastionCore(LPath);
+        }
+
+        /// <summary>
+        /// Calls AAction on the UI thread for every open form until it returns true for one.
+        /// </summary>
+        public static void OnForm(Func<Form, bool> AAction)
+        {
+            Timer LTimer = new Timer { Interval = 300 };
+            LTimer.Tick += (s, e) =>
+            {
+                foreach (Form LForm in Application.OpenForms.Cast<Form>().ToList())
+                    if (LForm.Visible && AAction(LForm))
+                    {
+                        LTimer.Stop();
+                        return;
+                    }
+            };
+            LTimer.Start();
+        }
+
+        public static void Screenshot(string AName)
+        {
+            if (Environment.GetEnvironmentVariable("ZARYA_SCREENSHOTS") is string LDir)
+                System.Diagnostics.Process.Start("import", $"-window root {Path.Combine(LDir, AName)}.png").WaitForExit();
+        }
+    }
+}
