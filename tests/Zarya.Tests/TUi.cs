@@ -37,10 +37,15 @@ namespace Zarya.Tests
             LTimer.Start();
         }
 
+        /// <summary>
+        /// With ZARYA_SCREENSHOTS set, saves the screen there; the windows keep painting meanwhile.
+        /// </summary>
         public static void Screenshot(string AName)
         {
-            if (Environment.GetEnvironmentVariable("ZARYA_SCREENSHOTS") is string LDir)
-                System.Diagnostics.Process.Start("import", $"-window root {Path.Combine(LDir, AName)}.png").WaitForExit();
+            if (!(Environment.GetEnvironmentVariable("ZARYA_SCREENSHOTS") is string LDir)) return;
+            for (DateTime LUntil = DateTime.Now.AddSeconds(1); DateTime.Now < LUntil;) Application.DoEvents();
+            var LImport = System.Diagnostics.Process.Start("import", $"-window root {Path.Combine(LDir, AName)}.png");
+            while (!LImport.HasExited) Application.DoEvents();
         }
     }
 }
