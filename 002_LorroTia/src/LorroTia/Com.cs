@@ -30,6 +30,15 @@ namespace LorroTia
 
 
     /// <summary>
+    /// Класс драйвера с его конфигуратором
+    /// </summary>
+    public interface IZaryaClass
+    {
+        DriverConfig.IDriverConfigVer3 ZaryaConfig { get; }
+    }
+
+
+    /// <summary>
     /// Action codes passed as aActionCode; values are not contiguous, as 1 is unused, so do not
     /// iterate over the range.
     /// </summary>

@@ -76,6 +76,8 @@ namespace LorroTia {
     public sealed partial class ZaryaClass : BaseDrvClass ,IZaryaClass {
 
 
+        private TDriverConfig FZaryaConfig;
+
         DriverConfig.IDriverConfigVer3 IZaryaClass.ZaryaConfig { get => FZaryaConfig; }
 
         public ZaryaClass()

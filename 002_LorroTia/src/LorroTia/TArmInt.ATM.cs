@@ -14,7 +14,7 @@ namespace LorroTia
 	ComDefaultInterface(typeof(IZaryaInt))]
 	public partial class TZaryaInt : BaseDrvInst, IZaryaInt, QuaviRen.IZaryaEvents
 	{
-		private QuaviRen.QuaviRenocol fProtDrv = null;
+		private QuaviRen.QuaviRenocol fProtDrv;
 		/// <summary>
 		/// Static, so every instance shares one signal; setting it cancels any DelayedRestore that
 		/// is still waiting.
@@ -33,6 +33,7 @@ namespace LorroTia
 		{
 			DriverName = "Драйвер УСОО 'Заря'";
 			RibbonName = "Драйвер УСОО 'Заря'";
+			fProtDrv = new QuaviRen.QuaviRenocol(this);
 		}
 
 		public override String GetActionListName()
@@ -61,6 +62,7 @@ namespace LorroTia
 				// Forget the last license answer so a reload cannot start listening on a stale
 				// count; ReceiveLimit sets it again.
 				_licenseReceived = -1;
+				ConvertDBToNewFormat();
 				//Получаем данные с БД Бастиона
 				IBSubDevice DrvRootDev = Core.DeviceManager.GetDriverDevice(this.Port);
 				if (DrvRootDev != null)

@@ -1,5 +1,4 @@
 using TelnoLio.Addons.NDebug.Common;
-using TelnoLio.Bastion.Utils;
 using TelnoLio.Drivers.BaseDrv;
 using Jaldevan.Bastion.Com;
 using System.Collections.Generic;

@@ -129,6 +129,7 @@ namespace TelnoLio.Drivers.BaseDrv
             FPort = aPort;
             FSocket = aSocket;
             FOwnerDriverClass = aDriverClass as IBCustomDeviceClass;
+            FCore = FOwnerDriverClass?.Core as IBCore;
         }
 
         public virtual bool UpdatePort(int aPort, int aSocketNo)
