@@ -28,9 +28,9 @@ namespace Bastion.Core
         private readonly Dictionary<int, string> FLocks = new Dictionary<int, string>();
         private int FLastLockId;
 
-        public TBastionCore(string ADBPath)
+        public TBastionCore(TDeviceManager ADevices)
         {
-            Devices = new TDeviceManager(ADBPath);
+            Devices = ADevices;
         }
 
         public IBDeviceManager DeviceManager => Devices;
@@ -197,11 +197,11 @@ namespace Bastion.Core
 
     public class TNetManager : IBNetManager
     {
-        /// <summary>Передача сообщения другой стороне сети Бастиона: (сообщение, ID драйвера)</summary>
+        /// <summary>Передача сообщения другой стороне сети Бастиона: (сообщение, порт экземпляра или -1 для всех)</summary>
         public Action<string, int> Deliver;
 
-        public void BroadcastMessage(string AMsg, int ADriverID, int AHostNo, bool AFlag) => Deliver?.Invoke(AMsg, ADriverID);
-        public void SendMessage(string AMsg, int ASocket, int ADriverID, int APort) => Deliver?.Invoke(AMsg, ADriverID);
+        public void BroadcastMessage(string AMsg, int ADriverID, int AHostNo, bool AFlag) => Deliver?.Invoke(AMsg, -1);
+        public void SendMessage(string AMsg, int ASocket, int ADriverID, int APort) => Deliver?.Invoke(AMsg, APort);
     }
 
     /// <summary>

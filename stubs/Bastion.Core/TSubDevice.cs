@@ -1,4 +1,5 @@
 // Stand-in for the Bastion host program: a device of its database (not the real host).
+using System;
 using System.Collections.Generic;
 using System.Linq;
 using Jaldevan.Bastion.Com;
@@ -17,7 +18,7 @@ namespace Bastion.Core
         public void EndUpdate() { }
     }
 
-    public class TSubDevice : IBSubDevice
+    public class TSubDevice : IBSubDevice, IBSubDeviceExtendedState
     {
         public readonly List<TSubDevice> Children = new List<TSubDevice>();
         public readonly Dictionary<int, List<IBSubDevice>> Groups = new Dictionary<int, List<IBSubDevice>>();
@@ -41,6 +42,11 @@ namespace Bastion.Core
             FDeviceNo = ADeviceNo;
             FSocket = ASocket;
         }
+
+        /// <summary>Есть ли связь драйвера с его сервером (стенд считает, что есть)</summary>
+        public bool IsServerConnected { get; set; } = true;
+
+        public IBState AddState(int AStateCode, DateTime AStateTime) => new TState { Code = AStateCode, Time = AStateTime };
 
         public IBSubDevice ParentDevice
         {

@@ -16,7 +16,7 @@ namespace Zarya.Tests
         {
             string LPath = Path.GetTempFileName();
             File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Seed.xml"), LPath, true);
-            return new TBastionCore(LPath);
+            return new TBastionCore(new TDeviceManager(LPath));
         }
 
         /// <summary>

@@ -30,7 +30,7 @@ namespace ZaryaConfigExt
 
             XElement LLines = Node(43, 2, "Линии связи RS-485", null,
                 LConfig.lines.Select((l, i) => Node(43, i + 1, $"Линия связи {i + 1}", Params(l.id, l.item_type),
-                    Node(42, 3, "Контроллеры", null, (l.controllers ?? new List<Controller>()).Select(Controller)))));
+                    Node(43, 3, "Контроллеры", null, (l.controllers ?? new List<Controller>()).Select(Controller)))));
             XElement LServer = new XElement("Params", new XElement("Param", new XAttribute("ID", "GUID"), LConfig.config_guid ?? ""));
             XElement LRoot = AFromDriverDevice
                 ? new XElement("Config", Node(26, 1, "Сервер интеграции", LServer, LLines))

@@ -149,10 +149,9 @@ namespace TelnoLio.Drivers.BaseDrv
 
 			try
 			{
-				// Deletes the whole "Implemented Categories" key, including categories added by
-				// others. DeleteSubKey throws if the key has subkeys or is missing, and that is
-				// only logged.
-				Registry.ClassesRoot.DeleteSubKey("CLSID\\" + id.ToString("B") + "\\" + "Implemented Categories");
+				// Deletes the whole "Implemented Categories" key with its category subkeys,
+				// including categories added by others; a missing key is only logged.
+				Registry.ClassesRoot.DeleteSubKeyTree("CLSID\\" + id.ToString("B") + "\\" + "Implemented Categories");
 			}
 			catch (Exception e)
 			{
