@@ -64,6 +64,8 @@ namespace Zarya.Tests
             TLogCommonFunc.WriteLog("Связь восстановлена", LBase, "127.0.0.1", "Заря");
             Assert.Equal(20 * 1048576 + 1, new FileInfo(LBase + " (127.0.0.1)_00000001.log").Length);
             Assert.EndsWith(": Заря: Связь восстановлена", File.ReadAllText(LLog).TrimEnd());
+            File.Delete(LLog);
+            File.Delete(LBase + " (127.0.0.1)_00000001.log");
         }
     }
 }
