@@ -136,6 +136,7 @@ namespace QuaviRen
 
         public void StopTcpListener()
         {
+            _cts?.Cancel();
             if (_httpControlAgent != null)
                 _httpControlAgent.Stop();
             _httpControlAgent = null;

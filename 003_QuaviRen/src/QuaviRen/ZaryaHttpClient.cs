@@ -46,26 +46,28 @@ namespace QuaviRen
                 {
                     _ct = cts.Token;
                     ConnectionState = ServerState.Connected;
-                    try
+                    TZaryaStates states = new TZaryaStates(_devices, FEvents);
+                    while (true)
                     {
-                        while (true)
+                        if (_ct != null && _ct.IsCancellationRequested)
                         {
-                            if (_ct != null && _ct.IsCancellationRequested)
-                            {
-                                ConnectionState = ServerState.Disconnected;
-                                break;
-                            }
-
-                            await Task.Delay(300);
-
-                            await GetStatusAsync();
-
-                            await GetEvents();
+                            ConnectionState = ServerState.Disconnected;
+                            break;
                         }
-                    }
-                    catch (Exception ex)
-                    {
-                        TEventLog.AddDebugNode("CUDrvProt.Start", ex.Message, 5);
+
+                        await Task.Delay(300);
+
+                        // A failed poll is logged and the next one is tried.
+                        try
+                        {
+                            states.ProcessStatus(await GetStatusAsync());
+
+                            states.ProcessEvents(await GetEvents());
+                        }
+                        catch (Exception ex)
+                        {
+                            TEventLog.AddDebugNode("CUDrvProt.Start", ex.Message, 5);
+                        }
                     }
                 }
             }, cts.Token);
@@ -83,9 +85,12 @@ namespace QuaviRen
             {
                 controller = dev;
             }
-            else if(dev.DevType == (int)ZaryaDevTypes.LanterGroup || dev.DevType == 0x30 || dev.DevType == (int)ZaryaDevTypes.NetGroup || dev.DevType == 12 || dev.DevType == 13)
+            else if(dev.DevType == (int)ZaryaDevTypes.LanterGroup || dev.DevType == 0x30 || dev.DevType == (int)ZaryaDevTypes.NetGroup || dev.DevType == 10 || dev.DevType == 12 || dev.DevType == 13)
             {
                 controller = _devices.Where(g => g.Sdn == dev.ParentSdn).FirstOrDefault();
+                // The device sits in a group under its controller: climb to the controller.
+                while (controller != null && controller.DevType != 0x05)
+                    controller = _devices.Where(g => g.Sdn == controller.ParentSdn).FirstOrDefault();
             }
 
             if(controller == null)
@@ -157,7 +162,7 @@ namespace QuaviRen
         {
             string response = "";
             string result = "";
-            List<ZaryaDevice> kls = _devices.Where(c => c.DevType == (int)ZaryaDevTypes.KLS).ToList();
+            List<ZaryaDevice> kls = _devices.Where(c => c.Item_type == (int)ZaryaDevTypes.KLS).ToList();
             foreach (var controller in kls)
             {
                 using (var client = new HttpClient())

@@ -1,0 +1,139 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using Bastion.Core;
+using Bastion.Host;
+using LorroTia;
+using Xunit;
+using Zarya.Server;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace Zarya.Tests
+{
+    /// <summary>
+    /// The driver against the Zarya server stand-in. The host plays up to the instance's own Reload
+    /// and Restore, before any licence answer, which the driver treats as not yet known.
+    /// </summary>
+    public class MonitoringTests : IDisposable
+    {
+        static int FNextPort = 20000 + new Random().Next(20000);
+        readonly List<string> FOutput = new List<string>();
+        readonly TBastionHost FHost;
+        readonly TZaryaServer FServer;
+        readonly TZaryaInt FInstance;
+
+        public MonitoringTests()
+        {
+            int LPort = Interlocked.Increment(ref FNextPort);
+            TBastionCore.Output = ALine => { lock (FOutput) FOutput.Add(ALine); };
+            FHost = DriverTests.NewHost();
+            ((TSubDevice)FHost.Devices.GetSubDeviceBySdn(2)).Params.WriteStr("PortHTTP", LPort.ToString());
+            FServer = new TZaryaServer(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Model.json"), LPort);
+            FInstance = (TZaryaInt)FHost.Instances[0];
+            FInstance.Reload();
+        }
+
+        public void Dispose()
+        {
+            FInstance.Wait();
+            FServer.Stop();
+            TBastionCore.Output = Console.WriteLine;
+        }
+
+        bool Printed(string AText, int ASeconds = 10)
+        {
+            for (DateTime LUntil = DateTime.Now.AddSeconds(ASeconds); DateTime.Now < LUntil; Thread.Sleep(100))
+                lock (FOutput)
+                    if (FOutput.Any(l => l.StartsWith(AText))) return true;
+            return false;
+        }
+
+        void Polling()
+        {
+            FServer.Start();
+            FInstance.Restore();
+            Assert.True(Printed("state SDN=14 State=31"));
+        }
+
+        [Fact]
+        public void Restore_SendsTheDeviceStates_ThenTheServersEvents()
+        {
+            Polling();
+            Assert.True(Printed("state SDN=6 State=1"));
+            Assert.True(Printed("state SDN=8 State=1"));
+            Assert.True(Printed("state SDN=12 State=32"));
+            FServer.Execute("set 20 6 21");
+            Assert.True(Printed("event SDN=8 Code=18"));
+            Assert.True(Printed("state SDN=8 State=4"));
+            FServer.Execute("fault 40 8");
+            Assert.True(Printed("event SDN=14 Code=4 "));
+            FServer.Execute("notify 10 7");
+            Assert.True(Printed("event SDN=6 Code=18"));
+        }
+
+        [Fact]
+        public void ControlDevice_ChangesTheServerModel_AndTheHostGetsTheEvent()
+        {
+            Polling();
+            var LController = FServer.Controllers.Single();
+            FHost.Execute("control 14 2");
+            Assert.True(Printed("event SDN=14 Code=2 "));
+            Assert.Equal(10, LController.lanterns[0].light_status);
+            FHost.Execute("control 16 3");
+            Assert.True(Printed("event SDN=16 Code=3 "));
+            Assert.Equal(11, LController.lanterns[0].light_status);
+            FHost.Execute("control 8 7");
+            Assert.True(Printed("event SDN=8 Code=7 "));
+            Assert.Equal(30, LController.inputs[0].monitoring);
+            FHost.Execute("control 12 5");
+            Assert.True(Printed("event SDN=12 Code=5 "));
+            Assert.Equal(21, LController.outputs[0].relay_status);
+            FHost.Execute("control 6 1");
+            Assert.True(Printed("event SDN=6 Code=1 "));
+        }
+
+        [Fact]
+        public void SetDate_ReachesEveryController()
+        {
+            Polling();
+            FHost.Execute("time");
+            for (int i = 0; i < 50 && FServer.ClockSets.Count == 0; i++) Thread.Sleep(100);
+            Assert.Equal(new[] { 1 }, FServer.ClockSets.Select(c => c.Item1));
+        }
+
+        [Fact]
+        public void Wait_StopsPolling_Restore_BringsItBack_LicenceRefusal_StopsIt()
+        {
+            Polling();
+            FHost.Execute("stop");
+            Thread.Sleep(1000);
+            FServer.Execute("set 20 6 21");
+            Assert.False(Printed("event SDN=8 Code=18", 3));
+            FInstance.Restore();
+            Assert.True(Printed("event SDN=8 Code=18"));
+            FHost.Execute("reload");
+            Assert.True(Printed("licence: 1 devices asked for, none granted"));
+            Thread.Sleep(1000);
+            FServer.Execute("set 20 6 20");
+            Assert.False(Printed("event SDN=8 Code=19", 3));
+        }
+
+        [Fact]
+        public void ErrorPaths_UnknownSdn_MissingController_ServerNotRunning()
+        {
+            FInstance.Restore();
+            Assert.False(Printed("state SDN=14", 3));
+            FServer.Start();
+            Assert.True(Printed("state SDN=14 State=31"));
+
+            Assert.False(FInstance.ControlDevice(999, 48, 4, "Оператор", Jaldevan.Bastion.Com.TControlSource.cscUser, ""));
+            DriverTests.Protocol(FInstance).DeviceList.RemoveAll(d => d.DevType == 5);
+            FHost.Execute("control 14 2");
+            Assert.True(Printed("event SDN=14 Code=2 "));
+            Assert.Equal(11, FServer.Controllers.Single().lanterns[0].light_status);
+        }
+    }
+}
