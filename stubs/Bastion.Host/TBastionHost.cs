@@ -39,9 +39,10 @@ namespace Bastion.Host
                 Instances.Add((IBCustomDevice)HostClass.CreateInst(LDevice.DeviceNo, LDevice.Socket));
                 StationClass.CreateClient(LDevice.DeviceNo, LDevice.Socket);
             }
-            // The Bastion network: what one side sends arrives at the other side's driver class.
-            HostCore.Net.Deliver = (AMsg, AId) => Task.Run(() => StationClass.ReceiveNetString(AMsg, AId));
-            StationCore.Net.Deliver = (AMsg, AId) => Task.Run(() => HostClass.ReceiveNetString(AMsg, AId));
+            // The Bastion network: what one side sends arrives at the other side's driver class a
+            // moment later, as over a network.
+            HostCore.Net.Deliver = (AMsg, AId) => Task.Delay(20).ContinueWith(t => StationClass.ReceiveNetString(AMsg, AId));
+            StationCore.Net.Deliver = (AMsg, AId) => Task.Delay(20).ContinueWith(t => HostClass.ReceiveNetString(AMsg, AId));
             Devices.ReloadRequested = ADriverId => { if (ADriverId == Info.DRIVERID) HostClass.ReloadConfig(-1); };
             HostCore.Licenses.UpdateRequested = ALicenseId => LicenceRound();
         }

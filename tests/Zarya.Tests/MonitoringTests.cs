@@ -17,15 +17,15 @@ namespace Zarya.Tests
     /// The driver against the Zarya server stand-in. The host plays up to the instance's own Reload
     /// and Restore, before any licence answer, which the driver treats as not yet known.
     /// </summary>
-    public class MonitoringTests : IDisposable
+    public class DriverRig : IDisposable
     {
         static int FNextPort = 20000 + new Random().Next(20000);
-        readonly List<string> FOutput = new List<string>();
-        readonly TBastionHost FHost;
-        readonly TZaryaServer FServer;
-        readonly TZaryaInt FInstance;
+        protected readonly List<string> FOutput = new List<string>();
+        protected readonly TBastionHost FHost;
+        protected readonly TZaryaServer FServer;
+        protected readonly TZaryaInt FInstance;
 
-        public MonitoringTests()
+        public DriverRig()
         {
             int LPort = Interlocked.Increment(ref FNextPort);
             TBastionCore.Output = ALine => { lock (FOutput) FOutput.Add(ALine); };
@@ -43,7 +43,7 @@ namespace Zarya.Tests
             TBastionCore.Output = Console.WriteLine;
         }
 
-        bool Printed(string AText, int ASeconds = 10)
+        protected bool Printed(string AText, int ASeconds = 10)
         {
             for (DateTime LUntil = DateTime.Now.AddSeconds(ASeconds); DateTime.Now < LUntil; Thread.Sleep(100))
                 lock (FOutput)
@@ -51,13 +51,16 @@ namespace Zarya.Tests
             return false;
         }
 
-        void Polling()
+        protected void Polling()
         {
             FServer.Start();
             FInstance.Restore();
             Assert.True(Printed("state SDN=14 State=31"));
         }
+    }
 
+    public class MonitoringTests : DriverRig
+    {
         [Fact]
         public void Restore_SendsTheDeviceStates_ThenTheServersEvents()
         {
@@ -109,14 +112,12 @@ namespace Zarya.Tests
         {
             Polling();
             FHost.Execute("stop");
-            Thread.Sleep(1000);
             FServer.Execute("set 20 6 21");
             Assert.False(Printed("event SDN=8 Code=18", 3));
             FInstance.Restore();
             Assert.True(Printed("event SDN=8 Code=18"));
             FHost.Execute("reload");
             Assert.True(Printed("licence: 1 devices asked for, none granted"));
-            Thread.Sleep(1000);
             FServer.Execute("set 20 6 20");
             Assert.False(Printed("event SDN=8 Code=19", 3));
         }

@@ -19,12 +19,16 @@ namespace Zarya.Tests
             return new TBastionCore(new TDeviceManager(LPath));
         }
 
+        static Timer FTimer;
+
         /// <summary>
-        /// Calls AAction on the UI thread for every open form until it returns true for one.
+        /// Calls AAction on the UI thread for every open form until it returns true for one, or
+        /// until the next call.
         /// </summary>
         public static void OnForm(Func<Form, bool> AAction)
         {
-            Timer LTimer = new Timer { Interval = 300 };
+            FTimer?.Stop();
+            Timer LTimer = FTimer = new Timer { Interval = 300 };
             LTimer.Tick += (s, e) =>
             {
                 foreach (Form LForm in Application.OpenForms.Cast<Form>().ToList())

@@ -49,13 +49,13 @@ namespace QuaviRen
                     TZaryaStates states = new TZaryaStates(_devices, FEvents);
                     while (true)
                     {
+                        await Task.Delay(300);
+
                         if (_ct != null && _ct.IsCancellationRequested)
                         {
                             ConnectionState = ServerState.Disconnected;
                             break;
                         }
-
-                        await Task.Delay(300);
 
                         // A failed poll is logged and the next one is tried.
                         try

@@ -69,7 +69,8 @@ namespace LorroTia.NetProxy
             var delayTask = Task.Delay(duration);
             var resultTask = tcs.Task;
 
-            await Task.WhenAny(delayTask, resultTask);
+            // The caller blocks on this task, so its end must not wait for the caller's thread.
+            await Task.WhenAny(delayTask, resultTask).ConfigureAwait(false);
 
             // Null means no answer within duration ms. The default is 15000 for broadcasts and
             // 60000 for direct requests.
