@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Windows.Forms;
@@ -40,6 +41,65 @@ namespace Zarya.Tests
             };
             LTimer.Start();
         }
+
+        /// <summary>
+        /// Opens the configurator on ACore as the driver does, runs AScript on it once its tree is
+        /// there, then closes it; every other window is answered with the next of AAnswers (OK when
+        /// none is left) and its caption goes into the returned list, unless ADialog takes it.
+        /// </summary>
+        public static List<string> InConfigurator(Bastion.Core.TBastionCore ACore, Action<DriverConfig.ConfigForm> AScript, Func<Form, bool> ADialog = null, params DialogResult[] AAnswers)
+        {
+            var LAnswers = new Queue<DialogResult>(AAnswers);
+            var LCaptions = new List<string>();
+            bool LStarted = false;
+            Exception LFailure = null;
+            OnForm(f =>
+            {
+                if (f is DriverConfig.ConfigForm LForm)
+                {
+                    if (LStarted || LForm.TreeView.Nodes.Count == 0) return false;
+                    LStarted = true;
+                    // Run from the message queue, not inside the tick, so the timer answers the
+                    // dialogs that the script opens.
+                    LForm.BeginInvoke((Action)(() =>
+                    {
+                        try
+                        {
+                            AScript(LForm);
+                        }
+                        catch (Exception ex)
+                        {
+                            LFailure = ex;
+                        }
+                        LForm.Close();
+                    }));
+                    return false;
+                }
+                if (ADialog != null && ADialog(f)) return false;
+                LCaptions.Add(f.Text);
+                f.DialogResult = LAnswers.Count > 0 ? LAnswers.Dequeue() : DialogResult.OK;
+                return false;
+            });
+            new DriverConfig.TDriverConfig().Show(ACore, 258);
+            if (LFailure != null) throw new Exception("In the configurator: " + LFailure.Message, LFailure);
+            return LCaptions;
+        }
+
+        public static T Find<T>(Control AForm, string AName) where T : Control => (T)AForm.Controls.Find(AName, true)[0];
+
+        public static ToolStripItem Tool(Control AForm, string AName) => Find<ToolStrip>(AForm, "ToolStrip").Items[AName];
+
+        /// <summary>
+        /// Selects the tree node at APath (names from the root, joined with '\').
+        /// </summary>
+        public static TreeNode Select(DriverConfig.ConfigForm AForm, string APath)
+        {
+            TreeNode LNode = AForm.TreeView.Nodes.Cast<TreeNode>().SelectMany(All).First(n => n.FullPath == APath);
+            AForm.TreeView.SelectedNode = LNode;
+            return LNode;
+        }
+
+        static IEnumerable<TreeNode> All(TreeNode ANode) => new[] { ANode }.Concat(ANode.Nodes.Cast<TreeNode>().SelectMany(All));
 
         /// <summary>
         /// With ZARYA_SCREENSHOTS set, saves the screen there; the windows keep painting meanwhile.

@@ -1,0 +1,81 @@
+using System;
+using System.ComponentModel;
+using System.IO;
+using System.Linq;
+using System.Windows.Forms;
+using Bastion.Core;
+using DriverConfig;
+using Xunit;
+
+namespace Zarya.Tests
+{
+    /// <summary>
+    /// The operator's work in the configurator, opened by TDriverConfig.Show on the stand-in
+    /// host's database for driver 258 with the driver's template.
+    /// </summary>
+    public class ConfigEditTests
+    {
+        const string Controller = "Заря\\Сервер интеграции\\Линии связи RS-485\\Линия связи 1\\Контроллеры\\Контроллер 1";
+
+        static string[] Names(TBastionCore ACore, int ASDN) => ((TSubDevice)ACore.Devices.GetSubDeviceBySdn(ASDN)).Children.Select(c => c.Name).ToArray();
+
+        [Fact]
+        public void Browse_GridChildrenViewsToolbarHints_AndTheLayoutComesBack()
+        {
+            var LCore = TUi.NewCore();
+            TUi.InConfigurator(LCore, f =>
+            {
+                TUi.Select(f, Controller);
+                var LGrid = TUi.Find<PropertyGrid>(f, "PropertyGrid");
+                Assert.Contains(TypeDescriptor.GetProperties(LGrid.SelectedObject).Cast<PropertyDescriptor>(), p => p.DisplayName == "Запрет тревоги днём");
+                Assert.Equal(new[] { "Входы", "Выходы", "Светильники", "Группы светильников" }, f.ChildListView.Items.Cast<ListViewItem>().Select(i => i.Text));
+                var LTabs = TUi.Find<TabControl>(f, "TabControl");
+                LTabs.SelectedTab = LTabs.TabPages["ChildTabPage"];
+                var LView = (ToolStripSplitButton)TUi.Tool(f, "ViewButton");
+                LView.DropDownItems["ToolStripViewList"].PerformClick();
+                Assert.Equal(View.List, f.ChildListView.View);
+                LView.DropDownItems["ToolStripViewTile"].PerformClick();
+                Assert.Equal(View.Tile, f.ChildListView.View);
+                LView.DropDownItems["ToolStripShowText"].PerformClick();
+                Assert.Equal(ToolStripItemDisplayStyle.ImageAndText, TUi.Tool(f, "SaveAllButton").DisplayStyle);
+                TUi.Tool(f, "CollapseButton").PerformClick();
+                Assert.False(f.TreeView.SelectedNode.IsExpanded);
+                TUi.Tool(f, "ExpandButton").PerformClick();
+                Assert.True(f.TreeView.SelectedNode.Nodes[0].IsExpanded);
+                typeof(ToolStripItem).GetMethod("OnMouseEnter", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).Invoke(TUi.Tool(f, "ExpandButton"), new object[] { EventArgs.Empty });
+                Assert.Equal("Развернуть узел", ((StatusStrip)TUi.Find<StatusStrip>(f, "StatusBar")).Items[0].Text);
+                f.Width = 777;
+            });
+            TUi.InConfigurator(LCore, f =>
+            {
+                Assert.Equal(777, f.Width);
+                Assert.Equal(View.Tile, f.ChildListView.View);
+                Assert.Equal(Controller, f.TreeView.SelectedNode.FullPath);
+                Assert.Equal(ToolStripItemDisplayStyle.ImageAndText, TUi.Tool(f, "SaveAllButton").DisplayStyle);
+                ((ToolStripSplitButton)TUi.Tool(f, "ViewButton")).DropDownItems["ToolStripShowText"].PerformClick();
+            });
+        }
+
+        [Fact]
+        public void Add_SeveralLampsWithDefaultNames_Save_AndTheDatabaseHasThem()
+        {
+            var LCore = TUi.NewCore();
+            TUi.InConfigurator(LCore, f =>
+            {
+                TUi.Select(f, Controller + "\\Светильники");
+                TUi.Tool(f, "AddNodesButton").PerformClick();
+                Assert.Equal(new[] { "Светильник 1", "Светильник 2", "Светильник 3", "Светильник 4" }, f.TreeView.SelectedNode.Nodes.Cast<TreeNode>().Select(n => n.Text));
+                TUi.Tool(f, "SaveAllButton").PerformClick();
+                Assert.False(TUi.Tool(f, "SaveAllButton").Enabled);
+            }, d =>
+            {
+                if (!(d is MultipleAddForm)) return false;
+                d.Controls.OfType<NumericUpDown>().Single().Value = 3;
+                d.Controls.OfType<Button>().Single(b => b.Text == "Добавить").PerformClick();
+                return true;
+            });
+            Assert.Equal(new[] { "Светильник 1", "Светильник 2", "Светильник 3", "Светильник 4" }, Names(LCore, 13));
+            Assert.All(((TSubDevice)LCore.Devices.GetSubDeviceBySdn(13)).Children, d => Assert.True(d.SDN > 0));
+        }
+    }
+}
