@@ -77,5 +77,55 @@ namespace Zarya.Tests
             Assert.Equal(new[] { "Светильник 1", "Светильник 2", "Светильник 3", "Светильник 4" }, Names(LCore, 13));
             Assert.All(((TSubDevice)LCore.Devices.GetSubDeviceBySdn(13)).Children, d => Assert.True(d.SDN > 0));
         }
+    
+
+        [Fact]
+        public void Delete_ANode_AnItemOfTheChildrenList_AndANodesContents_SaveWritesIt()
+        {
+            var LCore = TUi.NewCore();
+            var LCaptions = TUi.InConfigurator(LCore, f =>
+            {
+                TUi.Select(f, Controller + "\\Светильники\\Светильник 1");
+                TUi.Tool(f, "DelNodesButton").PerformClick();
+                Assert.Equal(Controller + "\\Светильники", f.TreeView.SelectedNode.FullPath);
+                Assert.Empty(f.TreeView.SelectedNode.Nodes);
+                TUi.Select(f, Controller + "\\Входы");
+                var LTabs = TUi.Find<TabControl>(f, "TabControl");
+                LTabs.SelectedTab = LTabs.TabPages["ChildTabPage"];
+                f.ChildListView.Items[0].Selected = true;
+                typeof(Control).GetMethod("OnKeyDown", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).Invoke(f.ChildListView, new object[] { new KeyEventArgs(Keys.Delete) });
+                Assert.Equal(new[] { "Тампер", "Датчик освещенности" }, f.ChildListView.Items.Cast<ListViewItem>().Select(i => i.Text));
+                TUi.Select(f, Controller + "\\Выходы");
+                TUi.Tool(f, "DelNodesButton").PerformClick();
+                Assert.Empty(f.TreeView.SelectedNode.Nodes);
+                TUi.Tool(f, "SaveAllButton").PerformClick();
+            }, null, DialogResult.Yes, DialogResult.Yes, DialogResult.Yes);
+            Assert.Equal(3, LCaptions.Count);
+            Assert.Empty(Names(LCore, 13));
+            Assert.Equal(new[] { "Тампер", "Датчик освещенности" }, Names(LCore, 7));
+            Assert.Empty(Names(LCore, 11));
+        }
+
+        [Fact]
+        public void RollBack_AndClosingWithUnsavedChanges_CancelKeepsTheWindow_NoDropsTheChanges()
+        {
+            var LCore = TUi.NewCore();
+            bool LStillOpen = false;
+            var LCaptions = TUi.InConfigurator(LCore, f =>
+            {
+                TUi.Select(f, Controller + "\\Светильники\\Светильник 1");
+                TUi.Tool(f, "DelNodesButton").PerformClick();
+                TUi.Tool(f, "ReloadButton").PerformClick();
+                TUi.Select(f, Controller + "\\Светильники");
+                Assert.Equal(new[] { "Светильник 1" }, f.TreeView.SelectedNode.Nodes.Cast<TreeNode>().Select(n => n.Text));
+                TUi.Select(f, Controller + "\\Светильники\\Светильник 1");
+                TUi.Tool(f, "DelNodesButton").PerformClick();
+                f.Close();
+                LStillOpen = f.Visible;
+            }, null, DialogResult.Yes, DialogResult.Yes, DialogResult.Yes, DialogResult.Cancel, DialogResult.No);
+            Assert.True(LStillOpen);
+            Assert.Equal(5, LCaptions.Count);
+            Assert.Equal(new[] { "Светильник 1" }, Names(LCore, 13));
+        }
     }
 }
