@@ -112,12 +112,14 @@ namespace Zarya.Tests
         {
             Polling();
             FHost.Execute("stop");
+            Thread.Sleep(1000); // a poll already under way may still finish
             FServer.Execute("set 20 6 21");
             Assert.False(Printed("event SDN=8 Code=18", 3));
             FInstance.Restore();
             Assert.True(Printed("event SDN=8 Code=18"));
             FHost.Execute("reload");
             Assert.True(Printed("licence: 1 devices asked for, none granted"));
+            Thread.Sleep(1000);
             FServer.Execute("set 20 6 20");
             Assert.False(Printed("event SDN=8 Code=19", 3));
         }
