@@ -127,5 +127,45 @@ namespace Zarya.Tests
             Assert.Equal(5, LCaptions.Count);
             Assert.Equal(new[] { "Светильник 1" }, Names(LCore, 13));
         }
+    
+
+        /// <summary>
+        /// Types AText into the grid row ADisplayName as the grid does (through the row's
+        /// converter) and commits it.
+        /// </summary>
+        static void Edit(ConfigForm AForm, string ADisplayName, string AText)
+        {
+            var LGrid = TUi.Find<PropertyGrid>(AForm, "PropertyGrid");
+            GridItem LRoot = LGrid.SelectedGridItem;
+            while (LRoot.Parent != null) LRoot = LRoot.Parent;
+            GridItem LItem = LRoot.GridItems.Cast<GridItem>().SelectMany(g => g.GridItems.Cast<GridItem>()).First(g => g.Label == ADisplayName);
+            LGrid.SelectedGridItem = LItem;
+            object LOld = LItem.Value;
+            LItem.PropertyDescriptor.SetValue(LGrid.SelectedObject, LItem.PropertyDescriptor.Converter.ConvertFromString(AText));
+            typeof(ConfigForm).GetMethod("PropertyGrid_PropertyValueChanged", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)
+                .Invoke(AForm, new object[] { LGrid, new PropertyValueChangedEventArgs(LItem, LOld) });
+        }
+
+        [Fact]
+        public void Edit_ServerParameters_StringIntPassword_ReadOnlyStays()
+        {
+            var LCore = TUi.NewCore();
+            bool LGuidReadOnly = false;
+            var LCaptions = TUi.InConfigurator(LCore, f =>
+            {
+                TUi.Select(f, "Заря\\Сервер интеграции");
+                var LGrid = TUi.Find<PropertyGrid>(f, "PropertyGrid");
+                LGuidReadOnly = TypeDescriptor.GetProperties(LGrid.SelectedObject).Cast<PropertyDescriptor>().Single(p => p.DisplayName == "GUID конфигурации").IsReadOnly;
+                Edit(f, "Порт HTTP", "9090");
+                Edit(f, "Пароль", "secret");
+                Edit(f, "IP-адрес", "127.0.0.2");
+                TUi.Tool(f, "SaveAllButton").PerformClick();
+            });
+            Assert.True(LGuidReadOnly);
+            Assert.Empty(LCaptions);
+            var LServer = ((TSubDevice)LCore.Devices.GetSubDeviceBySdn(2)).Params;
+            Assert.Equal(new[] { "9090", "8081", "127.0.0.2" }, new[] { LServer.ReadStr("PortHTTP"), LServer.ReadStr("PortTCP"), LServer.ReadStr("IPAddress") });
+            Assert.Equal("secret", BastionCommonConst.TEncryptorDecryptor.Decrypt(LServer.ReadStr("PassForDigest")));
+        }
     }
 }
