@@ -167,5 +167,40 @@ namespace Zarya.Tests
             Assert.Equal(new[] { "9090", "8081", "127.0.0.2" }, new[] { LServer.ReadStr("PortHTTP"), LServer.ReadStr("PortTCP"), LServer.ReadStr("IPAddress") });
             Assert.Equal("secret", BastionCommonConst.TEncryptorDecryptor.Decrypt(LServer.ReadStr("PassForDigest")));
         }
+    
+
+        [Fact]
+        public void CopyParams_FromAnotherControllerOfTheSameType()
+        {
+            var LCore = TUi.NewCore();
+            TUi.InConfigurator(LCore, f =>
+            {
+                TUi.Select(f, Controller);
+                Edit(f, "Запрет тревоги днём", "Да");
+                TUi.Select(f, Controller.Replace("\\Контроллер 1", ""));
+                TUi.Tool(f, "AddNodesButton").PerformClick();
+                TUi.Select(f, Controller.Replace("Контроллер 1", "Контроллер 2"));
+                var LCopy = TUi.Find<Button>(f, "CopyParamsButton");
+                Assert.True(LCopy.Enabled);
+                typeof(Button).GetMethod("OnClick", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).Invoke(LCopy, new object[] { EventArgs.Empty });
+                TUi.Tool(f, "SaveAllButton").PerformClick();
+            }, d =>
+            {
+                if (d is MultipleAddForm)
+                    d.Controls.OfType<Button>().Single(b => b.Text == "Добавить").PerformClick();
+                else if (d is CopyParamsForm)
+                {
+                    var LList = d.Controls.OfType<ListBox>().Single();
+                    Assert.Equal(new[] { "Контроллер 1" }, LList.Items.Cast<TDeviceNodeData>().Select(n => n.Name));
+                    LList.SelectedIndex = 0;
+                    d.Controls.OfType<Button>().Single(b => b.Text == "Копировать").PerformClick();
+                }
+                else return false;
+                return true;
+            });
+            Assert.Equal(new[] { "Контроллер 1", "Контроллер 2" }, Names(LCore, 5));
+            var LSecond = ((TSubDevice)LCore.Devices.GetSubDeviceBySdn(5)).Children[1];
+            Assert.Equal("true", LSecond.Params.ReadStr("DisableDayAlarm").ToLower());
+        }
     }
 }
