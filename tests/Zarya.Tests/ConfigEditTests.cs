@@ -202,5 +202,49 @@ namespace Zarya.Tests
             var LSecond = ((TSubDevice)LCore.Devices.GetSubDeviceBySdn(5)).Children[1];
             Assert.Equal("true", LSecond.Params.ReadStr("DisableDayAlarm").ToLower());
         }
+    
+
+        static void Click(Control AButton) => typeof(Control).GetMethod("OnClick", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).Invoke(AButton, new object[] { EventArgs.Empty });
+
+        [Fact]
+        public void Groups_FilterAddReorderRemove_AndTheOrderIsSaved()
+        {
+            var LCore = TUi.NewCore();
+            TUi.InConfigurator(LCore, f =>
+            {
+                TUi.Select(f, Controller + "\\Светильники");
+                TUi.Tool(f, "AddNodesButton").PerformClick();
+                TUi.Select(f, Controller + "\\Группы светильников\\Группа светильников 1");
+                var LTabs = TUi.Find<TabControl>(f, "TabControl");
+                LTabs.SelectedTab = LTabs.TabPages["GroupTabPage"];
+                var LFilter = TUi.Find<ComboBox>(f, "GroupFilterСomboBox");
+                Assert.Equal(new[] { "<все устройства>", "Контроллер 1" }, LFilter.Items.Cast<object>().Select(i => (i as TDeviceNodeData)?.Name ?? i.ToString()));
+                LFilter.SelectedIndex = 1;
+                var LAvailable = TUi.Find<ListBox>(f, "GroupAvailableListBox");
+                var LSelected = TUi.Find<ListBox>(f, "GroupSelectedListBox");
+                Assert.Equal(new[] { "Светильник 1", "Светильник 2" }, LAvailable.Items.Cast<TDeviceNodeData>().Select(d => d.Name));
+                LAvailable.SelectedIndex = 0;
+                Click(TUi.Find<Button>(f, "GroupInButton"));
+                LAvailable.SelectedIndex = 0;
+                Click(TUi.Find<Button>(f, "GroupInButton"));
+                LSelected.SelectedIndex = 1;
+                LSelected.SetSelected(0, false);
+                Click(TUi.Find<Button>(f, "GroupUpButton"));
+                Assert.Equal(new[] { "Светильник 2", "Светильник 1" }, LSelected.Items.Cast<TDeviceNodeData>().Select(d => d.Name));
+                TUi.Tool(f, "SaveAllButton").PerformClick();
+                LSelected.SelectedIndex = 1;
+                LSelected.SetSelected(0, false);
+                Click(TUi.Find<Button>(f, "GroupOutButton"));
+                Assert.Equal(new[] { "Светильник 1" }, LAvailable.Items.Cast<TDeviceNodeData>().Select(d => d.Name));
+            }, d =>
+            {
+                if (!(d is MultipleAddForm)) return false;
+                d.Controls.OfType<Button>().Single(b => b.Text == "Добавить").PerformClick();
+                return true;
+            }, DialogResult.No);
+            var LGroup = (TSubDevice)LCore.Devices.GetSubDeviceBySdn(16);
+            Assert.Equal(new[] { "Светильник 2", "Светильник 1" }, LGroup.Groups[1].Select(d => d.Name));
+            Assert.Equal(new[] { "0", "1" }, LGroup.Groups[1].Select(d => ((TSubDevice)d).Params.ReadStr("IndexInGroup")));
+        }
     }
 }
