@@ -349,7 +349,11 @@ namespace DriverConfig
 
         private static void SetConfigGroupBox(GroupBox AGroupBox, string AName, string AText, PictureBox APicture, TextBox ALabel, Button AButton, string AButtonText, int ATop)
         {
+            string LPrefix = AName.Replace("GroupBox", "");
             AGroupBox.Name = AName;
+            APicture.Name = LPrefix + "PictureBox";
+            ALabel.Name = LPrefix + "Label";
+            AButton.Name = LPrefix + "Button";
             AGroupBox.Text = AText;
             AGroupBox.Location = new Point(10, ATop);
             AGroupBox.Size = new Size(520, 110);
