@@ -99,7 +99,7 @@ namespace Zarya.Tests
                 TUi.Tool(f, "DelNodesButton").PerformClick();
                 Assert.Empty(f.TreeView.SelectedNode.Nodes);
                 TUi.Tool(f, "SaveAllButton").PerformClick();
-            }, null, DialogResult.Yes, DialogResult.Yes, DialogResult.Yes);
+            }, null, 258, DialogResult.Yes, DialogResult.Yes, DialogResult.Yes);
             Assert.Equal(3, LCaptions.Count);
             Assert.Empty(Names(LCore, 13));
             Assert.Equal(new[] { "Тампер", "Датчик освещенности" }, Names(LCore, 7));
@@ -122,7 +122,7 @@ namespace Zarya.Tests
                 TUi.Tool(f, "DelNodesButton").PerformClick();
                 f.Close();
                 LStillOpen = f.Visible;
-            }, null, DialogResult.Yes, DialogResult.Yes, DialogResult.Yes, DialogResult.Cancel, DialogResult.No);
+            }, null, 258, DialogResult.Yes, DialogResult.Yes, DialogResult.Yes, DialogResult.Cancel, DialogResult.No);
             Assert.True(LStillOpen);
             Assert.Equal(5, LCaptions.Count);
             Assert.Equal(new[] { "Светильник 1" }, Names(LCore, 13));
@@ -241,10 +241,45 @@ namespace Zarya.Tests
                 if (!(d is MultipleAddForm)) return false;
                 d.Controls.OfType<Button>().Single(b => b.Text == "Добавить").PerformClick();
                 return true;
-            }, DialogResult.No);
+            }, 258, DialogResult.No);
             var LGroup = (TSubDevice)LCore.Devices.GetSubDeviceBySdn(16);
             Assert.Equal(new[] { "Светильник 2", "Светильник 1" }, LGroup.Groups[1].Select(d => d.Name));
             Assert.Equal(new[] { "0", "1" }, LGroup.Groups[1].Select(d => ((TSubDevice)d).Params.ReadStr("IndexInGroup")));
+        }
+    
+
+        [Fact]
+        public void ParameterTypes_FloatListDeviceListFileFolderCalc_FromASmallTemplate()
+        {
+            var LCore = TUi.NewCore("Types.xml");
+            var LCulture = System.Threading.Thread.CurrentThread.CurrentCulture;
+            // The configurator stores fractions with a decimal comma, as on its users' machines.
+            System.Threading.Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo("ru-RU");
+            try
+            {
+            TUi.InConfigurator(LCore, f =>
+            {
+                TUi.Select(f, "Типы\\Устройство 1");
+                var LGrid = TUi.Find<PropertyGrid>(f, "PropertyGrid");
+                var LProperties = TypeDescriptor.GetProperties(LGrid.SelectedObject).Cast<PropertyDescriptor>().ToDictionary(p => p.DisplayName);
+                Assert.Equal("1,5", LProperties["Уровень"].GetValue(LGrid.SelectedObject));
+                Assert.Equal(new[] { "День", "Ночь" }, LProperties["Режим"].Attributes.OfType<TValueListAttribute>().Single().ValueList);
+                Assert.Contains("Устройство 2", LProperties["Парное устройство"].Attributes.OfType<TValueDevListAttribute>().Single().ValueList.Select(d => d.Name));
+                Assert.Equal("TFilePathEditor", LProperties["Сценарий"].GetEditor(typeof(System.Drawing.Design.UITypeEditor)).GetType().Name);
+                Assert.Equal("TDirPathEditor", LProperties["Папка"].GetEditor(typeof(System.Drawing.Design.UITypeEditor)).GetType().Name);
+                Assert.Equal("TCalcConverter", LProperties["Код"].Converter.GetType().Name);
+                Assert.Equal("TDefaultNameEditor", LProperties["Название"].GetEditor(typeof(System.Drawing.Design.UITypeEditor)).GetType().Name);
+                Edit(f, "Режим", "День");
+                Edit(f, "Уровень", "2,5");
+                TUi.Tool(f, "SaveAllButton").PerformClick();
+            }, null, 900);
+            }
+            finally
+            {
+                System.Threading.Thread.CurrentThread.CurrentCulture = LCulture;
+            }
+            var LParams = ((TSubDevice)LCore.Devices.GetSubDeviceBySdn(2)).Params;
+            Assert.Equal(new[] { "День", "2,5" }, new[] { LParams.ReadStr("Mode"), LParams.ReadStr("Level") });
         }
     }
 }

@@ -13,10 +13,10 @@ namespace Zarya.Tests
     /// </summary>
     static class TUi
     {
-        public static TBastionCore NewCore()
+        public static TBastionCore NewCore(string ADatabase = "Seed.xml")
         {
             string LPath = Path.GetTempFileName();
-            File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Seed.xml"), LPath, true);
+            File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, ADatabase), LPath, true);
             return new TBastionCore(new TDeviceManager(LPath));
         }
 
@@ -47,7 +47,7 @@ namespace Zarya.Tests
         /// there, then closes it; every other window is answered with the next of AAnswers (OK when
         /// none is left) and its caption goes into the returned list, unless ADialog takes it.
         /// </summary>
-        public static List<string> InConfigurator(Bastion.Core.TBastionCore ACore, Action<DriverConfig.ConfigForm> AScript, Func<Form, bool> ADialog = null, params DialogResult[] AAnswers)
+        public static List<string> InConfigurator(Bastion.Core.TBastionCore ACore, Action<DriverConfig.ConfigForm> AScript, Func<Form, bool> ADialog = null, int ADrvID = 258, params DialogResult[] AAnswers)
         {
             var LAnswers = new Queue<DialogResult>(AAnswers);
             var LCaptions = new List<string>();
@@ -80,7 +80,7 @@ namespace Zarya.Tests
                 f.DialogResult = LAnswers.Count > 0 ? LAnswers.Dequeue() : DialogResult.OK;
                 return false;
             });
-            new DriverConfig.TDriverConfig().Show(ACore, 258);
+            new DriverConfig.TDriverConfig().Show(ACore, ADrvID);
             if (LFailure != null) throw new Exception("In the configurator: " + LFailure.Message, LFailure);
             return LCaptions;
         }
