@@ -249,7 +249,7 @@ namespace Zarya.Tests
     
 
         [Fact]
-        public void ParameterTypes_FloatListDeviceListFileFolderCalc_FromASmallTemplate()
+        public void ParameterTypes_AndAddingFromTheMenuOfClasses_FromASmallTemplate()
         {
             var LCore = TUi.NewCore("Types.xml");
             var LCulture = System.Threading.Thread.CurrentThread.CurrentCulture;
@@ -271,13 +271,26 @@ namespace Zarya.Tests
                 Assert.Equal("TDefaultNameEditor", LProperties["Название"].GetEditor(typeof(System.Drawing.Design.UITypeEditor)).GetType().Name);
                 Edit(f, "Режим", "День");
                 Edit(f, "Уровень", "2,5");
+                TUi.Select(f, "Типы");
+                var LClasses = ((ToolStripMenuItem)typeof(ConfigForm).GetField("AddMenuItem", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(f)).DropDownItems;
+                Assert.Equal(new[] { "Устройство", "Выход" }, LClasses.Cast<ToolStripItem>().Select(i => i.Text));
+                Assert.False(LClasses[0].Enabled);
+                typeof(ToolStripItem).GetMethod("OnClick", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).Invoke(LClasses[1], new object[] { EventArgs.Empty });
                 TUi.Tool(f, "SaveAllButton").PerformClick();
-            }, null, 900);
+            }, d =>
+            {
+                if (!(d is MultipleAddForm)) return false;
+                Assert.Equal(3, d.Controls.OfType<NumericUpDown>().Single().Maximum);
+                d.Controls.OfType<NumericUpDown>().Single().Value = 2;
+                d.Controls.OfType<Button>().Single(b => b.Text == "Добавить").PerformClick();
+                return true;
+            }, 900);
             }
             finally
             {
                 System.Threading.Thread.CurrentThread.CurrentCulture = LCulture;
             }
+            Assert.Equal(new[] { "Устройство 1", "Устройство 2", "Выход 3", "Выход 4" }, Names(LCore, 1));
             var LParams = ((TSubDevice)LCore.Devices.GetSubDeviceBySdn(2)).Params;
             Assert.Equal(new[] { "День", "2,5" }, new[] { LParams.ReadStr("Mode"), LParams.ReadStr("Level") });
         }
