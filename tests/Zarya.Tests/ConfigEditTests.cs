@@ -182,7 +182,7 @@ namespace Zarya.Tests
                 TUi.Select(f, Controller.Replace("Контроллер 1", "Контроллер 2"));
                 var LCopy = TUi.Find<Button>(f, "CopyParamsButton");
                 Assert.True(LCopy.Enabled);
-                typeof(Button).GetMethod("OnClick", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).Invoke(LCopy, new object[] { EventArgs.Empty });
+                Click(LCopy);
                 TUi.Tool(f, "SaveAllButton").PerformClick();
             }, d =>
             {
