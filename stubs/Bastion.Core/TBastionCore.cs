@@ -81,10 +81,11 @@ namespace Bastion.Core
         public TDeviceManager(string APath)
         {
             FPath = APath;
-            foreach (XElement LDevice in XDocument.Load(APath).Root.Elements("Device"))
+            List<XElement> LElements = XDocument.Load(APath).Root.Elements("Device").ToList();
+            foreach (XElement LDevice in LElements)
                 Drivers.Add(Load(LDevice, null));
-            foreach (TSubDevice LDriver in Drivers)
-                LoadLinks(LDriver, XDocument.Load(APath).Root.Elements("Device").First(e => (int)e.Attribute("SDN") == LDriver.SDN));
+            for (int i = 0; i < Drivers.Count; i++)
+                LoadLinks(Drivers[i], LElements[i]);
         }
 
         private IEnumerable<TSubDevice> AllDevices => Drivers.SelectMany(d => d.All());

@@ -52,10 +52,10 @@ namespace Zarya.Server
             }
             string LReply;
             lock (FLock) LReply = Answer(LContext.Request.Url.AbsolutePath, LContext.Request.QueryString);
-            byte[] LBytes = Encoding.UTF8.GetBytes(LReply);
+            byte[] LBytes = Encoding.UTF8.GetBytes(LReply ?? "");
             LContext.Response.StatusCode = LReply == null ? 404 : 200;
             LContext.Response.ContentType = "application/json";
-            LContext.Response.OutputStream.Write(LBytes ?? new byte[0], 0, LBytes?.Length ?? 0);
+            LContext.Response.OutputStream.Write(LBytes, 0, LBytes.Length);
             LContext.Response.Close();
         }
 
