@@ -136,10 +136,17 @@ namespace Zarya.Tests
         static void Edit(ConfigForm AForm, string ADisplayName, string AText)
         {
             var LGrid = TUi.Find<PropertyGrid>(AForm, "PropertyGrid");
-            GridItem LRoot = LGrid.SelectedGridItem;
-            while (LRoot.Parent != null) LRoot = LRoot.Parent;
-            GridItem LItem = LRoot.GridItems.Cast<GridItem>().SelectMany(g => g.GridItems.Cast<GridItem>()).First(g => g.Label == ADisplayName);
-            LGrid.SelectedGridItem = LItem;
+            GridItem Row()
+            {
+                GridItem LRoot = LGrid.SelectedGridItem;
+                while (LRoot.Parent != null) LRoot = LRoot.Parent;
+                return LRoot.GridItems.Cast<GridItem>().SelectMany(g => g.GridItems.Cast<GridItem>()).First(g => g.Label == ADisplayName);
+            }
+            LGrid.SelectedGridItem = Row();
+            // The form refreshes the grid on every change of row; Mono's Refresh rebuilds the rows
+            // and selects the first one (.NET only repaints), so the row is selected again quietly.
+            GridItem LItem = Row();
+            typeof(PropertyGrid).GetMethod("SelectItemCore", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).Invoke(LGrid, new object[] { null, LItem });
             object LOld = LItem.Value;
             LItem.PropertyDescriptor.SetValue(LGrid.SelectedObject, LItem.PropertyDescriptor.Converter.ConvertFromString(AText));
             typeof(ConfigForm).GetMethod("PropertyGrid_PropertyValueChanged", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)
@@ -252,12 +259,13 @@ namespace Zarya.Tests
         public void ParameterTypes_AndAddingFromTheMenuOfClasses_FromASmallTemplate()
         {
             var LCore = TUi.NewCore("Types.xml");
+            System.Collections.Generic.List<string> LCaptions;
             var LCulture = System.Threading.Thread.CurrentThread.CurrentCulture;
             // The configurator stores fractions with a decimal comma, as on its users' machines.
             System.Threading.Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo("ru-RU");
             try
             {
-            TUi.InConfigurator(LCore, f =>
+            LCaptions = TUi.InConfigurator(LCore, f =>
             {
                 TUi.Select(f, "Типы\\Устройство 1");
                 var LGrid = TUi.Find<PropertyGrid>(f, "PropertyGrid");
@@ -270,26 +278,40 @@ namespace Zarya.Tests
                 Assert.Equal("TCalcConverter", LProperties["Код"].Converter.GetType().Name);
                 Assert.Equal("TDefaultNameEditor", LProperties["Название"].GetEditor(typeof(System.Drawing.Design.UITypeEditor)).GetType().Name);
                 Edit(f, "Режим", "День");
+                Edit(f, "Уровень", "20");
+                Assert.False(f.TreeView.Enabled);
+                typeof(ConfigForm).GetMethod("ProcessCmdKey", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).Invoke(f, new object[] { Message.Create(f.Handle, 0x100, (IntPtr)27, IntPtr.Zero), Keys.Escape });
+                Assert.True(f.TreeView.Enabled);
+                Assert.Equal("1,5", LProperties["Уровень"].GetValue(LGrid.SelectedObject));
                 Edit(f, "Уровень", "2,5");
                 TUi.Select(f, "Типы");
                 var LClasses = ((ToolStripMenuItem)typeof(ConfigForm).GetField("AddMenuItem", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(f)).DropDownItems;
                 Assert.Equal(new[] { "Устройство", "Выход" }, LClasses.Cast<ToolStripItem>().Select(i => i.Text));
                 Assert.False(LClasses[0].Enabled);
                 typeof(ToolStripItem).GetMethod("OnClick", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).Invoke(LClasses[1], new object[] { EventArgs.Empty });
+                // The required script is empty: the first answer declines to save, the second saves anyway.
+                TUi.Activate(f);
                 TUi.Tool(f, "SaveAllButton").PerformClick();
+                TUi.Activate(f);
+                Assert.True(TUi.Tool(f, "SaveAllButton").Enabled);
+                TUi.Tool(f, "SaveAllButton").PerformClick();
+                Assert.False(TUi.Tool(f, "SaveAllButton").Enabled);
             }, d =>
             {
+                // The warning has taken its caption; the wait forms after it must close.
+                TUi.Activate(null);
                 if (!(d is MultipleAddForm)) return false;
                 Assert.Equal(3, d.Controls.OfType<NumericUpDown>().Single().Maximum);
                 d.Controls.OfType<NumericUpDown>().Single().Value = 2;
                 d.Controls.OfType<Button>().Single(b => b.Text == "Добавить").PerformClick();
                 return true;
-            }, 900);
+            }, 900, DialogResult.No, DialogResult.Yes);
             }
             finally
             {
                 System.Threading.Thread.CurrentThread.CurrentCulture = LCulture;
             }
+            Assert.Equal(new[] { "Конфигуратор драйвера \"Типы\"", "Конфигуратор драйвера \"Типы\"" }, LCaptions);
             Assert.Equal(new[] { "Устройство 1", "Устройство 2", "Выход 3", "Выход 4" }, Names(LCore, 1));
             var LParams = ((TSubDevice)LCore.Devices.GetSubDeviceBySdn(2)).Params;
             Assert.Equal(new[] { "День", "2,5" }, new[] { LParams.ReadStr("Mode"), LParams.ReadStr("Level") });

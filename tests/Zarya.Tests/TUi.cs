@@ -75,7 +75,8 @@ namespace Zarya.Tests
                     }));
                     return false;
                 }
-                if (ADialog != null && ADialog(f)) return false;
+                // The wait form closes itself when its work is done.
+                if (f.GetType().Name == "TWaitForm" || ADialog != null && ADialog(f)) return false;
                 LCaptions.Add(f.Text);
                 f.DialogResult = LAnswers.Count > 0 ? LAnswers.Dequeue() : DialogResult.OK;
                 return false;
@@ -83,6 +84,27 @@ namespace Zarya.Tests
             new DriverConfig.TDriverConfig().Show(ACore, ADrvID);
             if (LFailure != null) throw new Exception("In the configurator: " + LFailure.Message, LFailure);
             return LCaptions;
+        }
+
+        [System.Runtime.InteropServices.DllImport("libX11")]
+        static extern int XSetInputFocus(IntPtr ADisplay, IntPtr AWindow, int ARevertTo, IntPtr ATime);
+
+        /// <summary>
+        /// Under Xvfb there is no window manager, so no window is ever active; some messages take
+        /// the active window's caption. This gives AForm the input focus (null: back to none).
+        /// While a modal form is active, Mono ignores a close that another form asks for itself.
+        /// </summary>
+        public static void Activate(Form AForm)
+        {
+            var LAssembly = typeof(Form).Assembly;
+            IntPtr LWindow = (IntPtr)1;
+            if (AForm != null)
+            {
+                object LHwnd = LAssembly.GetType("System.Windows.Forms.Hwnd").GetMethod("ObjectFromHandle").Invoke(null, new object[] { AForm.Handle });
+                LWindow = (IntPtr)LHwnd.GetType().GetField("whole_window", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(LHwnd);
+            }
+            var LDisplay = (IntPtr)LAssembly.GetType("System.Windows.Forms.XplatUIX11").GetProperty("Display", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).GetValue(null);
+            XSetInputFocus(LDisplay, LWindow, 1, IntPtr.Zero);
         }
 
         public static T Find<T>(Control AForm, string AName) where T : Control => (T)AForm.Controls.Find(AName, true)[0];
