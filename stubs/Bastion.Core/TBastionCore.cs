@@ -111,7 +111,13 @@ namespace Bastion.Core
             int LNextSdn = AllDevices.Concat(LDriver.All()).Max(d => d.SDN) + 1;
             foreach (TSubDevice LDevice in LDriver.All().Where(d => d.SDN == -1)) LDevice.SDN = LNextSdn++;
             int LIndex = Drivers.FindIndex(d => d.SDN == LDriver.SDN);
-            if (Drivers[LIndex] != LDriver) Drivers[LIndex] = LDriver.Clone();
+            if (Drivers[LIndex] != LDriver)
+            {
+                // The security groups belong to the instance, not to the configurator's copy.
+                THWOPSGroupInfo LOPSGroups = Drivers[LIndex].OPSGroups;
+                Drivers[LIndex] = LDriver.Clone();
+                Drivers[LIndex].OPSGroups = LOPSGroups;
+            }
             Save();
         }
 

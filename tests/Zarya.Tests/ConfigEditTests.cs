@@ -316,5 +316,67 @@ namespace Zarya.Tests
             var LParams = ((TSubDevice)LCore.Devices.GetSubDeviceBySdn(2)).Params;
             Assert.Equal(new[] { "День", "2,5" }, new[] { LParams.ReadStr("Mode"), LParams.ReadStr("Level") });
         }
+
+        [Fact]
+        public void ExportAndImport_TheBranchAndItsSecurityGroups_BadFilesGiveTheirMessages_TheLinkClearsIt()
+        {
+            const string Server = "Заря\\Сервер интеграции";
+            string LFile = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".xml"), LBad = Path.GetTempFileName(), LEmpty = Path.GetTempFileName();
+            File.WriteAllText(LBad, "<Config><Device");
+            var LFrom = TUi.NewCore();
+            var LGUO = (THWOPSGroupInfo)LFrom.GetDriverInstHWGroupInfo(1);
+            LGUO.Add(0, false);
+            LGUO.Add(3, true).DeviceInfoList.Add(LFrom.Devices.GetSubDeviceBySdn(14), true);
+            var LCaptions = TUi.InConfigurator(LFrom, f =>
+            {
+                TUi.Select(f, Server);
+                TUi.FileDialog(LFile);
+                Click(TUi.Find<Button>(f, "ExportButton"));
+            });
+            Assert.Single(LCaptions);
+            Assert.Contains("GUOAddr=\"3\"", File.ReadAllText(LFile));
+
+            var LTo = TUi.NewCore();
+            string[] LDeleting = null;
+            (string, string, bool) LImported = default;
+            LCaptions = TUi.InConfigurator(LTo, f =>
+            {
+                TUi.Select(f, Controller + "\\Светильники");
+                TUi.Tool(f, "AddNodesButton").PerformClick();
+                TUi.Select(f, Server);
+                TUi.FileDialog(LFile);
+                Click(TUi.Find<Button>(f, "ImportButton"));
+                TUi.Select(f, Controller + "\\Светильники");
+                Assert.Equal(new[] { "Светильник 1" }, f.TreeView.SelectedNode.Nodes.Cast<TreeNode>().Select(n => n.Text));
+                TUi.Tool(f, "SaveAllButton").PerformClick();
+                var LGroup = ((THWOPSGroupInfo)LTo.GetDriverInstHWGroupInfo(1)).Groups.Single(g => g.Address == 3);
+                LImported = (LGroup.Name, LGroup.Devices.Single().Device.Name, LGroup.Devices.Single().CanDisarm);
+                TUi.Select(f, Server);
+                TUi.FileDialog(LBad);
+                Click(TUi.Find<Button>(f, "ImportButton"));
+                TUi.FileDialog(LEmpty);
+                Click(TUi.Find<Button>(f, "ImportButton"));
+                var LLink = TUi.Find<LinkLabel>(f, "ImportClearLink");
+                typeof(LinkLabel).GetMethod("OnLinkClicked", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).Invoke(LLink, new object[] { new LinkLabelLinkClickedEventArgs(LLink.Links[0]) });
+                // What the template puts under every server stays, empty.
+                Assert.Equal(new[] { "Линии связи RS-485", "Сетевые группы" }, f.TreeView.SelectedNode.Nodes.Cast<TreeNode>().Select(n => n.Text));
+                Assert.Empty((TDeviceNodeData)f.TreeView.SelectedNode.Nodes[0].Tag);
+            }, d =>
+            {
+                if (d is MultipleAddForm)
+                {
+                    d.Controls.OfType<Button>().Single(b => b.Text == "Добавить").PerformClick();
+                    return true;
+                }
+                if (!(d is ImportChangeForm LChanges)) return false;
+                LDeleting = LChanges.DeletingTreeView.Nodes.Cast<TreeNode>().SelectMany(TUi.All).Where(n => n.Nodes.Count == 0).Select(n => n.Text).ToArray();
+                d.DialogResult = DialogResult.Yes;
+                return true;
+            }, 258, DialogResult.OK, DialogResult.OK, DialogResult.Yes, DialogResult.No);
+            Assert.Equal(new[] { "Светильник 2" }, LDeleting);
+            Assert.Equal(new[] { "Импорт данных из файла", "Конфигуратор драйвера \"Заря\"", "Конфигуратор драйвера \"Заря\"", "Конфигуратор драйвера \"Заря\"" }, LCaptions);
+            Assert.Equal(new[] { "Светильник 1" }, Names(LTo, 13));
+            Assert.Equal(("Аппаратная группа 3", "Светильник 1", true), LImported);
+        }
     }
 }

@@ -75,8 +75,8 @@ namespace Zarya.Tests
                     }));
                     return false;
                 }
-                // The wait form closes itself when its work is done.
-                if (f.GetType().Name == "TWaitForm" || ADialog != null && ADialog(f)) return false;
+                // The wait forms close themselves when their work is done.
+                if (f.GetType().Name.EndsWith("WaitForm") || ADialog != null && ADialog(f)) return false;
                 LCaptions.Add(f.Text);
                 f.DialogResult = LAnswers.Count > 0 ? LAnswers.Dequeue() : DialogResult.OK;
                 return false;
@@ -107,6 +107,37 @@ namespace Zarya.Tests
             XSetInputFocus(LDisplay, LWindow, 1, IntPtr.Zero);
         }
 
+        /// <summary>
+        /// The configurator asks for a file on a thread of its own and waits for it there; this
+        /// answers the next file dialog with APath from another thread.
+        /// </summary>
+        public static void FileDialog(string APath)
+        {
+            new System.Threading.Thread(() =>
+            {
+                for (;;)
+                {
+                    System.Threading.Thread.Sleep(100);
+                    Form LDialog;
+                    try
+                    {
+                        LDialog = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.GetType().Name == "DialogForm" && f.Visible);
+                    }
+                    catch (InvalidOperationException)
+                    {
+                        continue;
+                    }
+                    if (LDialog == null) continue;
+                    LDialog.Invoke((Action)(() =>
+                    {
+                        LDialog.Controls.OfType<ComboBox>().Single(c => c.GetType() == typeof(ComboBox) && c.DropDownStyle == ComboBoxStyle.DropDown).Text = APath;
+                        typeof(Control).GetMethod("OnClick", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).Invoke(LDialog.AcceptButton, new object[] { EventArgs.Empty });
+                    }));
+                    return;
+                }
+            }) { IsBackground = true }.Start();
+        }
+
         public static T Find<T>(Control AForm, string AName) where T : Control => (T)AForm.Controls.Find(AName, true)[0];
 
         public static ToolStripItem Tool(Control AForm, string AName) => Find<ToolStrip>(AForm, "ToolStrip").Items[AName];
@@ -121,7 +152,7 @@ namespace Zarya.Tests
             return LNode;
         }
 
-        static IEnumerable<TreeNode> All(TreeNode ANode) => new[] { ANode }.Concat(ANode.Nodes.Cast<TreeNode>().SelectMany(All));
+        public static IEnumerable<TreeNode> All(TreeNode ANode) => new[] { ANode }.Concat(ANode.Nodes.Cast<TreeNode>().SelectMany(All));
 
         /// <summary>
         /// With ZARYA_SCREENSHOTS set, saves the screen there; the windows keep painting meanwhile.
