@@ -214,7 +214,7 @@ namespace Zarya.Tests
         static void Click(Control AButton) => typeof(Control).GetMethod("OnClick", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).Invoke(AButton, new object[] { EventArgs.Empty });
 
         [Fact]
-        public void Groups_FilterAddReorderRemove_AndTheOrderIsSaved()
+        public void Groups_FilterAddReorderRemove_ADeletedDeviceLeaves_AndTheOrderIsSaved()
         {
             var LCore = TUi.NewCore();
             TUi.InConfigurator(LCore, f =>
@@ -243,12 +243,17 @@ namespace Zarya.Tests
                 LSelected.SetSelected(0, false);
                 Click(TUi.Find<Button>(f, "GroupOutButton"));
                 Assert.Equal(new[] { "Светильник 1" }, LAvailable.Items.Cast<TDeviceNodeData>().Select(d => d.Name));
+                // A deleted device leaves the group.
+                TUi.Select(f, Controller + "\\Светильники\\Светильник 2");
+                TUi.Tool(f, "DelNodesButton").PerformClick();
+                TUi.Select(f, Controller + "\\Группы светильников\\Группа светильников 1");
+                Assert.Empty(TUi.Find<ListBox>(f, "GroupSelectedListBox").Items);
             }, d =>
             {
                 if (!(d is MultipleAddForm)) return false;
                 d.Controls.OfType<Button>().Single(b => b.Text == "Добавить").PerformClick();
                 return true;
-            }, 258, DialogResult.No);
+            }, 258, DialogResult.Yes, DialogResult.No);
             var LGroup = (TSubDevice)LCore.Devices.GetSubDeviceBySdn(16);
             Assert.Equal(new[] { "Светильник 2", "Светильник 1" }, LGroup.Groups[1].Select(d => d.Name));
             Assert.Equal(new[] { "0", "1" }, LGroup.Groups[1].Select(d => ((TSubDevice)d).Params.ReadStr("IndexInGroup")));
@@ -256,7 +261,7 @@ namespace Zarya.Tests
     
 
         [Fact]
-        public void ParameterTypes_AndAddingFromTheMenuOfClasses_FromASmallTemplate()
+        public void ParameterTypes_BadValueAndEscape_VisibleAndRequiredRules_AddingFromTheMenuOfClasses_FromASmallTemplate()
         {
             var LCore = TUi.NewCore("Types.xml");
             System.Collections.Generic.List<string> LCaptions;
@@ -289,6 +294,11 @@ namespace Zarya.Tests
                 Assert.Equal(new[] { "Устройство", "Выход" }, LClasses.Cast<ToolStripItem>().Select(i => i.Text));
                 Assert.False(LClasses[0].Enabled);
                 typeof(ToolStripItem).GetMethod("OnClick", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).Invoke(LClasses[1], new object[] { EventArgs.Empty });
+                // The power is shown for a lamp only.
+                TUi.Select(f, "Типы\\Выход 3");
+                Assert.Contains(TypeDescriptor.GetProperties(LGrid.SelectedObject).Cast<PropertyDescriptor>(), p => p.DisplayName == "Мощность");
+                Edit(f, "Вид", "Реле");
+                Assert.DoesNotContain(TypeDescriptor.GetProperties(LGrid.SelectedObject).Cast<PropertyDescriptor>(), p => p.DisplayName == "Мощность");
                 // The required script is empty: the first answer declines to save, the second saves anyway.
                 TUi.Activate(f);
                 TUi.Tool(f, "SaveAllButton").PerformClick();
