@@ -57,9 +57,11 @@ namespace Zarya.Tests
         }
 
         [Fact]
-        public void Add_SeveralLampsWithDefaultNames_Save_AndTheDatabaseHasThem()
+        public void Add_SeveralLampsWithDefaultNames_Save_TheDatabaseHasThem_AndTheDriverReloads()
         {
             var LCore = TUi.NewCore();
+            int LReloaded = 0;
+            LCore.Devices.ReloadRequested = id => LReloaded = id;
             TUi.InConfigurator(LCore, f =>
             {
                 TUi.Select(f, Controller + "\\Светильники");
@@ -76,6 +78,7 @@ namespace Zarya.Tests
             });
             Assert.Equal(new[] { "Светильник 1", "Светильник 2", "Светильник 3", "Светильник 4" }, Names(LCore, 13));
             Assert.All(((TSubDevice)LCore.Devices.GetSubDeviceBySdn(13)).Children, d => Assert.True(d.SDN > 0));
+            Assert.Equal(258, LReloaded);
         }
     
 
@@ -265,6 +268,7 @@ namespace Zarya.Tests
         {
             var LCore = TUi.NewCore("Types.xml");
             System.Collections.Generic.List<string> LCaptions;
+            string LScript = null, LFolder = null;
             var LCulture = System.Threading.Thread.CurrentThread.CurrentCulture;
             // The configurator stores fractions with a decimal comma, as on its users' machines.
             System.Threading.Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo("ru-RU");
@@ -282,6 +286,13 @@ namespace Zarya.Tests
                 Assert.Equal("TDirPathEditor", LProperties["Папка"].GetEditor(typeof(System.Drawing.Design.UITypeEditor)).GetType().Name);
                 Assert.Equal("TCalcConverter", LProperties["Код"].Converter.GetType().Name);
                 Assert.Equal("TDefaultNameEditor", LProperties["Название"].GetEditor(typeof(System.Drawing.Design.UITypeEditor)).GetType().Name);
+                LScript = Path.GetTempFileName();
+                TUi.FileDialog(LScript);
+                Edit(f, "Сценарий", (string)((System.Drawing.Design.UITypeEditor)LProperties["Сценарий"].GetEditor(typeof(System.Drawing.Design.UITypeEditor))).EditValue(null, null, ""));
+                TUi.FileDialog(null);
+                LFolder = (string)((System.Drawing.Design.UITypeEditor)LProperties["Папка"].GetEditor(typeof(System.Drawing.Design.UITypeEditor))).EditValue(null, null, Path.GetTempPath());
+                Edit(f, "Папка", LFolder);
+                Assert.True(f.TreeView.Enabled);
                 Edit(f, "Режим", "День");
                 Edit(f, "Уровень", "20");
                 Assert.False(f.TreeView.Enabled);
@@ -324,7 +335,7 @@ namespace Zarya.Tests
             Assert.Equal(new[] { "Конфигуратор драйвера \"Типы\"", "Конфигуратор драйвера \"Типы\"" }, LCaptions);
             Assert.Equal(new[] { "Устройство 1", "Устройство 2", "Выход 3", "Выход 4" }, Names(LCore, 1));
             var LParams = ((TSubDevice)LCore.Devices.GetSubDeviceBySdn(2)).Params;
-            Assert.Equal(new[] { "День", "2,5" }, new[] { LParams.ReadStr("Mode"), LParams.ReadStr("Level") });
+            Assert.Equal(new[] { "День", "2,5", LScript, Path.GetTempPath().TrimEnd('/') }, new[] { LParams.ReadStr("Mode"), LParams.ReadStr("Level"), LParams.ReadStr("Script"), LParams.ReadStr("Folder").TrimEnd('/') });
         }
 
         [Fact]

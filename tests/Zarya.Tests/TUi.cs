@@ -109,7 +109,8 @@ namespace Zarya.Tests
 
         /// <summary>
         /// The configurator asks for a file on a thread of its own and waits for it there; this
-        /// answers the next file dialog with APath from another thread.
+        /// answers the next file dialog with APath (a folder dialog with the folder it starts in)
+        /// from another thread.
         /// </summary>
         public static void FileDialog(string APath)
         {
@@ -130,7 +131,8 @@ namespace Zarya.Tests
                     if (LDialog == null) continue;
                     LDialog.Invoke((Action)(() =>
                     {
-                        LDialog.Controls.OfType<ComboBox>().Single(c => c.GetType() == typeof(ComboBox) && c.DropDownStyle == ComboBoxStyle.DropDown).Text = APath;
+                        ComboBox LName = LDialog.Controls.OfType<ComboBox>().SingleOrDefault(c => c.GetType() == typeof(ComboBox) && c.DropDownStyle == ComboBoxStyle.DropDown);
+                        if (LName != null) LName.Text = APath;
                         typeof(Control).GetMethod("OnClick", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).Invoke(LDialog.AcceptButton, new object[] { EventArgs.Empty });
                     }));
                     return;
