@@ -66,8 +66,7 @@ namespace Bastion.Core
 
         public IBHWOPSGroupInfo GetDriverInstHWGroupInfo(int ADeviceNo)
         {
-            TSubDevice LDriver = Devices.Drivers.First(d => d.DeviceNo == ADeviceNo);
-            return LDriver.OPSGroups ?? (LDriver.OPSGroups = new THWOPSGroupInfo());
+            return Devices.Drivers.First(d => d.DeviceNo == ADeviceNo).OPSGroups;
         }
     }
 
@@ -111,13 +110,7 @@ namespace Bastion.Core
             int LNextSdn = AllDevices.Concat(LDriver.All()).Max(d => d.SDN) + 1;
             foreach (TSubDevice LDevice in LDriver.All().Where(d => d.SDN == -1)) LDevice.SDN = LNextSdn++;
             int LIndex = Drivers.FindIndex(d => d.SDN == LDriver.SDN);
-            if (Drivers[LIndex] != LDriver)
-            {
-                // The security groups belong to the instance, not to the configurator's copy.
-                THWOPSGroupInfo LOPSGroups = Drivers[LIndex].OPSGroups;
-                Drivers[LIndex] = LDriver.Clone();
-                Drivers[LIndex].OPSGroups = LOPSGroups;
-            }
+            if (Drivers[LIndex] != LDriver) Drivers[LIndex] = LDriver.Clone();
             Save();
         }
 
@@ -134,8 +127,7 @@ namespace Bastion.Core
                 LElement.Add(new XAttribute("DRIVERID", ADevice.DRIVERID), new XAttribute("DeviceNo", ADevice.DeviceNo), new XAttribute("Socket", ADevice.Socket));
             LElement.Add(ADevice.Params.Values.Select(p => new XElement("Param", new XAttribute("Name", p.Key), new XAttribute("Value", p.Value))));
             LElement.Add(ADevice.Groups.Select(g => new XElement("Group", new XAttribute("ID", g.Key), string.Join(",", g.Value.Select(d => d.SDN)))));
-            if (ADevice.OPSGroups != null)
-                LElement.Add(ADevice.OPSGroups.Groups.Select(g => new XElement("OPSGroup", new XAttribute("Address", g.Address), new XAttribute("Name", g.Name), new XAttribute("CanModify", g.CanModify),
+            LElement.Add(ADevice.OPSGroups.Groups.Select(g => new XElement("OPSGroup", new XAttribute("Address", g.Address), new XAttribute("Name", g.Name), new XAttribute("CanModify", g.CanModify),
                     g.Devices.Select(i => new XElement("Member", new XAttribute("SDN", i.Device.SDN), new XAttribute("CanDisarm", i.CanDisarm))))));
             LElement.Add(ADevice.Children.Select(Store));
             return LElement;
@@ -167,7 +159,6 @@ namespace Bastion.Core
                     ADevice.AddGroupChild((int)LGroup.Attribute("ID"), GetSubDeviceBySdn(int.Parse(LSdn)));
             foreach (XElement LOPSGroup in AElement.Elements("OPSGroup"))
             {
-                ADevice.OPSGroups = ADevice.OPSGroups ?? new THWOPSGroupInfo();
                 THWOPSGroup LGroup = (THWOPSGroup)ADevice.OPSGroups.HWOPSGroupList.Add((int)LOPSGroup.Attribute("Address"), (bool)LOPSGroup.Attribute("CanModify"));
                 LGroup.Name = (string)LOPSGroup.Attribute("Name");
                 foreach (XElement LMember in LOPSGroup.Elements("Member"))

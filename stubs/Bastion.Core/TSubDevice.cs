@@ -23,7 +23,7 @@ namespace Bastion.Core
         public readonly List<TSubDevice> Children = new List<TSubDevice>();
         public readonly Dictionary<int, List<IBSubDevice>> Groups = new Dictionary<int, List<IBSubDevice>>();
         public readonly TSpecificParams Params = new TSpecificParams();
-        public THWOPSGroupInfo OPSGroups;
+        public THWOPSGroupInfo OPSGroups = new THWOPSGroupInfo();
         private TSubDevice FParent;
         private int FDriverID, FDeviceNo, FSocket;
 
