@@ -42,7 +42,7 @@ namespace Zarya.Tests
                 Assert.False(f.TreeView.SelectedNode.IsExpanded);
                 TUi.Tool(f, "ExpandButton").PerformClick();
                 Assert.True(f.TreeView.SelectedNode.Nodes[0].IsExpanded);
-                typeof(ToolStripItem).GetMethod("OnMouseEnter", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).Invoke(TUi.Tool(f, "ExpandButton"), new object[] { EventArgs.Empty });
+                TUi.Call(TUi.Tool(f, "ExpandButton"), "OnMouseEnter", EventArgs.Empty);
                 Assert.Equal("Развернуть узел", ((StatusStrip)TUi.Find<StatusStrip>(f, "StatusBar")).Items[0].Text);
                 f.Width = 777;
             });
@@ -54,6 +54,17 @@ namespace Zarya.Tests
                 Assert.Equal(ToolStripItemDisplayStyle.ImageAndText, TUi.Tool(f, "SaveAllButton").DisplayStyle);
                 ((ToolStripSplitButton)TUi.Tool(f, "ViewButton")).DropDownItems["ToolStripShowText"].PerformClick();
             });
+        }
+
+        /// <summary>
+        /// Answers MultipleAddForm with ACount devices; false for any other window.
+        /// </summary>
+        static bool Add(Form ADialog, int ACount = 1)
+        {
+            if (!(ADialog is MultipleAddForm)) return false;
+            ADialog.Controls.OfType<NumericUpDown>().Single().Value = ACount;
+            ADialog.Controls.OfType<Button>().Single(b => b.Text == "Добавить").PerformClick();
+            return true;
         }
 
         [Fact]
@@ -69,13 +80,7 @@ namespace Zarya.Tests
                 Assert.Equal(new[] { "Светильник 1", "Светильник 2", "Светильник 3", "Светильник 4" }, f.TreeView.SelectedNode.Nodes.Cast<TreeNode>().Select(n => n.Text));
                 TUi.Tool(f, "SaveAllButton").PerformClick();
                 Assert.False(TUi.Tool(f, "SaveAllButton").Enabled);
-            }, d =>
-            {
-                if (!(d is MultipleAddForm)) return false;
-                d.Controls.OfType<NumericUpDown>().Single().Value = 3;
-                d.Controls.OfType<Button>().Single(b => b.Text == "Добавить").PerformClick();
-                return true;
-            });
+            }, d => Add(d, 3));
             Assert.Equal(new[] { "Светильник 1", "Светильник 2", "Светильник 3", "Светильник 4" }, Names(LCore, 13));
             Assert.All(((TSubDevice)LCore.Devices.GetSubDeviceBySdn(13)).Children, d => Assert.True(d.SDN > 0));
             Assert.Equal(258, LReloaded);
@@ -96,7 +101,7 @@ namespace Zarya.Tests
                 var LTabs = TUi.Find<TabControl>(f, "TabControl");
                 LTabs.SelectedTab = LTabs.TabPages["ChildTabPage"];
                 f.ChildListView.Items[0].Selected = true;
-                typeof(Control).GetMethod("OnKeyDown", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).Invoke(f.ChildListView, new object[] { new KeyEventArgs(Keys.Delete) });
+                TUi.Call<Control>(f.ChildListView, "OnKeyDown", new KeyEventArgs(Keys.Delete));
                 Assert.Equal(new[] { "Тампер", "Датчик освещенности" }, f.ChildListView.Items.Cast<ListViewItem>().Select(i => i.Text));
                 TUi.Select(f, Controller + "\\Выходы");
                 TUi.Tool(f, "DelNodesButton").PerformClick();
@@ -149,11 +154,10 @@ namespace Zarya.Tests
             // The form refreshes the grid on every change of row; Mono's Refresh rebuilds the rows
             // and selects the first one (.NET only repaints), so the row is selected again quietly.
             GridItem LItem = Row();
-            typeof(PropertyGrid).GetMethod("SelectItemCore", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).Invoke(LGrid, new object[] { null, LItem });
+            TUi.Call(LGrid, "SelectItemCore", null, LItem);
             object LOld = LItem.Value;
             LItem.PropertyDescriptor.SetValue(LGrid.SelectedObject, LItem.PropertyDescriptor.Converter.ConvertFromString(AText));
-            typeof(ConfigForm).GetMethod("PropertyGrid_PropertyValueChanged", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)
-                .Invoke(AForm, new object[] { LGrid, new PropertyValueChangedEventArgs(LItem, LOld) });
+            TUi.Call(AForm, "PropertyGrid_PropertyValueChanged", LGrid, new PropertyValueChangedEventArgs(LItem, LOld));
         }
 
         [Fact]
@@ -192,20 +196,16 @@ namespace Zarya.Tests
                 TUi.Select(f, Controller.Replace("Контроллер 1", "Контроллер 2"));
                 var LCopy = TUi.Find<Button>(f, "CopyParamsButton");
                 Assert.True(LCopy.Enabled);
-                Click(LCopy);
+                TUi.Click(LCopy);
                 TUi.Tool(f, "SaveAllButton").PerformClick();
             }, d =>
             {
-                if (d is MultipleAddForm)
-                    d.Controls.OfType<Button>().Single(b => b.Text == "Добавить").PerformClick();
-                else if (d is CopyParamsForm)
-                {
-                    var LList = d.Controls.OfType<ListBox>().Single();
-                    Assert.Equal(new[] { "Контроллер 1" }, LList.Items.Cast<TDeviceNodeData>().Select(n => n.Name));
-                    LList.SelectedIndex = 0;
-                    d.Controls.OfType<Button>().Single(b => b.Text == "Копировать").PerformClick();
-                }
-                else return false;
+                if (Add(d)) return true;
+                if (!(d is CopyParamsForm)) return false;
+                var LList = d.Controls.OfType<ListBox>().Single();
+                Assert.Equal(new[] { "Контроллер 1" }, LList.Items.Cast<TDeviceNodeData>().Select(n => n.Name));
+                LList.SelectedIndex = 0;
+                d.Controls.OfType<Button>().Single(b => b.Text == "Копировать").PerformClick();
                 return true;
             });
             Assert.Equal(new[] { "Контроллер 1", "Контроллер 2" }, Names(LCore, 5));
@@ -213,8 +213,6 @@ namespace Zarya.Tests
             Assert.Equal("true", LSecond.Params.ReadStr("DisableDayAlarm").ToLower());
         }
     
-
-        static void Click(Control AButton) => typeof(Control).GetMethod("OnClick", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).Invoke(AButton, new object[] { EventArgs.Empty });
 
         [Fact]
         public void Groups_FilterAddReorderRemove_ADeletedDeviceLeaves_AndTheOrderIsSaved()
@@ -234,29 +232,24 @@ namespace Zarya.Tests
                 var LSelected = TUi.Find<ListBox>(f, "GroupSelectedListBox");
                 Assert.Equal(new[] { "Светильник 1", "Светильник 2" }, LAvailable.Items.Cast<TDeviceNodeData>().Select(d => d.Name));
                 LAvailable.SelectedIndex = 0;
-                Click(TUi.Find<Button>(f, "GroupInButton"));
+                TUi.Click(TUi.Find<Button>(f, "GroupInButton"));
                 LAvailable.SelectedIndex = 0;
-                Click(TUi.Find<Button>(f, "GroupInButton"));
+                TUi.Click(TUi.Find<Button>(f, "GroupInButton"));
                 LSelected.SelectedIndex = 1;
                 LSelected.SetSelected(0, false);
-                Click(TUi.Find<Button>(f, "GroupUpButton"));
+                TUi.Click(TUi.Find<Button>(f, "GroupUpButton"));
                 Assert.Equal(new[] { "Светильник 2", "Светильник 1" }, LSelected.Items.Cast<TDeviceNodeData>().Select(d => d.Name));
                 TUi.Tool(f, "SaveAllButton").PerformClick();
                 LSelected.SelectedIndex = 1;
                 LSelected.SetSelected(0, false);
-                Click(TUi.Find<Button>(f, "GroupOutButton"));
+                TUi.Click(TUi.Find<Button>(f, "GroupOutButton"));
                 Assert.Equal(new[] { "Светильник 1" }, LAvailable.Items.Cast<TDeviceNodeData>().Select(d => d.Name));
                 // A deleted device leaves the group.
                 TUi.Select(f, Controller + "\\Светильники\\Светильник 2");
                 TUi.Tool(f, "DelNodesButton").PerformClick();
                 TUi.Select(f, Controller + "\\Группы светильников\\Группа светильников 1");
                 Assert.Empty(TUi.Find<ListBox>(f, "GroupSelectedListBox").Items);
-            }, d =>
-            {
-                if (!(d is MultipleAddForm)) return false;
-                d.Controls.OfType<Button>().Single(b => b.Text == "Добавить").PerformClick();
-                return true;
-            }, 258, DialogResult.Yes, DialogResult.No);
+            }, d => Add(d), 258, DialogResult.Yes, DialogResult.No);
             var LGroup = (TSubDevice)LCore.Devices.GetSubDeviceBySdn(16);
             Assert.Equal(new[] { "Светильник 2", "Светильник 1" }, LGroup.Groups[1].Select(d => d.Name));
             Assert.Equal(new[] { "0", "1" }, LGroup.Groups[1].Select(d => ((TSubDevice)d).Params.ReadStr("IndexInGroup")));
@@ -279,24 +272,25 @@ namespace Zarya.Tests
                 TUi.Select(f, "Типы\\Устройство 1");
                 var LGrid = TUi.Find<PropertyGrid>(f, "PropertyGrid");
                 var LProperties = TypeDescriptor.GetProperties(LGrid.SelectedObject).Cast<PropertyDescriptor>().ToDictionary(p => p.DisplayName);
+                System.Drawing.Design.UITypeEditor Editor(string AName) => (System.Drawing.Design.UITypeEditor)LProperties[AName].GetEditor(typeof(System.Drawing.Design.UITypeEditor));
                 Assert.Equal("1,5", LProperties["Уровень"].GetValue(LGrid.SelectedObject));
                 Assert.Equal(new[] { "День", "Ночь" }, LProperties["Режим"].Attributes.OfType<TValueListAttribute>().Single().ValueList);
                 Assert.Contains("Устройство 2", LProperties["Парное устройство"].Attributes.OfType<TValueDevListAttribute>().Single().ValueList.Select(d => d.Name));
-                Assert.Equal("TFilePathEditor", LProperties["Сценарий"].GetEditor(typeof(System.Drawing.Design.UITypeEditor)).GetType().Name);
-                Assert.Equal("TDirPathEditor", LProperties["Папка"].GetEditor(typeof(System.Drawing.Design.UITypeEditor)).GetType().Name);
+                Assert.Equal("TFilePathEditor", Editor("Сценарий").GetType().Name);
+                Assert.Equal("TDirPathEditor", Editor("Папка").GetType().Name);
                 Assert.Equal("TCalcConverter", LProperties["Код"].Converter.GetType().Name);
-                Assert.Equal("TDefaultNameEditor", LProperties["Название"].GetEditor(typeof(System.Drawing.Design.UITypeEditor)).GetType().Name);
+                Assert.Equal("TDefaultNameEditor", Editor("Название").GetType().Name);
                 LScript = Path.GetTempFileName();
                 TUi.FileDialog(LScript);
-                Edit(f, "Сценарий", (string)((System.Drawing.Design.UITypeEditor)LProperties["Сценарий"].GetEditor(typeof(System.Drawing.Design.UITypeEditor))).EditValue(null, null, ""));
+                Edit(f, "Сценарий", (string)Editor("Сценарий").EditValue(null, null, ""));
                 TUi.FileDialog(null);
-                LFolder = (string)((System.Drawing.Design.UITypeEditor)LProperties["Папка"].GetEditor(typeof(System.Drawing.Design.UITypeEditor))).EditValue(null, null, Path.GetTempPath());
+                LFolder = (string)Editor("Папка").EditValue(null, null, Path.GetTempPath());
                 Edit(f, "Папка", LFolder);
                 Assert.True(f.TreeView.Enabled);
                 Edit(f, "Режим", "День");
                 Edit(f, "Уровень", "20");
                 Assert.False(f.TreeView.Enabled);
-                typeof(ConfigForm).GetMethod("ProcessCmdKey", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).Invoke(f, new object[] { Message.Create(f.Handle, 0x100, (IntPtr)27, IntPtr.Zero), Keys.Escape });
+                TUi.Call(f, "ProcessCmdKey", Message.Create(f.Handle, 0x100, (IntPtr)27, IntPtr.Zero), Keys.Escape);
                 Assert.True(f.TreeView.Enabled);
                 Assert.Equal("1,5", LProperties["Уровень"].GetValue(LGrid.SelectedObject));
                 Edit(f, "Уровень", "2,5");
@@ -304,7 +298,7 @@ namespace Zarya.Tests
                 var LClasses = ((ToolStripMenuItem)typeof(ConfigForm).GetField("AddMenuItem", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(f)).DropDownItems;
                 Assert.Equal(new[] { "Устройство", "Выход" }, LClasses.Cast<ToolStripItem>().Select(i => i.Text));
                 Assert.False(LClasses[0].Enabled);
-                typeof(ToolStripItem).GetMethod("OnClick", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).Invoke(LClasses[1], new object[] { EventArgs.Empty });
+                TUi.Call(LClasses[1], "OnClick", EventArgs.Empty);
                 // The power is shown for a lamp only.
                 TUi.Select(f, "Типы\\Выход 3");
                 Assert.Contains(TypeDescriptor.GetProperties(LGrid.SelectedObject).Cast<PropertyDescriptor>(), p => p.DisplayName == "Мощность");
@@ -323,9 +317,7 @@ namespace Zarya.Tests
                 TUi.Activate(null);
                 if (!(d is MultipleAddForm)) return false;
                 Assert.Equal(3, d.Controls.OfType<NumericUpDown>().Single().Maximum);
-                d.Controls.OfType<NumericUpDown>().Single().Value = 2;
-                d.Controls.OfType<Button>().Single(b => b.Text == "Добавить").PerformClick();
-                return true;
+                return Add(d, 2);
             }, 900, DialogResult.No, DialogResult.Yes);
             }
             finally
@@ -352,7 +344,7 @@ namespace Zarya.Tests
             {
                 TUi.Select(f, Server);
                 TUi.FileDialog(LFile);
-                Click(TUi.Find<Button>(f, "ExportButton"));
+                TUi.Click(TUi.Find<Button>(f, "ExportButton"));
             });
             Assert.Single(LCaptions);
             Assert.Contains("GUOAddr=\"3\"", File.ReadAllText(LFile));
@@ -366,7 +358,7 @@ namespace Zarya.Tests
                 TUi.Tool(f, "AddNodesButton").PerformClick();
                 TUi.Select(f, Server);
                 TUi.FileDialog(LFile);
-                Click(TUi.Find<Button>(f, "ImportButton"));
+                TUi.Click(TUi.Find<Button>(f, "ImportButton"));
                 TUi.Select(f, Controller + "\\Светильники");
                 Assert.Equal(new[] { "Светильник 1" }, f.TreeView.SelectedNode.Nodes.Cast<TreeNode>().Select(n => n.Text));
                 TUi.Tool(f, "SaveAllButton").PerformClick();
@@ -374,21 +366,17 @@ namespace Zarya.Tests
                 LImported = (LGroup.Name, LGroup.Devices.Single().Device.Name, LGroup.Devices.Single().CanDisarm);
                 TUi.Select(f, Server);
                 TUi.FileDialog(LBad);
-                Click(TUi.Find<Button>(f, "ImportButton"));
+                TUi.Click(TUi.Find<Button>(f, "ImportButton"));
                 TUi.FileDialog(LEmpty);
-                Click(TUi.Find<Button>(f, "ImportButton"));
+                TUi.Click(TUi.Find<Button>(f, "ImportButton"));
                 var LLink = TUi.Find<LinkLabel>(f, "ImportClearLink");
-                typeof(LinkLabel).GetMethod("OnLinkClicked", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).Invoke(LLink, new object[] { new LinkLabelLinkClickedEventArgs(LLink.Links[0]) });
+                TUi.Call(LLink, "OnLinkClicked", new LinkLabelLinkClickedEventArgs(LLink.Links[0]));
                 // What the template puts under every server stays, empty.
                 Assert.Equal(new[] { "Линии связи RS-485", "Сетевые группы" }, f.TreeView.SelectedNode.Nodes.Cast<TreeNode>().Select(n => n.Text));
                 Assert.Empty((TDeviceNodeData)f.TreeView.SelectedNode.Nodes[0].Tag);
             }, d =>
             {
-                if (d is MultipleAddForm)
-                {
-                    d.Controls.OfType<Button>().Single(b => b.Text == "Добавить").PerformClick();
-                    return true;
-                }
+                if (Add(d)) return true;
                 if (!(d is ImportChangeForm LChanges)) return false;
                 LDeleting = LChanges.DeletingTreeView.Nodes.Cast<TreeNode>().SelectMany(TUi.All).Where(n => n.Nodes.Count == 0).Select(n => n.Text).ToArray();
                 d.DialogResult = DialogResult.Yes;

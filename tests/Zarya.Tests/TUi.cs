@@ -86,6 +86,14 @@ namespace Zarya.Tests
             return LCaptions;
         }
 
+        /// <summary>
+        /// Calls a member that the window code keeps to itself, as the event behind it would.
+        /// </summary>
+        public static object Call<T>(T ATarget, string AMethod, params object[] AArgs) =>
+            typeof(T).GetMethod(AMethod, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).Invoke(ATarget, AArgs);
+
+        public static void Click(Control AButton) => Call(AButton, "OnClick", EventArgs.Empty);
+
         [System.Runtime.InteropServices.DllImport("libX11")]
         static extern int XSetInputFocus(IntPtr ADisplay, IntPtr AWindow, int ARevertTo, IntPtr ATime);
 
@@ -133,7 +141,7 @@ namespace Zarya.Tests
                     {
                         ComboBox LName = LDialog.Controls.OfType<ComboBox>().SingleOrDefault(c => c.GetType() == typeof(ComboBox) && c.DropDownStyle == ComboBoxStyle.DropDown);
                         if (LName != null) LName.Text = APath;
-                        typeof(Control).GetMethod("OnClick", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).Invoke(LDialog.AcceptButton, new object[] { EventArgs.Empty });
+                        Click((Control)LDialog.AcceptButton);
                     }));
                     return;
                 }
