@@ -85,7 +85,7 @@ namespace Zarya.Server
 
         /// <summary>
         /// STDCC: команда устройству контроллера (параметры: команда, тип устройства Бастиона, адрес);
-        /// STKLSCC: команда самому контроллеру (commandDriver1: 16 - время, 17 - перезапуск, 19 - все светильники).
+        /// STKLSCC: команда самому контроллеру (commandDriver1: 16 - время, 17 - перезапуск, 19 - все светильники: 17 - выключить, 16 - тревога, 10-12 - этот режим).
         /// </summary>
         private void Command(Controller AController, string AType, int ADriverCommand, int AParam1, int AParam2, int AParam3)
         {
@@ -95,7 +95,7 @@ namespace Zarya.Server
                 if (ADriverCommand == 17) Change(AController.id, AController.item_type, (int)ZaryaStateGroups.KlsConnection, (int)KlsState.Connected);
                 if (ADriverCommand == 19)
                     foreach (Lantern LLantern in AController.lanterns)
-                        SetLantern(LLantern, AParam1 == 17 ? (int)LanterMode.TurnedOff : (int)LanterMode.AlarmMode);
+                        SetLantern(LLantern, AParam1 == 17 ? (int)LanterMode.TurnedOff : AParam1 == 16 ? (int)LanterMode.AlarmMode : AParam1);
                 return;
             }
             switch ((BastionZaryaCommands)AParam1)

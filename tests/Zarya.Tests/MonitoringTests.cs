@@ -99,6 +99,32 @@ namespace Zarya.Tests
         }
 
         [Fact]
+        public void LanternAlarm_AllowedUnlessTheDayAlarmIsProhibited_AndTheLightSensorInUse()
+        {
+            Polling();
+            var LLantern = FServer.Controllers.Single().lanterns[0];
+            FHost.Execute("control 14 4");
+            Assert.True(Printed("event SDN=14 Code=4 "));
+            Assert.True(Printed("event SDN=14 Code=23"));
+            Assert.True(Printed("state SDN=14 State=4"));
+            FHost.Execute("control 6 10");
+            Assert.True(Printed("event SDN=6 Code=4 "));
+            Assert.Equal(10, LLantern.light_status);
+            FHost.Execute("control 6 12");
+            for (int i = 0; i < 50 && LLantern.light_status != 12; i++) Thread.Sleep(100);
+            Assert.Equal(12, LLantern.light_status);
+
+            FHost.Execute("control 6 10");
+            for (int i = 0; i < 50 && LLantern.light_status != 10; i++) Thread.Sleep(100);
+            ((TSubDevice)FHost.Devices.GetSubDeviceBySdn(6)).Params.WriteStr("DisableDayAlarm", "true");
+            FInstance.Reload();
+            FHost.Execute("control 14 4");
+            FHost.Execute("control 6 12");
+            Thread.Sleep(1000);
+            Assert.Equal(10, LLantern.light_status);
+        }
+
+        [Fact]
         public void SetDate_ReachesEveryController()
         {
             Polling();

@@ -167,7 +167,7 @@ namespace QuaviRen
                 {
                     if(aAction == (int)BastionZaryaCommands.LanternActive)
                     {
-                        if (CheckDisableDayAlarm(device))
+                        if (!CheckDisableDayAlarm(device))
                             return false;
                     }
 
@@ -177,11 +177,14 @@ namespace QuaviRen
 
                 if(aAction == (int)BastionZaryaCommands.AllControllerLanternsActive)
                 {
-                    if (CheckDisableDayAlarm(device))
+                    if (!CheckDisableDayAlarm(device))
                         return false;
                 }
 
-                _httpControlAgent.ExecuteControllerCommand((CtrlCommands)aAction, device);
+                if (aAction >= (int)CtrlCommands.LanternStateOff && aAction <= (int)CtrlCommands.LanternStateMax)
+                    _httpControlAgent.ExecuteControllerCommand(CtrlCommands.ChangeAllLanternsState, device, (byte)aAction);
+                else
+                    _httpControlAgent.ExecuteControllerCommand((CtrlCommands)aAction, device);
                 return false;
             }
 
