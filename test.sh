@@ -6,7 +6,7 @@ dotnet build Zarya.slnx -nologo -v q
 RUNNER=$(find "${NUGET_PACKAGES:-$HOME/.nuget/packages}/xunit.runner.console/2.9.3/tools/net48" -name xunit.console.exe)
 RESULT=$(mktemp)
 set +e
-xvfb-run -a mono "$RUNNER" tests/Zarya.Tests/bin/Debug/net48/Zarya.Tests.dll -noshadow -xml "$RESULT"
+timeout 900 xvfb-run -a mono "$RUNNER" tests/Zarya.Tests/bin/Debug/net48/Zarya.Tests.dll -noshadow -xml "$RESULT"
 CODE=$?
 set -e
 TOTAL=$(grep -o 'total="[0-9]*"' "$RESULT" | head -1 | tr -dc 0-9)

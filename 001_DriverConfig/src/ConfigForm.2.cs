@@ -213,6 +213,8 @@ namespace DriverConfig
                     else if (IsVisibleArray[1]) TabControl.SelectedTab = ConfigTabPage;
                     else if (IsVisibleArray[2]) TabControl.SelectedTab = GroupTabPage;
                     else if (IsVisibleArray[3]) TabControl.SelectedTab = ChildTabPage;
+                    // Under Mono a page that was removed and inserted again is not shown when selected.
+                    TabControl.SelectedTab?.Show();
                     #endregion
                 }
                 finally

@@ -122,7 +122,7 @@ namespace DriverConfig
       // Only items with a Tag are view-style entries. The current one gets Indeterminate, which
       // this form treats as "current style", and the rest get Unchecked.
       for (var i = 0; i < FSender.Owner.Items.Count; i++)
-        if (FSender.Owner.Items[i].Tag != null)
+        if (FSender.Owner.Items[i].Tag != null && FSender.Tag != null)
           if ((FSender.Owner.Items[i] == FSender))
             ((ToolStripMenuItem)FSender.Owner.Items[i]).CheckState = CheckState.Indeterminate;
           else ((ToolStripMenuItem)FSender.Owner.Items[i]).CheckState = CheckState.Unchecked;

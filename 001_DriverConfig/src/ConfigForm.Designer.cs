@@ -249,7 +249,7 @@ namespace DriverConfig
             GroupLayoutPanel.ColumnCount = 3;
             GroupLayoutPanel.RowCount = 1;
             GroupLayoutPanel.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 50F));
-            GroupLayoutPanel.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 90F));
+            GroupLayoutPanel.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 110F));
             GroupLayoutPanel.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 50F));
             GroupLayoutPanel.RowStyles.Add(new RowStyle(SizeType.Percent, 100F));
             GroupLayoutPanel.Controls.Add(GroupSelectedPanel, 0, 0);
@@ -271,7 +271,7 @@ namespace DriverConfig
             panel2.Height = 3;
             GroupButtonsPanel.Name = "GroupButtonsPanel";
             GroupButtonsPanel.Location = new Point(3, 139);
-            GroupButtonsPanel.Size = new Size(80, 136);
+            GroupButtonsPanel.Size = new Size(100, 136);
             GroupButtonsPanel.Controls.AddRange(new Control[] { GroupUpButton, GroupDownButton, GroupInButton, GroupOutButton });
             SetGroupButton(GroupUpButton, "GroupUpButton", "Вверх", 3);
             GroupUpButton.Click += GroupUpButton_Click;
@@ -394,7 +394,7 @@ namespace DriverConfig
             AButton.Name = AName;
             AButton.Text = AText;
             AButton.Location = new Point(0, ATop);
-            AButton.Size = new Size(80, 28);
+            AButton.Size = new Size(100, 28);
         }
     }
 }

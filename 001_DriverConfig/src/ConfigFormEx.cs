@@ -73,6 +73,46 @@ namespace DriverConfig
             // Always false, so normal key handling still runs after the substitution.
             return false;
         }
+
+        private bool FReselecting;
+
+        /// <summary>
+        /// Mono's Refresh rebuilds the rows and selects the first one; the row that was selected
+        /// is selected again, without the event. On .NET the selection stays and nothing changes.
+        /// </summary>
+        public override void Refresh()
+        {
+            string LLabel = SelectedGridItem?.Label;
+            base.Refresh();
+            GridItem LRoot = SelectedGridItem;
+            while (LRoot?.Parent != null)
+                LRoot = LRoot.Parent;
+            GridItem LItem = LRoot == null ? null : FindItem(LRoot, LLabel);
+            if (LItem == null || LItem == SelectedGridItem)
+                return;
+            FReselecting = true;
+            SelectedGridItem = LItem;
+            FReselecting = false;
+        }
+
+        private static GridItem FindItem(GridItem AItem, string ALabel)
+        {
+            if (AItem.Label == ALabel)
+                return AItem;
+            foreach (GridItem LChild in AItem.GridItems)
+            {
+                GridItem LFound = FindItem(LChild, ALabel);
+                if (LFound != null)
+                    return LFound;
+            }
+            return null;
+        }
+
+        protected override void OnSelectedGridItemChanged(SelectedGridItemChangedEventArgs e)
+        {
+            if (!FReselecting)
+                base.OnSelectedGridItemChanged(e);
+        }
     }
 
     public class TDrvsNodeData: List<TDeviceNodeData>

@@ -30,6 +30,7 @@ namespace DriverConfig
             FillDevices(ASelectedNode.GetDriver());
             OkButton.Text = "Копировать";
             OkButton.Location = new Point(212, 262);
+            OkButton.AutoSize = true;
             OkButton.DialogResult = DialogResult.OK;
             OkButton.Click += OkButton_Click;
             AllCancelButton.Text = "Отмена";

@@ -70,7 +70,8 @@ namespace DriverConfig
 
         /// <summary>
         /// Blocks in ShowDialog. All work runs from the Shown handler, which closes the form when
-        /// it is done.
+        /// it is done, through DialogResult: Mono ignores Close() while the configurator is the
+        /// active window.
         /// </summary>
         public Boolean RunImportExport(Boolean AIsLoadConfigOnStart = false)
         {
@@ -179,9 +180,9 @@ namespace DriverConfig
                         catch (Exception ex)
                         {
                             MessageBox.Show(@"Некорректный файл конфигурации:" + Environment.NewLine + ex.Message, Text, MessageBoxButtons.OK, MessageBoxIcon.Error);
-                            // Set before Close so FormClosing does not ask whether to abort.
+                            // Set before closing so FormClosing does not ask whether to abort.
                             FCanClose = true;
-                            Close();
+                            DialogResult = DialogResult.OK;
                             return;
                         }
                         ProgressBar.Value = 20;
@@ -239,7 +240,7 @@ namespace DriverConfig
                     {
                         MessageBox.Show(@"Ошибка загрузки файла конфигурации:" + Environment.NewLine + ex.Message, Text, MessageBoxButtons.OK, MessageBoxIcon.Error);
                         FCanClose = true;
-                        Close();
+                        DialogResult = DialogResult.OK;
                         return;
                     }
                 }
@@ -402,7 +403,7 @@ namespace DriverConfig
                 if (Result) MessageBox.Show("Выгрузка данных в файл успешна", FMainForm.Text, MessageBoxButtons.OK, MessageBoxIcon.Information);
             }
             FCanClose = true;
-            Close();
+            DialogResult = DialogResult.OK;
         }
 
         /// <summary>

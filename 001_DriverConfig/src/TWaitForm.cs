@@ -75,7 +75,9 @@ namespace DriverConfig
                 }
                 finally
                 {
-                    Close();
+                    // Ends the modal loop; Mono ignores Close() while the configurator is the
+                    // active window.
+                    DialogResult = DialogResult.OK;
                 }
             }
 

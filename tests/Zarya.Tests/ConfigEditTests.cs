@@ -30,6 +30,12 @@ namespace Zarya.Tests
                 Assert.Contains(TypeDescriptor.GetProperties(LGrid.SelectedObject).Cast<PropertyDescriptor>(), p => p.DisplayName == "Запрет тревоги днём");
                 Assert.Equal(new[] { "Входы", "Выходы", "Светильники", "Группы светильников" }, f.ChildListView.Items.Cast<ListViewItem>().Select(i => i.Text));
                 var LTabs = TUi.Find<TabControl>(f, "TabControl");
+                // The page that a node opens on is shown at once.
+                Assert.True(LTabs.SelectedTab.Visible);
+                TUi.Select(f, Controller + "\\Входы");
+                Assert.Equal("ChildTabPage", LTabs.SelectedTab.Name);
+                Assert.True(LTabs.SelectedTab.Visible);
+                TUi.Select(f, Controller);
                 LTabs.SelectedTab = LTabs.TabPages["ChildTabPage"];
                 var LView = (ToolStripSplitButton)TUi.Tool(f, "ViewButton");
                 LView.DropDownItems["ToolStripViewList"].PerformClick();
@@ -38,6 +44,8 @@ namespace Zarya.Tests
                 Assert.Equal(View.Tile, f.ChildListView.View);
                 LView.DropDownItems["ToolStripShowText"].PerformClick();
                 Assert.Equal(ToolStripItemDisplayStyle.ImageAndText, TUi.Tool(f, "SaveAllButton").DisplayStyle);
+                LView.PerformButtonClick();
+                Assert.Equal(View.LargeIcon, f.ChildListView.View);
                 TUi.Tool(f, "CollapseButton").PerformClick();
                 Assert.False(f.TreeView.SelectedNode.IsExpanded);
                 TUi.Tool(f, "ExpandButton").PerformClick();
@@ -49,7 +57,7 @@ namespace Zarya.Tests
             TUi.InConfigurator(LCore, f =>
             {
                 Assert.Equal(777, f.Width);
-                Assert.Equal(View.Tile, f.ChildListView.View);
+                Assert.Equal(View.LargeIcon, f.ChildListView.View);
                 Assert.Equal(Controller, f.TreeView.SelectedNode.FullPath);
                 Assert.Equal(ToolStripItemDisplayStyle.ImageAndText, TUi.Tool(f, "SaveAllButton").DisplayStyle);
                 ((ToolStripSplitButton)TUi.Tool(f, "ViewButton")).DropDownItems["ToolStripShowText"].PerformClick();
@@ -151,10 +159,9 @@ namespace Zarya.Tests
                 return LRoot.GridItems.Cast<GridItem>().SelectMany(g => g.GridItems.Cast<GridItem>()).First(g => g.Label == ADisplayName);
             }
             LGrid.SelectedGridItem = Row();
-            // The form refreshes the grid on every change of row; Mono's Refresh rebuilds the rows
-            // and selects the first one (.NET only repaints), so the row is selected again quietly.
-            GridItem LItem = Row();
-            TUi.Call(LGrid, "SelectItemCore", null, LItem);
+            // The form refreshes the grid on every change of row; the row stays selected.
+            GridItem LItem = LGrid.SelectedGridItem;
+            Assert.Equal(ADisplayName, LItem.Label);
             object LOld = LItem.Value;
             LItem.PropertyDescriptor.SetValue(LGrid.SelectedObject, LItem.PropertyDescriptor.Converter.ConvertFromString(AText));
             TUi.Call(AForm, "PropertyGrid_PropertyValueChanged", LGrid, new PropertyValueChangedEventArgs(LItem, LOld));
@@ -305,16 +312,12 @@ namespace Zarya.Tests
                 Edit(f, "Вид", "Реле");
                 Assert.DoesNotContain(TypeDescriptor.GetProperties(LGrid.SelectedObject).Cast<PropertyDescriptor>(), p => p.DisplayName == "Мощность");
                 // The required script is empty: the first answer declines to save, the second saves anyway.
-                TUi.Activate(f);
                 TUi.Tool(f, "SaveAllButton").PerformClick();
-                TUi.Activate(f);
                 Assert.True(TUi.Tool(f, "SaveAllButton").Enabled);
                 TUi.Tool(f, "SaveAllButton").PerformClick();
                 Assert.False(TUi.Tool(f, "SaveAllButton").Enabled);
             }, d =>
             {
-                // The warning has taken its caption; the wait forms after it must close.
-                TUi.Activate(null);
                 if (!(d is MultipleAddForm)) return false;
                 Assert.Equal(3, d.Controls.OfType<NumericUpDown>().Single().Maximum);
                 return Add(d, 2);

@@ -60,11 +60,13 @@ namespace Zarya.Tests
                     if (LStarted || LForm.TreeView.Nodes.Count == 0) return false;
                     LStarted = true;
                     // Run from the message queue, not inside the tick, so the timer answers the
-                    // dialogs that the script opens.
+                    // dialogs that the script opens; the configurator has the input focus, as a
+                    // window manager gives it.
                     LForm.BeginInvoke((Action)(() =>
                     {
                         try
                         {
+                            Activate(LForm);
                             AScript(LForm);
                         }
                         catch (Exception ex)
@@ -99,18 +101,13 @@ namespace Zarya.Tests
 
         /// <summary>
         /// Under Xvfb there is no window manager, so no window is ever active; some messages take
-        /// the active window's caption. This gives AForm the input focus (null: back to none).
-        /// While a modal form is active, Mono ignores a close that another form asks for itself.
+        /// the active window's caption. This gives AForm the input focus.
         /// </summary>
-        public static void Activate(Form AForm)
+        static void Activate(Form AForm)
         {
             var LAssembly = typeof(Form).Assembly;
-            IntPtr LWindow = (IntPtr)1;
-            if (AForm != null)
-            {
-                object LHwnd = LAssembly.GetType("System.Windows.Forms.Hwnd").GetMethod("ObjectFromHandle").Invoke(null, new object[] { AForm.Handle });
-                LWindow = (IntPtr)LHwnd.GetType().GetField("whole_window", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(LHwnd);
-            }
+            object LHwnd = LAssembly.GetType("System.Windows.Forms.Hwnd").GetMethod("ObjectFromHandle").Invoke(null, new object[] { AForm.Handle });
+            IntPtr LWindow = (IntPtr)LHwnd.GetType().GetField("whole_window", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(LHwnd);
             var LDisplay = (IntPtr)LAssembly.GetType("System.Windows.Forms.XplatUIX11").GetProperty("Display", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).GetValue(null);
             XSetInputFocus(LDisplay, LWindow, 1, IntPtr.Zero);
         }
