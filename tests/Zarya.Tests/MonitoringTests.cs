@@ -43,12 +43,19 @@ namespace Zarya.Tests
             TBastionCore.Output = Console.WriteLine;
         }
 
-        protected bool Printed(string AText, int ASeconds = 10)
+        /// <summary>
+        /// Waits up to ASeconds for ACondition; false if it never held.
+        /// </summary>
+        protected static bool Until(Func<bool> ACondition, int ASeconds = 10)
         {
             for (DateTime LUntil = DateTime.Now.AddSeconds(ASeconds); DateTime.Now < LUntil; Thread.Sleep(100))
-                lock (FOutput)
-                    if (FOutput.Any(l => l.StartsWith(AText))) return true;
+                if (ACondition()) return true;
             return false;
+        }
+
+        protected bool Printed(string AText, int ASeconds = 10)
+        {
+            return Until(() => { lock (FOutput) return FOutput.Any(l => l.StartsWith(AText)); }, ASeconds);
         }
 
         protected void Polling()
@@ -111,11 +118,10 @@ namespace Zarya.Tests
             Assert.True(Printed("event SDN=6 Code=4 "));
             Assert.Equal(10, LLantern.light_status);
             FHost.Execute("control 6 12");
-            for (int i = 0; i < 50 && LLantern.light_status != 12; i++) Thread.Sleep(100);
-            Assert.Equal(12, LLantern.light_status);
+            Assert.True(Until(() => LLantern.light_status == 12, 5));
 
             FHost.Execute("control 6 10");
-            for (int i = 0; i < 50 && LLantern.light_status != 10; i++) Thread.Sleep(100);
+            Assert.True(Until(() => LLantern.light_status == 10, 5));
             ((TSubDevice)FHost.Devices.GetSubDeviceBySdn(6)).Params.WriteStr("DisableDayAlarm", "true");
             FInstance.Reload();
             FHost.Execute("control 14 4");
@@ -129,7 +135,7 @@ namespace Zarya.Tests
         {
             Polling();
             FHost.Execute("time");
-            for (int i = 0; i < 50 && FServer.ClockSets.Count == 0; i++) Thread.Sleep(100);
+            Until(() => FServer.ClockSets.Count > 0, 5);
             Assert.Equal(new[] { 1 }, FServer.ClockSets.Select(c => c.Item1));
         }
 
