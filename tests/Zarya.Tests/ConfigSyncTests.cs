@@ -110,9 +110,15 @@ namespace Zarya.Tests
             Assert.True(Printed("config: False"));
             FHost.StationCore.Unlock(LLockId);
             ((TSubDevice)FHost.Devices.GetSubDeviceBySdn(1)).IsServerConnected = false;
+            lock (FOutput) FOutput.Clear();
             FHost.Execute("config");
-            Assert.True(Printed("config: True"));
+            Assert.True(Printed("config: False"));
             Assert.Equal(new[] { "Драйвер УСОО 'Заря'", "Ошибка подключения к оборудованию" }, LCaptions);
+            Assert.True(FHost.StationCore.LockEx(Lock, out LLockId, out LMessage));
+            FHost.StationCore.Unlock(LLockId);
+            // A client whose driver is not in the database fails, and the lock goes with it.
+            FHost.StationClass.CreateClient(7, 0);
+            FHost.Execute("config");
             Assert.True(FHost.StationCore.LockEx(Lock, out LLockId, out LMessage));
         }
 
@@ -123,7 +129,10 @@ namespace Zarya.Tests
             FHost.HostCore.Net.Deliver = null;
             var LCaptions = AnswerDialogs(DialogResult.Cancel);
             FHost.Execute("config");
-            Assert.Equal(new[] { "Ошибка подключения к оборудованию" }, LCaptions);
+            Assert.True(Printed("config: False"));
+            Assert.Equal(new[] { "Проблема при подключении к драйверу" }, LCaptions);
+            // The request that timed out is no longer awaited.
+            Assert.Empty((System.Collections.IEnumerable)typeof(LorroTia.NetProxy.NetHostProxy).GetField("msgAwaitersTasks", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).GetValue(null));
         }
     }
 }

@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Xml.Linq;
 using Bastion.Core;
 using Bastion.Host;
 using BastionCommonConst;
@@ -44,6 +45,12 @@ namespace Zarya.Tests
             Assert.NotNull(Registry.ClassesRoot.OpenSubKey(LKey + "\\" + typeof(IBCustomDeviceClass).GUID.ToString("B")));
             BaseDrvInfo.OnUnRegister(typeof(ZaryaClass));
             Assert.Null(Registry.ClassesRoot.OpenSubKey(LKey));
+
+            // Installed in a folder whose name holds a brace, the driver still looks for its scripts.
+            string LDir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "{" + Guid.NewGuid() + "}")).FullName;
+            File.Copy(typeof(ZaryaInfo).Assembly.Location, Path.Combine(LDir, "LorroTia.dll"));
+            var LInstalled = (IBDriverInfo2)Activator.CreateInstance(Assembly.LoadFile(Path.Combine(LDir, "LorroTia.dll")).GetType("LorroTia.ZaryaInfo"));
+            Assert.Equal("", LInstalled.GetScriptForVersion("1.0.4"));
         }
 
         [Fact]
@@ -123,7 +130,21 @@ namespace Zarya.Tests
             int LCount = LHost.Devices.Drivers[0].All().Count();
             LHost.Execute("reload");
             Assert.Equal(LCount, LHost.Devices.Drivers[0].All().Count());
-            Assert.Equal(15, Protocol(LHost.Instances[0]).DeviceList.Count);
+            Assert.Equal(16, Protocol(LHost.Instances[0]).DeviceList.Count);
+
+            // Without the second type 43 group the rest is converted; without the server group
+            // nothing is converted, and nothing is removed.
+            foreach (var (LMissing, LConverted) in new[] { ("Старая группа", true), ("Сервер", false) })
+            {
+                var LTree = XDocument.Load(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "OldFormat.xml"));
+                LTree.Descendants("Device").Single(d => (string)d.Attribute("Name") == LMissing).Remove();
+                string LPath = Path.GetTempFileName();
+                LTree.Save(LPath);
+                var LOther = NewHost(LPath);
+                LOther.Execute("reload");
+                Assert.Equal(LConverted ? "1" : "", LOther.Devices.Drivers[0].Params.ReadStr("DBDataVersion"));
+                Assert.Equal(!LConverted, LOther.Devices.Drivers[0].Children.Any(c => c.Name == "Слот"));
+            }
         }
     }
 }

@@ -142,7 +142,12 @@ namespace Zarya.Tests
         [Fact]
         public void Wait_StopsPolling_Restore_BringsItBack_LicenceRefusal_StopsIt()
         {
-            Polling();
+            FServer.Start();
+            var LOther = (TZaryaInt)FHost.HostClass.CreateInst(7, 0);
+            FInstance.Restore();
+            // Another instance that stops meanwhile leaves this one's start alone.
+            LOther.Wait();
+            Assert.True(Printed("state SDN=14 State=31"));
             FHost.Execute("stop");
             Thread.Sleep(1000); // a poll already under way may still finish
             FServer.Execute("set 20 6 21");
@@ -159,8 +164,13 @@ namespace Zarya.Tests
         [Fact]
         public void ErrorPaths_UnknownSdn_MissingController_ServerNotRunning()
         {
+            Assert.Null(DriverTests.Protocol(FInstance).GetConfig());
             FInstance.Restore();
             Assert.False(Printed("state SDN=14", 3));
+            // A command that the server does not take is sent, and its failure only logged.
+            FHost.Execute("control 14 2");
+            Assert.True(Printed("control: True"));
+            Thread.Sleep(1000);
             FServer.Start();
             Assert.True(Printed("state SDN=14 State=31"));
 

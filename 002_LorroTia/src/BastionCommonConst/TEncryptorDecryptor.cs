@@ -17,24 +17,25 @@ namespace BastionCommonConst
         /// </summary>
         public static string Encrypt(string AValue, byte[] ANewKey = null) {
 
-            Aes aes = Aes.Create();
+            using (Aes aes = Aes.Create())
+            {
+                aes.GenerateIV();
 
-            aes.GenerateIV();
+                if (ANewKey != null)
+                    aes.Key = ANewKey;
+                else
+                    aes.Key = FKey;
 
-            if (ANewKey != null)
-                aes.Key = ANewKey;
-            else
-                aes.Key = FKey;
+                // A null AValue makes GetBytes throw ArgumentNullException.
+                byte[] inputBuffer = Encoding.UTF8.GetBytes(AValue);
+                byte[] outputBuffer;
+                using (ICryptoTransform encryptor = aes.CreateEncryptor())
+                    outputBuffer = encryptor.TransformFinalBlock(inputBuffer, 0, inputBuffer.Length);
 
-            // A null AValue makes GetBytes throw ArgumentNullException.
-            byte[] inputBuffer = Encoding.UTF8.GetBytes(AValue);
-            byte[] outputBuffer = aes
-                .CreateEncryptor()
-                .TransformFinalBlock(inputBuffer, 0, inputBuffer.Length);
+                byte[] result = aes.IV.Concat(outputBuffer).ToArray();
 
-            byte[] result = aes.IV.Concat(outputBuffer).ToArray();
-
-            return Convert.ToBase64String(result, 0, result.Length);
+                return Convert.ToBase64String(result, 0, result.Length);
+            }
 
         }
 
@@ -46,27 +47,30 @@ namespace BastionCommonConst
 
             var inputBuffer = Convert.FromBase64String(AValue);
 
-            Aes aes = Aes.Create();
-            if (ANewKey != null)
-                aes.Key = ANewKey;
-            else
-                aes.Key = FKey;
-            // The first 16 bytes are the IV that Encrypt wrote. Shorter input makes Array.Copy
-            // throw.
-            var iv = new byte[16];
-            Array.Copy(inputBuffer, iv, 16);
-            aes.IV = iv;
+            using (Aes aes = Aes.Create())
+            {
+                if (ANewKey != null)
+                    aes.Key = ANewKey;
+                else
+                    aes.Key = FKey;
+                // The first 16 bytes are the IV that Encrypt wrote. Shorter input makes Array.Copy
+                // throw.
+                var iv = new byte[16];
+                Array.Copy(inputBuffer, iv, 16);
+                aes.IV = iv;
 
-            var data = new byte[inputBuffer.Length - 16];
-            Array.Copy(inputBuffer, 16, data, 0, inputBuffer.Length - 16);
+                var data = new byte[inputBuffer.Length - 16];
+                Array.Copy(inputBuffer, 16, data, 0, inputBuffer.Length - 16);
 
-            var decryptorStream = aes.CreateDecryptor();
+                using (var decryptorStream = aes.CreateDecryptor())
+                {
+                    // A wrong key or damaged data usually fails the padding check and throws
+                    // CryptographicException.
+                    var result = decryptorStream.TransformFinalBlock(data, 0, data.Length);
 
-            // A wrong key or damaged data usually fails the padding check and throws
-            // CryptographicException.
-            var result = decryptorStream.TransformFinalBlock(data, 0, data.Length);
-
-            return Encoding.UTF8.GetString(result);
+                    return Encoding.UTF8.GetString(result);
+                }
+            }
 
         }
     }

@@ -38,10 +38,16 @@ namespace BastionCommonConst
                         {
                             // Counts every file starting with the log's base name in the folder
                             // and its subfolders, the current log included. Example: Zarya.log
-                            // plus two archives gives 3, so the log becomes Zarya_00000003.log.
+                            // plus two archives gives 3, so the log becomes Zarya_00000003.log;
+                            // a number whose archive is still there is passed over.
                             var filesInLog = Directory.GetFiles(LogPath, System.IO.Path.GetFileNameWithoutExtension(AFilename) + "*", SearchOption.AllDirectories);
-                            File.Move(AFilename, System.IO.Path.GetDirectoryName(AFilename) + System.IO.Path.DirectorySeparatorChar
-                                                 + System.IO.Path.GetFileNameWithoutExtension(AFilename) + String.Format("_{0:00000000}", filesInLog.Length) + System.IO.Path.GetExtension(AFilename));
+                            var archiveNo = filesInLog.Length;
+                            string archive;
+                            do
+                                archive = System.IO.Path.GetDirectoryName(AFilename) + System.IO.Path.DirectorySeparatorChar
+                                                 + System.IO.Path.GetFileNameWithoutExtension(AFilename) + String.Format("_{0:00000000}", archiveNo++) + System.IO.Path.GetExtension(AFilename);
+                            while (File.Exists(archive));
+                            File.Move(AFilename, archive);
                         }
                     }
                 }
@@ -330,7 +336,8 @@ namespace BastionCommonConst
                     }
                 }
             } catch (Exception e) {
-                DebugEvent(TLogCommonFunc.LogFileWriteError + ": " + e.Message);
+                // Reported without DebugEvent, which would write to this same file again.
+                TLogCommonFunc.ErrorMes(TLogCommonFunc.LogFileWriteError + ": " + e.Message);
             }
         }
     }

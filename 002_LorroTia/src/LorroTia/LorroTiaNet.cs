@@ -38,9 +38,9 @@ namespace LorroTia
             // falls through and returns false.
             if (aActionCode == 0 && aDevType == 0)
             {
+                int lid = -1;
                 try
                 {
-                    int lid;
                     // When the lock is refused, ConfigLock has already shown its message, so the
                     // method just returns false.
                     if (ConfigLock(out lid))
@@ -62,18 +62,18 @@ namespace LorroTia
                                 {
                                     // Item1 true means the GUID matched, so the hardware is
                                     // unchanged and Item2 holds only a placeholder that is never
-                                    // parsed.
+                                    // parsed; null means the driver did not answer.
                                     var config = GetConfig(local.Socket, local.Port);
                                     // Flags 48 and 1 are the Win32 warning icon with OK/Cancel; a
                                     // return of 2 (Cancel) releases the lock and aborts the
                                     // command.
-                                    if (config.Item2 == null)
+                                    if (config?.Item2 == null)
                                         if (((IDriverConfigExt)((IZaryaClass)OwnerClass).ZaryaConfig).ShowMessage("Не удалось подключиться к драйверу оборудования\r\nВсё равно запустить конфигуратор?", "Проблема при подключении к драйверу", 48, 1) == 2)
                                         {
                                             ConfigUnLock(lid);
                                             return false;
                                         }
-                                    if (!config.Item1)
+                                    if (config?.Item1 == false)
                                     {
                                         var trd = TConfigParse.ParseConfig(config.Item2, true);
                                         // Only configurations that parse successfully are kept,
@@ -100,8 +100,8 @@ namespace LorroTia
                             {
                                 ConfigUnLock(lid);
                                 // Cancel here releases the lock and ends the command without
-                                // opening the configurator, although the method returns true.
-                                return true;
+                                // opening the configurator.
+                                return false;
                             }
                         }
                         if (driverConfs.Count > 0)
@@ -116,7 +116,7 @@ namespace LorroTia
                                     break;
                                 case 2:
                                     ConfigUnLock(lid);
-                                    return true;
+                                    return false;
                             }
                         }
                         // The finally block releases the lock even if Show throws.
@@ -134,11 +134,14 @@ namespace LorroTia
                         finally
                         {
                             ConfigUnLock(lid);
+                            lid = -1;
                         }
                     }
                 }
                 catch (Exception e)
                 {
+                    // A lock still held is released.
+                    ConfigUnLock(lid);
                     BastionCommonConst.TLogCommonFunc.ErrorMes($"Не найдена библиотека DriverConfig.dll. Попробуйте переустановить драйвер.: {e.Message}");
                 }
             }

@@ -16,10 +16,10 @@ namespace LorroTia
 	{
 		private QuaviRen.QuaviRenocol fProtDrv;
 		/// <summary>
-		/// Static, so every instance shares one signal; setting it cancels any DelayedRestore that
-		/// is still waiting.
+		/// One signal per instance; setting it cancels this instance's DelayedRestore that is still
+		/// waiting.
 		/// </summary>
-		private static System.Threading.AutoResetEvent _DelayedRestoreEvent = new System.Threading.AutoResetEvent(false);
+		private System.Threading.AutoResetEvent _DelayedRestoreEvent = new System.Threading.AutoResetEvent(false);
 		private System.Threading.Tasks.Task _DelayedRestoreTask = null;
 		private object fWaitRestoreMonitor = new object();
 		private Boolean _restored = false;
@@ -107,8 +107,9 @@ namespace LorroTia
 					}
 				}
 			}
-			catch (Exception)
+			catch (Exception ex)
 			{
+				Logs.ErrorEvent($"DrvSDN={Port} ElsInst.Reload Error: {ex.Message}");
 			}
 		}
 
@@ -264,12 +265,12 @@ namespace LorroTia
 
 		public override bool ControlDevice(int ADevice, int ADevType, int AActionCode, string AUserName, TControlSource ASource, string AParamValue)
 		{
-			// res is never set, so this method always returns false, even when the command ran.
+			// True when the command was sent to the server.
 			Boolean res = false;
 			try
 			{
                 QuaviRen.ZaryaDevice dev = fProtDrv.DeviceList.FirstOrDefault(c => c.Sdn == ADevice);
-				fProtDrv.ExucuteControlCommand(dev, AActionCode);
+				res = fProtDrv.ExucuteControlCommand(dev, AActionCode);
 			}
 			catch (Exception)
 			{

@@ -23,24 +23,25 @@ namespace LorroTia
                     String version = (DrvRootDev.SpecificParams as IBSpecificParams)?.ReadStr("DBDataVersion", "0");
                     // A DBDataVersion above zero means this database was already converted, so the
                     // step runs only once; a value that is not a number throws and the catch below
-                    // swallows it.
+                    // logs it.
                     if (int.Parse(version) > 0)
                     {
                         return;
                     }
                     // Children of type 43 are read before anything is removed; entry 0 is kept as
-                    // the controllers group and entry 1 is deleted below.
+                    // the controllers group and entry 1, if there is one, is deleted below.
                     IBUnknownList list42 = GetChildDeviceList(DrvRootDev, 43, 1);
                     //Группа драйверов
                     IBUnknownList l43 = GetChildDeviceList(DrvRootDev, 26, 1);
                     IBUnknownList l5 = GetChildDeviceList(DrvRootDev, 42, 1);
                     // A missing or empty list of type 42 means there is nothing to convert and
-                    // DBDataVersion stays unset.
+                    // DBDataVersion stays unset; so does a tree without the server group (type 26)
+                    // or the controllers group (type 43), before anything is removed.
                     if (l5 == null) return;
-                    if (l5.Count > 0)
+                    if (l5.Count > 0 && l43.Count > 0 && list42.Count > 0)
                     {
                         IBSubDevice slot = l5[0] as IBSubDevice;
-                        DrvRootDev.RemoveChild(list42[1] as IBSubDevice);
+                        if (list42.Count > 1) DrvRootDev.RemoveChild(list42[1] as IBSubDevice);
                         DrvRootDev.RemoveChild(slot);
 
                         List<IBSubDevice> drv = new List<IBSubDevice>();
@@ -49,28 +50,27 @@ namespace LorroTia
                         if (l43 != null) drv.Add(l43[0] as IBSubDevice);
                         if (list42 != null) drv.Add(list42[0] as IBSubDevice);
 
-                        // The version is written only after UpdateData returns, so an early return
+                        // The version is written only when UpdateData succeeds, so an early return
                         // or a failure there leaves DBDataVersion unset.
-                        UpdateData(ref drv);
-
-                        (DrvRootDev.SpecificParams as IBSpecificParams)?.WriteStr("DBDataVersion", "1");
+                        if (UpdateData(ref drv))
+                            (DrvRootDev.SpecificParams as IBSpecificParams)?.WriteStr("DBDataVersion", "1");
                     }
                     else
                         return;
                 }
-                catch (Exception)
+                catch (Exception ex)
                 {
-
+                    Logs.ErrorEvent($"DrvSDN={Port} Ошибка при конвертировании конфигурации: {ex.Message}");
                 }
             }
         }
 
-        private void UpdateData(ref List<IBSubDevice> aDrv)
+        private bool UpdateData(ref List<IBSubDevice> aDrv)
         {
             IBSubDevice drv1 = aDrv[0];
-            if (drv1 == null) return;
+            if (drv1 == null) return false;
             IBSubDevice drv2 = aDrv[1];
-            if (drv2 == null) return;
+            if (drv2 == null) return false;
             try
             {
                 (drv1.SpecificParams as IBSpecificParams)?.Reset();
@@ -167,9 +167,9 @@ namespace LorroTia
                                         lampSpec.WriteStr("DevType", "Светильник");
                                         lampSpec.WriteStr("Address", lamp.Address.ToString());
                                     }
-                                    // The first child of each lamp is removed; this runs even when
-                                    // the lamp is null.
-                                    lamp.RemoveChild(lamp.Childs[0]);
+                                    // The first child of each lamp, if it has one, is removed.
+                                    if (lamp != null && (lamp.Childs as IBUnknownList).Count > 0)
+                                        lamp.RemoveChild(lamp.Childs[0]);
                                 }
                                 break;
                             case "Группы светильников":
@@ -265,10 +265,12 @@ namespace LorroTia
                 // data.
                 if (Core != null) Core.DeviceManager.SaveSubDevice(aDrv[0].DriverDevice);
                 Core.DeviceManager.ReloadAllConfigByDriverID(Core.DeviceManager.GetDriverDevice(this.Port).DRIVERID, false);
+                return true;
             }
             catch (Exception)
             {
                 Logs.ErrorEvent($"DrvSDN={Port} Ошибка при конвертировании конфигурации");
+                return false;
             }
         }
     }

@@ -15,20 +15,25 @@ namespace QuaviRen
         static readonly byte[] FKey = Encoding.ASCII.GetBytes("KEY_PLACEHOLDER_");
         public static string Encrypt(string AValue, byte[] ANewKey = null)
         {
-            System.Security.Cryptography.Aes AesObject = System.Security.Cryptography.Aes.Create();
-            AesObject.GenerateIV();
-            if (ANewKey != null)
+            using (System.Security.Cryptography.Aes AesObject = System.Security.Cryptography.Aes.Create())
             {
-                AesObject.Key = ANewKey;
-            }
-            else
-            {
-                AesObject.Key = FKey;
-            }
+                AesObject.GenerateIV();
+                if (ANewKey != null)
+                {
+                    AesObject.Key = ANewKey;
+                }
+                else
+                {
+                    AesObject.Key = FKey;
+                }
 
-            byte[] inputArray = System.Text.Encoding.UTF8.GetBytes(AValue);
-            byte[] tmp = AesObject.IV.Concat(AesObject.CreateEncryptor().TransformFinalBlock(inputArray, 0, inputArray.Length)).ToArray();
-            return System.Convert.ToBase64String(tmp, 0, tmp.Length);
+                byte[] inputArray = System.Text.Encoding.UTF8.GetBytes(AValue);
+                using (ICryptoTransform encryptor = AesObject.CreateEncryptor())
+                {
+                    byte[] tmp = AesObject.IV.Concat(encryptor.TransformFinalBlock(inputArray, 0, inputArray.Length)).ToArray();
+                    return System.Convert.ToBase64String(tmp, 0, tmp.Length);
+                }
+            }
         }
 
         public static string Decrypt(string AValue, byte[] ANewKey = null)
@@ -39,27 +44,31 @@ namespace QuaviRen
             }
 
             byte[] cipherText = Convert.FromBase64String(AValue);
-            Aes aesAlg = Aes.Create();
-            if (ANewKey != null)
+            using (Aes aesAlg = Aes.Create())
             {
-                aesAlg.Key = ANewKey;
+                if (ANewKey != null)
+                {
+                    aesAlg.Key = ANewKey;
+                }
+                else
+                {
+                    aesAlg.Key = FKey;
+                }
+
+                byte[] IV = new byte[16];
+                Array.Copy(cipherText, IV, 16);
+                aesAlg.IV = IV;
+
+                byte[] cipherTextDecrypt;
+                cipherTextDecrypt = new byte[cipherText.Length - 16];
+                Array.Copy(cipherText, 16, cipherTextDecrypt, 0, cipherText.Length - 16);
+
+                using (ICryptoTransform decryptor = aesAlg.CreateDecryptor())
+                {
+                    byte[] tmp = decryptor.TransformFinalBlock(cipherTextDecrypt, 0, cipherTextDecrypt.Length);
+                    return System.Text.Encoding.UTF8.GetString(tmp);
+                }
             }
-            else
-            {
-                aesAlg.Key = FKey;
-            }
-
-            byte[] IV = new byte[16];
-            Array.Copy(cipherText, IV, 16);
-            aesAlg.IV = IV;
-
-            byte[] cipherTextDecrypt;
-            cipherTextDecrypt = new byte[cipherText.Length - 16];
-            Array.Copy(cipherText, 16, cipherTextDecrypt, 0, cipherText.Length - 16);
-
-            ICryptoTransform decryptor = aesAlg.CreateDecryptor();
-            byte[] tmp = decryptor.TransformFinalBlock(cipherTextDecrypt, 0, cipherTextDecrypt.Length);
-            return System.Text.Encoding.UTF8.GetString(tmp);
         }
 
         private static string GetEncodedCredentials(string ALogin, string APassword)
@@ -160,7 +169,7 @@ namespace QuaviRen
                 if(device.DevType == 10 || device.DevType == (int)ZaryaDevTypes.NetGroup || device.DevType == 12)
                 {
                     _httpControlAgent.ExecuteCommand((BastionZaryaCommands)aAction, device);
-                    return false;
+                    return true;
                 }
 
                 if(device.DevType == 0x30 || device.DevType == 13)
@@ -172,7 +181,7 @@ namespace QuaviRen
                     }
 
                     _httpControlAgent.ExecuteCommand((BastionZaryaCommands)aAction, device);
-                    return false;
+                    return true;
                 }
 
                 if(aAction == (int)BastionZaryaCommands.AllControllerLanternsActive)
@@ -185,7 +194,7 @@ namespace QuaviRen
                     _httpControlAgent.ExecuteControllerCommand(CtrlCommands.ChangeAllLanternsState, device, (byte)aAction);
                 else
                     _httpControlAgent.ExecuteControllerCommand((CtrlCommands)aAction, device);
-                return false;
+                return true;
             }
 
             return false;
@@ -205,7 +214,7 @@ namespace QuaviRen
 
         public string GetConfig()
         {
-            return _httpControlAgent.GetConfig();
+            return _httpControlAgent?.GetConfig();
         }
 
         public Tuple<Guid, bool> GetConfigGuid()

@@ -102,17 +102,25 @@ namespace QuaviRen
             
             string response = "";
             string argument = $"address={controller.Address}&commandtype=STDCC&commandDriver1=13&commandbreed=11&commanderror=0&commandparameter1={aCmd.GetHashCode()}&commandparameter2={dev.DevType}&commandparameter3={dev.Address}";
-            using (var client = new HttpClient())
+            // A failed request is logged: an exception must not leave this async void method.
+            try
             {
-                String address = "http://" + _connectionData.HostIp + ":" + _connectionData.HostHttpPort + "/components/alarm/api";
-                client.BaseAddress = new Uri(address);
-                client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Basic", Convert.ToBase64String(System.Text.Encoding.ASCII.GetBytes("SYSTEM:PASSWORD_PLACEHOLDER")));
-                client.Timeout = TimeSpan.FromMilliseconds(250);
-                response = await client.GetStringAsync(address + "?" + argument).ConfigureAwait(false);
-            }
+                using (var client = new HttpClient())
+                {
+                    String address = "http://" + _connectionData.HostIp + ":" + _connectionData.HostHttpPort + "/components/alarm/api";
+                    client.BaseAddress = new Uri(address);
+                    client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Basic", Convert.ToBase64String(System.Text.Encoding.ASCII.GetBytes("SYSTEM:PASSWORD_PLACEHOLDER")));
+                    client.Timeout = TimeSpan.FromMilliseconds(250);
+                    response = await client.GetStringAsync(address + "?" + argument).ConfigureAwait(false);
+                }
 
-            TCommandReply reply = JsonConvert.DeserializeObject<TCommandReply>(response);
-            FEvents.OnEvent(dev.Sdn, (int)aCmd, reply.time, 0);
+                TCommandReply reply = JsonConvert.DeserializeObject<TCommandReply>(response);
+                FEvents.OnEvent(dev.Sdn, (int)aCmd, reply.time, 0);
+            }
+            catch (Exception ex)
+            {
+                TEventLog.AddDebugNode("QuaviRen.ExecuteCommand", ex.Message, 5);
+            }
         }
 
         public async void ExecuteControllerCommand(CtrlCommands aCmdType, ZaryaDevice aControllerDevice, byte aLanternStateToSet = 0)
@@ -145,17 +153,24 @@ namespace QuaviRen
                     argument = $"address={aControllerDevice.Address}&commandtype=STKLSCC&commandDriver1=20&commandbreed=11&commanderror=0&commandparameter1=0&commandparameter2=0&commandparameter3=0";
                     break;
             }
-            using (var client = new HttpClient())
+            try
             {
-                String address = "http://" + _connectionData.HostIp + ":" + _connectionData.HostHttpPort + "/components/alarm/api";
-                client.BaseAddress = new Uri(address);
-                client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Basic", Convert.ToBase64String(System.Text.Encoding.ASCII.GetBytes("SYSTEM:PASSWORD_PLACEHOLDER")));
-                client.Timeout = TimeSpan.FromMilliseconds(250);
-                response = await client.GetStringAsync(address + "?" + argument).ConfigureAwait(false);
-            }
+                using (var client = new HttpClient())
+                {
+                    String address = "http://" + _connectionData.HostIp + ":" + _connectionData.HostHttpPort + "/components/alarm/api";
+                    client.BaseAddress = new Uri(address);
+                    client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Basic", Convert.ToBase64String(System.Text.Encoding.ASCII.GetBytes("SYSTEM:PASSWORD_PLACEHOLDER")));
+                    client.Timeout = TimeSpan.FromMilliseconds(250);
+                    response = await client.GetStringAsync(address + "?" + argument).ConfigureAwait(false);
+                }
 
-            TCommandReply reply = JsonConvert.DeserializeObject<TCommandReply>(response);
-            FEvents.OnEvent(aControllerDevice.Sdn, (int)aCmdType, reply.time, aLanternStateToSet);
+                TCommandReply reply = JsonConvert.DeserializeObject<TCommandReply>(response);
+                FEvents.OnEvent(aControllerDevice.Sdn, (int)aCmdType, reply.time, aLanternStateToSet);
+            }
+            catch (Exception ex)
+            {
+                TEventLog.AddDebugNode("QuaviRen.ExecuteControllerCommand", ex.Message, 5);
+            }
         }
 
         public async Task<string> GetStatusAsync()

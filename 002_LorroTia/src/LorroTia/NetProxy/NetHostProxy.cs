@@ -44,7 +44,7 @@ namespace LorroTia.NetProxy
 
         //Отправить всем зарям (по порту)
         public string SendBroadcastNetRequest(NetRequestType msgType, string aData = "", int aResponceTimeout = 15000) {
-            var tempId = ++_netMsgId;
+            var tempId = System.Threading.Interlocked.Increment(ref _netMsgId);
             var msg = new NetMessage() {
                 MsgType = NetMsgType.Query,
                 HostMsgId = tempId,
@@ -71,6 +71,8 @@ namespace LorroTia.NetProxy
 
             // The caller blocks on this task, so its end must not wait for the caller's thread.
             await Task.WhenAny(delayTask, resultTask).ConfigureAwait(false);
+            // An unanswered request is no longer awaited.
+            msgAwaitersTasks.TryRemove(aRequestId, out _);
 
             // Null means no answer within duration ms. The default is 15000 for broadcasts and
             // 60000 for direct requests.
@@ -84,7 +86,7 @@ namespace LorroTia.NetProxy
         /// Sends to one socket and port instead of broadcasting to all instances.
         /// </summary>
         public string SendNetRequest(int socket, int port, NetRequestType msgType, string aData = "", int aResponceTimeout = 60000) {
-            var tempId = ++_netMsgId;
+            var tempId = System.Threading.Interlocked.Increment(ref _netMsgId);
             var msg = new NetMessage() {
                 MsgType = NetMsgType.Query,
                 HostMsgId = tempId,

@@ -16,11 +16,10 @@ namespace TelnoLio.Drivers.BaseDrv
         IBCore FCore;
         IBDeviceManager FDeviceManager;
         /// <summary>
-        /// Static, so every driver class built on this base in one process shares the name and
-        /// ribbon name. The last constructor to run sets them.
+        /// Each driver class keeps its own name and ribbon name.
         /// </summary>
-        static string FDriverName = "";
-        static string FRibbonName = "";
+        string FDriverName = "";
+        string FRibbonName = "";
         int FDriverID;
         uint FDriverCID;
         List<IBCustomDevice> FLocalInstanceList;

@@ -72,7 +72,7 @@ namespace TelnoLio.Drivers.BaseDrv
 		{
             // Scripts live at <assembly folder>\<UpdatePath>\<version>.sql; for example, version
             // "5" with the default folder gives "...\Updates\5.sql".
-            var path = string.Format(BaseDrvCommon.GetWorkPath() + "\\" + FUpdatePath + "\\" + aVersion + ".sql");
+            var path = BaseDrvCommon.GetWorkPath() + "\\" + FUpdatePath + "\\" + aVersion + ".sql";
             var lResult = "";
 
 			if (File.Exists(path))

@@ -23,10 +23,10 @@ namespace TelnoLio.Drivers.BaseDrv
         IBCustomDeviceClass FOwnerDriverClass;
         IBCore FCore;
         /// <summary>
-        /// Static, so all instances in the process share one driver name and one ribbon name.
+        /// Each instance keeps its own driver name and ribbon name.
         /// </summary>
-        static string FDriverName = "";
-        static string FRibbonName = "";
+        string FDriverName = "";
+        string FRibbonName = "";
         uint FLicenseEntitiesListID;
 
         public abstract bool ControlDevice(int aDevice, int aDevType, int aActionCode, string aUserName, TControlSource aAsource, string AParamValue);

@@ -6,9 +6,9 @@ namespace TelnoLio.Drivers.BaseDrv
 	public abstract class BaseDrvNet : IBNetDriver
 	{
 		/// <summary>
-		/// Base for network drivers. The driver name is static and shared across all instances.
+		/// Base for network drivers. Each instance keeps its own driver name.
 		/// </summary>
-		static string FDriverName = "";
+		string FDriverName = "";
 		int FPort;
 		int FSocket;
         IBCustomDeviceClass FOwnerDriverClass;
