@@ -139,6 +139,8 @@ namespace DriverConfig
                             if (!DataOfTree.ParsedElement.GroupReadOnly)
                             {
                                 GroupLayoutPanel.ColumnCount = 3;
+                                GroupInButton.Visible = true;
+                                GroupOutButton.Visible = true;
                                 // The Tag marks the list as editable (1) or read-only (0) for code
                                 // that reads it elsewhere.
                                 GroupSelectedListBox.Tag = 1;
@@ -617,7 +619,7 @@ namespace DriverConfig
                                             if (LocalCount < ADeviceNodeData.Parent.AddingList[j].MaxAddr || ADeviceNodeData.Parent.AddingList[j].DevType == ADeviceNodeData.DevType)
                                             {
                                                 DevTypeList.Add(TConst.GetDevTypeByID(ADeviceNodeData.Parent.AddingList[j].DevType));
-                                                if (ADeviceNodeData.Parent.AddingList[j].DevType == ADeviceNodeData.DevType) SelectedIndex = j;
+                                                if (ADeviceNodeData.Parent.AddingList[j].DevType == ADeviceNodeData.DevType) SelectedIndex = DevTypeList.Count - 1;
                                             }
                                         }
                                         // With a single candidate there is nothing to choose, so
@@ -708,9 +710,9 @@ namespace DriverConfig
                         }
                 }
 
-                // На параметре IndexInGroup обработка заканчивается.
+                // Параметр IndexInGroup пропускается.
                 else if (LocalParam.ID == "IndexInGroup")
-                    return;
+                    continue;
                 // Параметры, для которых не найден шаблон.
                 else
                 {

@@ -120,7 +120,7 @@ namespace DriverConfig
 			if (!AllNodesParamRequiredOK(TreeView.Nodes))
 				if (MessageBox.Show("В конфигурации присутствуют обязательные, но незаполненные параметры устройств. Рекомендуется исправить" +
 					" конфигурацию во избежание некорректной работы драйвера." + Environment.NewLine + "Всё равно сохранить?",
-					Form.ActiveForm.Text, MessageBoxButtons.YesNo, MessageBoxIcon.Question,
+					Text, MessageBoxButtons.YesNo, MessageBoxIcon.Question,
 					MessageBoxDefaultButton.Button1) == DialogResult.No)
 					return false;
 			object[] AMessage = { FCore, FTree, FParamAsNodeList };
@@ -332,8 +332,8 @@ namespace DriverConfig
 							AddressChangeStr = DeviceNodeData.ParsedElement.XMLNode.Attributes["AddressChange"].Value;
 						// The 1..99 range check runs only when the element's AddressChange
 						// attribute is "int"; MinAddr and MaxAddr attributes override the
-						// defaults, and a non-numeric attribute or entered value throws from
-						// Int32.Parse.
+						// defaults, a non-numeric attribute throws from Int32.Parse, and a
+						// non-numeric entered value locks the field like one out of range.
 						if ((Param.ID == "Address") && (AddressChangeStr == "int"))
 						{
 							int MinAddr = 1;
@@ -346,8 +346,7 @@ namespace DriverConfig
 									MaxAddr = Int32.Parse(DeviceNodeData.ParsedElement.XMLNode.Attributes["MaxAddr"].Value);
 							}
 
-							int Addr = Int32.Parse(e.ChangedItem.Value.ToString());
-							if ((Addr > MaxAddr) || (Addr < MinAddr))
+							if (!Int32.TryParse(e.ChangedItem.Value.ToString(), out int Addr) || (Addr > MaxAddr) || (Addr < MinAddr))
 								FFocusLockedProperty = PropertyGrid.SelectedGridItem;
 						}
 
@@ -952,7 +951,7 @@ namespace DriverConfig
 		{
 			for (int i=0; i<ADevice.Params.Count;i++)
 				if (ADevice.Params[i].XMLNode != null && ADevice.Params[i].XMLNode.Attributes != null &&
-					ADevice.Params[i].XMLNode.Attributes["Type"] != null && ADevice.Params[i].XMLNode.Attributes["Type"].Value == "devicelist" &&
+					ADevice.Params[i].XMLNode.Attributes["Type"] != null && ADevice.Params[i].XMLNode.Attributes["Type"].Value.ToLower() == "devicelist" &&
 					ADevice.Params[i].Value == ASDN.ToString())
 				{
 					ADevice.Params[i].Value = "0";

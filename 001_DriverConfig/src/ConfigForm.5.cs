@@ -124,6 +124,7 @@ namespace DriverConfig
                                 {
                                   _param.Value = _node.InnerText;
                                   AAddingList[_index].DeviceNodeData.IsChanged = true;
+                                  _changed = true;
                                 }
                               }
                               // JALDEVAN-102
@@ -150,6 +151,7 @@ namespace DriverConfig
                     // it at index 0 means the backward pass over AChangingList reaches it last.
                     AChangingList.Insert(0, AAddingList[_index]);
                     _create = false;
+                    break;
                   }
                 }
               }
@@ -389,7 +391,10 @@ namespace DriverConfig
                     XmlNode _node = AChangingList[_index].XMLNode.ChildNodes[_nodeIndex].ChildNodes[_InnerParams];
                     if (_node.Name.ToLower() == "group" && _node.Attributes != null && _node.Attributes["ID"] != null) // JALDEVAN-102
                     {
-                      _guoAssignGroupList.Add(new Tuple<int, TDeviceNodeData>(int.Parse(_node.Attributes["ID"].Value), AChangingList[_index].DeviceNodeData));
+                      // A reused default node had its groups collected in the first pass already.
+                      var _assign = new Tuple<int, TDeviceNodeData>(int.Parse(_node.Attributes["ID"].Value), AChangingList[_index].DeviceNodeData);
+                      if (!_guoAssignGroupList.Contains(_assign))
+                        _guoAssignGroupList.Add(_assign);
                       _changed = true;
                     }
                   }
@@ -541,8 +546,9 @@ namespace DriverConfig
         _result = true;
       }
 
-      for (int _index = 0; _index < ADeviceNode.Count; _index++)
-        _result = _result || RecurseDeleteAllChilds(ADeviceNode[_index]);
+      // Every child is visited, from the last, since each one leaves this list as it is removed.
+      for (int _index = ADeviceNode.Count - 1; _index >= 0; _index--)
+        _result = RecurseDeleteAllChilds(ADeviceNode[_index]) || _result;
 
       // The parent is marked as changed before the node is detached, while the Parent link is
       // still available.
@@ -581,7 +587,8 @@ namespace DriverConfig
           // Each exported XML element is paired with its device, so that GroupingID and GUOAddr
           // can be attached afterwards.
           List<Tuple<XElement, TDeviceNodeData>> _devicesList = new List<Tuple<XElement, TDeviceNodeData>>(); // Табличка всех XML-данных по устройствам
-          RecurseSaveTreeToFile(ADevice, 0, _maxCount, _xmlTree, 0, ref _groupList, ref _devicesList);
+          int _groupID = 0;
+          RecurseSaveTreeToFile(ADevice, 0, _maxCount, _xmlTree, ref _groupID, ref _groupList, ref _devicesList);
 
 					// 3) Записать данные по группам ГУО
           List<Tuple<int, int, bool>> _guoDeviceInfoList = new List<Tuple<int, int, bool>>();
@@ -626,7 +633,7 @@ namespace DriverConfig
     }
 
     // Рекурсивный обход узла
-    private void RecurseSaveTreeToFile(TDeviceNodeData ADevice, int ACounter, int AMaxCount, XElement AXMLTree, int AGroupID
+    private void RecurseSaveTreeToFile(TDeviceNodeData ADevice, int ACounter, int AMaxCount, XElement AXMLTree, ref int AGroupID
       , ref List<Tuple<int, TDeviceNodeData>> AGroupList, ref List<Tuple<XElement, TDeviceNodeData>> AXMLNodeDevicesList)
     {
       // 1) Сделать Params
@@ -649,9 +656,9 @@ namespace DriverConfig
       if (ADevice.GroupedList.Count > 0)
       {
         XElement _xmlGroups = new XElement("Groups");
-        // The ID is taken from the value passed in, plus one. That value is a plain int, not a
-        // shared counter, so each call gets its own copy. For example, a root called with 0 that
-        // has members writes Group ID 1, and its children are then called with 1.
+        // The ID is the next value of a counter shared by the whole walk, so every group in the
+        // file gets its own ID. For example, the first device with members writes Group ID 1 and
+        // the next one Group ID 2.
         AGroupID++;
         _xmlGroups.Add(new XElement("Group", new XAttribute("ID", AGroupID)));
         AXMLTree.Add(_xmlGroups);
@@ -672,7 +679,7 @@ namespace DriverConfig
         ACounter++;
         SetProgress(ACounter, AMaxCount);
 
-          RecurseSaveTreeToFile(ADevice[_index], ACounter, AMaxCount, _xmlCurrent, AGroupID, ref AGroupList, ref AXMLNodeDevicesList);
+          RecurseSaveTreeToFile(ADevice[_index], ACounter, AMaxCount, _xmlCurrent, ref AGroupID, ref AGroupList, ref AXMLNodeDevicesList);
           AXMLTree.Add(_xmlCurrent);
       }
     }
@@ -701,7 +708,7 @@ namespace DriverConfig
               if (AExport.GroupList[_indexGroup].Item2 == AExport.DevicesXMLNodeList[_indexDevice].Item2)
                 AExport.DevicesXMLNodeList[_indexDevice].Item1.SetAttributeValue("GroupingID", AExport.GroupList[_indexGroup].Item1);
 
-              _counter = _indexGroup * _indexDevice;
+              _counter = _indexGroup * AExport.DevicesXMLNodeList.Count + _indexDevice + 1;
               ACallback.SetProgress(_counter, _maxCount);
             }
           }
@@ -719,7 +726,7 @@ namespace DriverConfig
                 AExport.DevicesXMLNodeList[_indexDevice].Item1.SetAttributeValue("CanDisarmInGUO", AExport.GUOGroupList[_indexGUOGroup].Item3);
               }
 
-              _counter = _currentCounter + _indexGUOGroup * _indexDevice;
+              _counter = _currentCounter + _indexGUOGroup * AExport.DevicesXMLNodeList.Count + _indexDevice + 1;
               ACallback.SetProgress(_counter, _maxCount);
             }
           }

@@ -113,7 +113,7 @@ namespace DriverConfig
 			if (AParam.ID == "Address" || AParam.ID == "DevType")
 				return;
 
-			if (AIsNameResetToo && AParam.ID == "Name")
+			if (!AIsNameResetToo && AParam.ID == "Name")
 				return;
 
 			// Params without a Type attribute, or with a type not listed below, keep their value.
@@ -126,12 +126,12 @@ namespace DriverConfig
 
 				// A comma in the stored default becomes the current culture's separator, so "0,5"
 				// reads as "0.5" under a dot culture.
-				if (AParam.XMLNode.Attributes["Type"].Value == "float")//костыль!
+				if (AParam.XMLNode.Attributes["Type"].Value.ToLower() == "float")//костыль!
 					AParam.Value = AParam.Value.Replace(",", System.Globalization.CultureInfo.CurrentCulture.NumberFormat.NumberDecimalSeparator);
 			}
 			else
 			{
-				switch(AParam.XMLNode.Attributes["Type"].Value)
+				switch(AParam.XMLNode.Attributes["Type"].Value.ToLower())
 				{
 					case "string":
 					case "pass":

@@ -305,11 +305,11 @@ namespace DriverConfig
                         // Throws if the template has no DrvClassName attribute; the outer catch
                         // then reports a missing template and closes the form.
                         Text += " \"" + LXMLDocument.DocumentElement.Attributes["DrvClassName"].Value + "\"";
-                        // Builds a number from the assembly's Major and MajorRevision joined by
-                        // the current culture's decimal separator, so that float.Parse reads it in
-                        // the same culture; for Major 3 and MajorRevision 2 this gives 3.2, while
-                        // the template's "3.5" is read as 3.5 once its dot is replaced.
-                        var LVersion = float.Parse(Assembly.GetExecutingAssembly().GetName().Version.Major.ToString() + CultureInfo.CurrentCulture.NumberFormat.NumberDecimalSeparator + Assembly.GetExecutingAssembly().GetName().Version.MajorRevision.ToString());
+                        // Builds a number from the assembly's Major and Minor joined by the current
+                        // culture's decimal separator, so that float.Parse reads it in the same
+                        // culture; for Major 3 and Minor 2 this gives 3.2, while the template's
+                        // "3.5" is read as 3.5 once its dot is replaced.
+                        var LVersion = float.Parse(Assembly.GetExecutingAssembly().GetName().Version.Major.ToString() + CultureInfo.CurrentCulture.NumberFormat.NumberDecimalSeparator + Assembly.GetExecutingAssembly().GetName().Version.Minor.ToString());
                         // A template without the ConfiguratorVersion attribute is accepted by any
                         // configurator version; only a template version strictly greater than
                         // LVersion stops loading.
@@ -425,11 +425,10 @@ namespace DriverConfig
 
                                 string LItemName = "";
                                 string[] LWords = Regex.Split(LDeviceNodeData.AddingList[i].Name, "\\s", RegexOptions.Singleline);
-                                // Words that begin with '%' are left out of the menu caption. An
-                                // empty word would make LWords[j][0] throw, for example with a
-                                // leading or doubled whitespace.
+                                // Words that begin with '%' are left out of the menu caption, and
+                                // so are the empty words that leading or doubled whitespace gives.
                                 for (int j = 0; j < LWords.Length; j++)
-                                    if (LWords[j][0] != '%') LItemName = LItemName + LWords[j] + " ";
+                                    if (LWords[j] != "" && LWords[j][0] != '%') LItemName = LItemName + LWords[j] + " ";
                                 LItemName = LItemName.Trim();
 
                                 var LCntxtMenuItem = new MenuItem();
@@ -567,10 +566,11 @@ namespace DriverConfig
                         // Число с плавающей точкой
                         if (LValue == "") LValue = 0.ToString();
                         if (LDefaultValue == "") LDefaultValue = 0.ToString();
-                        // Values are parsed and printed again in the current culture; text that
-                        // cannot be parsed throws and is swallowed by the catch below, which
-                        // leaves the parameter out of the grid.
-                        AParamObject.AddProperty(AParam.ID, LVisibleName, float.Parse(LValue, NumberStyles.Any, CultureInfo.CurrentCulture).ToString(), AGroupName, LReadOnly, float.Parse(LDefaultValue, NumberStyles.Any, CultureInfo.CurrentCulture).ToString(), LIsRequired, GetHintText(AXMLNode, ""));
+                        // Values are read with either a comma or a dot as the decimal separator and
+                        // printed again in the current culture; text that cannot be parsed throws
+                        // and is logged by the catch below, which leaves the parameter out of the
+                        // grid.
+                        AParamObject.AddProperty(AParam.ID, LVisibleName, float.Parse(LValue.Replace(",", "."), NumberStyles.Any, CultureInfo.InvariantCulture).ToString(), AGroupName, LReadOnly, float.Parse(LDefaultValue.Replace(",", "."), NumberStyles.Any, CultureInfo.InvariantCulture).ToString(), LIsRequired, GetHintText(AXMLNode, ""));
                         break;
 
                     case @"bool":
@@ -595,14 +595,13 @@ namespace DriverConfig
                                     if (AXMLNode.ChildNodes[i].Attributes["Value"] != null)
                                     {
                                         LList.Add(AXMLNode.ChildNodes[i].Attributes["Value"].Value);
-                                        // LSelectedIndex and LDefaultItemIndex are ChildNodes
-                                        // positions, not LList positions, so non-listitem nodes
-                                        // placed before an item move those indexes away from the
-                                        // matching list entry.
-                                        if (AXMLNode.ChildNodes[i].Attributes["Value"].Value == LValue) LSelectedIndex = i;
+                                        // LSelectedIndex and LDefaultItemIndex are LList
+                                        // positions, so nodes other than list items placed before
+                                        // an item do not move them.
+                                        if (AXMLNode.ChildNodes[i].Attributes["Value"].Value == LValue) LSelectedIndex = LList.Count - 1;
                                         if (AXMLNode.ChildNodes[i].Attributes["IsDefault"] != null)
                                             if (Boolean.Parse(AXMLNode.ChildNodes[i].Attributes["IsDefault"].Value))
-                                                if (LDefaultItemIndex == 0) LDefaultItemIndex = i;
+                                                if (LDefaultItemIndex == 0) LDefaultItemIndex = LList.Count - 1;
                                     }
                         }
                         // With no stored value matching, the default item is selected; if there is
@@ -717,8 +716,9 @@ namespace DriverConfig
                         break;
                 }
             }
-            catch
+            catch (Exception ex)
             {
+                TLogCommonFunc.ErrorMes("Ошибка отображения параметра " + AParam.ID + ": " + ex.Message);
             }
         }
 

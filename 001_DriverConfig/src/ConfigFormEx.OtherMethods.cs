@@ -374,7 +374,10 @@ namespace DriverConfig
 									XmlNode node = AChangingList[i].XMLNode.ChildNodes[j].ChildNodes[k];
 									if ((node.Name.ToLower() == "group") && (node.Attributes != null) && (node.Attributes["ID"] != null))
 									{
-										groupingXMLInfo.Add(new System.Tuple<int, TDeviceNodeData>(int.Parse(node.Attributes["ID"].Value), AChangingList[i].DeviceNodeData));
+										// A reused default node had its groups collected in the creation pass already.
+										var assign = new System.Tuple<int, TDeviceNodeData>(int.Parse(node.Attributes["ID"].Value), AChangingList[i].DeviceNodeData);
+										if (!groupingXMLInfo.Contains(assign))
+											groupingXMLInfo.Add(assign);
 										isSuccess = true;
 									}
 								}
@@ -500,7 +503,8 @@ namespace DriverConfig
 				List<System.Tuple<int, TDeviceNodeData>> groupingInfo = new List<System.Tuple<int, TDeviceNodeData>>();
 				List<System.Tuple<XElement, TDeviceNodeData>> groupingXMLInfo = new List<System.Tuple<XElement, TDeviceNodeData>>();
 
-				RecurseSaveTreeToFile(ADevice, 0, maxCount, devicesNode, 0, ref groupingInfo, ref groupingXMLInfo);
+				int groupID = 0;
+				RecurseSaveTreeToFile(ADevice, 0, maxCount, devicesNode, ref groupID, ref groupingInfo, ref groupingXMLInfo);
 				List<System.Tuple<int, int, Boolean>> GUOInfo = new List<System.Tuple<int, int, Boolean>>();
 
 				IBHWOPSGroupInfo instOPSGroupInfo = ADevice.Driver.OPSGroupInfo;

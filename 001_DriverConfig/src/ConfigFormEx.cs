@@ -70,8 +70,9 @@ namespace DriverConfig
                 SendKeys.SendWait("^{c}");
             }
 
-            // Always false, so normal key handling still runs after the substitution.
-            return false;
+            // The key goes on up to the form, which handles Escape, Ctrl+S and Ctrl+Q; normal key
+            // handling still runs after the substitution.
+            return base.ProcessCmdKey(ref AMsg, AKeyData);
         }
 
         private bool FReselecting;
@@ -154,12 +155,13 @@ namespace DriverConfig
                         //				Заполняем характеристики драйвера
                         Add(AItem);
                         // Requires a TemplateVersion attribute on the template root; any exception
-                        // in this loop is swallowed, leaving the list partly filled.
+                        // in this loop is logged, leaving the list partly filled.
                         FMainForm.AddParam(AItem.Params, "Версия шаблона", FFullTemplate.DocumentElement.Attributes["TemplateVersion"].Value, "");
                     }
                 }
-                catch (Exception)
+                catch (Exception ex)
                 {
+                    BastionCommonConst.TLogCommonFunc.ErrorMes("Ошибка загрузки устройств драйвера " + DrvID + ": " + ex.Message);
                 }
             }
         }

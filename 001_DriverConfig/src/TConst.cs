@@ -277,9 +277,7 @@ namespace DriverConfig
                     // Substring throws and the catch logs and returns the partly substituted
                     // string.
                     t = e.IndexOf("]", startIndex + 1, System.StringComparison.Ordinal) + 1;
-                    // Upper-casing lets a lower-case letter after "%" pick the same ancestor level
-                    // as an upper-case one.
-                    string s = e.Substring(l, t - l).ToUpper();         // подстрока с формулой для вычисления
+                    string s = e.Substring(l, t - l);         // подстрока с формулой для вычисления
                     int tS = -1;
                     // поиск параметров внутри (ищем процент, а потом букву предка
 
@@ -291,6 +289,8 @@ namespace DriverConfig
                         if (s.Length > tS + 1 && s[tS + 1].ToString() != " ")
                         {
                             int tE = tS + 2;
+                            // Upper-casing lets a lower-case letter after "%" pick the same
+                            // ancestor level as an upper-case one.
                             string sx = s.Substring(tS, tE - tS).ToUpper();     // вырезали процент и букву
 
                             if (ADeviceNodeData != null)
@@ -305,9 +305,11 @@ namespace DriverConfig
 
                                     // Replaces the whole formula text everywhere in e, so
                                     // identical formulas elsewhere in the string are substituted
-                                    // at the same time; s itself is not updated, so later "%" hits
-                                    // in this formula still refer to the original text.
-                                    e = e.Replace(s, s.Replace(sx, parentAddr.ToString()));
+                                    // at the same time; s follows the substituted text, so the next
+                                    // "%" in this formula is found in e as well.
+                                    string sNew = s.Replace(s.Substring(tS, tE - tS), parentAddr.ToString());
+                                    e = e.Replace(s, sNew);
+                                    s = sNew;
                                 }
                         }
                         else
@@ -358,7 +360,7 @@ namespace DriverConfig
                     startIndex = s.IndexOf("[", startIndex + 1, StringComparison.Ordinal);                // нашли скобочки с калькулируемым параметром
                     // Min guards against a missing "]" (IndexOf gives -1), in which case te
                     // becomes 0 and the same text is searched again from the next position.
-                    int te = Math.Min(s.IndexOf("]", startIndex + 1, StringComparison.Ordinal), s.Length - startIndex + 1) + 1;
+                    int te = Math.Min(s.IndexOf("]", startIndex + 1, StringComparison.Ordinal), s.Length - 1) + 1;
                     string s1 = s.Substring(startIndex, te - startIndex);                // подстрока с формулой для вычисления
                     string s2 = s1.Replace("[", "").Replace("]", "");
 
@@ -385,9 +387,9 @@ namespace DriverConfig
                     }
 
                     s = s.Substring(te, s.Length - te);
-                    // Advance so the next search starts after the current position in the
-                    // shortened string.
-                    startIndex++;
+                    // The shortened string is searched again from its start; without a "]" it was
+                    // not shortened and the search goes on after the current position.
+                    if (te > 0) startIndex = -1;
                 }
             }
             catch (Exception ex)

@@ -124,16 +124,15 @@ namespace DriverConfig
 
                 else if (childXmlNode.Name.ToLower() == "param" &&
                          (childXmlNode.Attributes != null && childXmlNode.Attributes["ID"] != null && childXmlNode.Attributes["ID"].Value == "Name") &&
-                         (childXmlNode.Attributes != null && childXmlNode.Attributes["Type"] != null && childXmlNode.Attributes["Type"].Value == "list"))
+                         (childXmlNode.Attributes != null && childXmlNode.Attributes["Type"] != null && childXmlNode.Attributes["Type"].Value.ToLower() == "list"))
                 {
                     foreach (XmlNode node in childXmlNode.ChildNodes)
                     {
                         if ((node.Attributes != null && node.Attributes["IsDefault"] != null &&
                              node.Attributes["IsDefault"].Value.ToLower() == "true"))
                         {
-                            // The default entry's own node value is used, which is the text value
-                            // of that node, not its Value attribute.
-                            AName = node.Value;
+                            // The default entry's Value attribute is used.
+                            AName = node.Attributes["Value"]?.Value ?? AName;
                             return;
                         }
                     }
@@ -260,7 +259,7 @@ namespace DriverConfig
                     string nodeNameBegin = currentName;
                     int iterNextDeviceSign = -1;
                     // если нашли знак %
-                    while (resultName.IndexOf("%", iterNextDeviceSign + 1, StringComparison.Ordinal) > 0)
+                    while (resultName.IndexOf("%", iterNextDeviceSign + 1, StringComparison.Ordinal) >= 0)
                     {
                         iterNextDeviceSign = resultName.IndexOf("%", iterNextDeviceSign + 1, StringComparison.Ordinal);
                         int spaceIter;
@@ -271,6 +270,8 @@ namespace DriverConfig
                         if (spaceIter == -1)
                             spaceIter = resultName.Length;
                         string curNameSubDev = resultName.Substring(iterNextDeviceSign, spaceIter - iterNextDeviceSign).ToUpper();
+                        // A "%" with no letter after it is left as it is.
+                        if (curNameSubDev.Length < 2) continue;
 
                         // The letter after "%" picks how many levels up to look: "%A" is index 0,
                         // "%B" index 1, and so on; a letter outside A-Z gives -1.
@@ -370,8 +371,10 @@ namespace DriverConfig
                 LoadXMLParams(AXMLNode);
                 LoadGroups();
             }
-            catch
-            {}
+            catch (Exception ex)
+            {
+                TLogCommonFunc.ErrorMes("Ошибка загрузки устройства " + Name + ": " + ex.Message);
+            }
         }
 
         private XmlNode GetTemplateFromDBNode(IBSubDevice ABSubDevice, XmlNode AXMLNode)
@@ -582,15 +585,13 @@ namespace DriverConfig
                     if (strValue != "")
                         Params.Add(new TParam("Name", strValue, "Название"));
                 }
-                // The devTypeCheck flag guards reading "Address", and addressCheck guards
-                // "DevType".
-                if (devTypeCheck == false)
+                if (addressCheck == false)
                 {
                     string strValue = (BSubDevice.SpecificParams as IBSpecificParams).ReadStr("Address");
                     if (strValue != "")
                         Params.Add(new TParam("Address", strValue, "Адрес"));
                 }
-                if (addressCheck == false)
+                if (devTypeCheck == false)
                 {
                     string strValue = (BSubDevice.SpecificParams as IBSpecificParams).ReadStr("DevType");
                     if (strValue != "")

@@ -74,11 +74,13 @@ namespace DriverConfig
 
             private void ShowDialogFunc(object AValue)
             {
-                FolderBrowserDialog OpenDirDia = new FolderBrowserDialog() { SelectedPath = (((object[])AValue)[0]) as string };
-                // SelectedPath is reported even if the dialog was cancelled, so a cancel returns
-                // the starting folder.
-                OpenDirDia.ShowDialog();
-                (((object[])AValue)[1] as Action<string>)(OpenDirDia.SelectedPath);
+                using (FolderBrowserDialog OpenDirDia = new FolderBrowserDialog() { SelectedPath = (((object[])AValue)[0]) as string })
+                {
+                    // SelectedPath is reported even if the dialog was cancelled, so a cancel returns
+                    // the starting folder.
+                    OpenDirDia.ShowDialog();
+                    (((object[])AValue)[1] as Action<string>)(OpenDirDia.SelectedPath);
+                }
             }
 
         }

@@ -32,10 +32,11 @@ namespace DriverConfig
                         // it never stays set after a failed CreateTree or a closed dialog.
                         ACore.AppEnviron.HaveModalForm = true;
 
-                        ConfigForm cf = new ConfigForm(ANewConfig);
-
-                        cf.CreateTree(ACore, ADrvID);
-                        cf.ShowDialog();
+                        using (ConfigForm cf = new ConfigForm(ANewConfig))
+                        {
+                            cf.CreateTree(ACore, ADrvID);
+                            cf.ShowDialog();
+                        }
                         // True means only that the dialog was shown and closed, not that any
                         // change was saved.
                         result = true;
@@ -77,10 +78,11 @@ namespace DriverConfig
                         // Same modal-flag rule as the single-config overload.
                         ACore.AppEnviron.HaveModalForm = true;
 
-                        ConfigForm cf = new ConfigForm(AAllDriversConfig);
-
-                        cf.CreateTree(ACore, ADrvID);
-                        cf.ShowDialog();
+                        using (ConfigForm cf = new ConfigForm(AAllDriversConfig))
+                        {
+                            cf.CreateTree(ACore, ADrvID);
+                            cf.ShowDialog();
+                        }
                         result = true;
                     }
                     finally

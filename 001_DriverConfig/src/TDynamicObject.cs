@@ -82,9 +82,8 @@ namespace DriverConfig
                     DevListAttr.ValueList = (AValue as IEnumerable<TDeviceNodeData>).ToList();
                 DevListAttr.DefaultIndex = ASelectedListIndex;
                 Attrs.Add(DevListAttr);
-                // Throws when the device list is empty, because ValueList[0] is read
-                // unconditionally.
-                Attrs.Add(new DefaultValueAttribute(DevListAttr.ValueList[0].Name));
+                if (DevListAttr.ValueList.Count > 0)
+                    Attrs.Add(new DefaultValueAttribute(DevListAttr.ValueList[0].Name));
             }
             else if (AIsPass)
                 Attrs.Add(new TypeConverterAttribute(typeof(TPassConverter)));
@@ -214,14 +213,12 @@ namespace DriverConfig
             // the ones in GenericPropertyValueUIHandler.
             if (AItem.ToolTip == "Неверное значение")
             {
-                // Form.ActiveForm can be null if no form of the application is active, and then
-                // reading .Text throws.
-                if (MessageBox.Show(AItem.ToolTip + "." + Environment.NewLine + "Вернуть значение по умолчанию?", Form.ActiveForm.Text,
+                if (MessageBox.Show(AItem.ToolTip + "." + Environment.NewLine + "Вернуть значение по умолчанию?", FConfigForm.Text,
                         MessageBoxButtons.YesNo, MessageBoxIcon.Question, MessageBoxDefaultButton.Button1) == DialogResult.Yes)
                     FConfigForm.SetOldValueParam();
             }
             else
-                MessageBox.Show(AItem.ToolTip + "." + Environment.NewLine + "Не оставляйте незаполненным!", Form.ActiveForm.Text,
+                MessageBox.Show(AItem.ToolTip + "." + Environment.NewLine + "Не оставляйте незаполненным!", FConfigForm.Text,
                     MessageBoxButtons.OK, MessageBoxIcon.Exclamation);
         }
 

@@ -72,12 +72,14 @@ namespace DriverConfig
 
             private void ShowDialogFunc(object AValue)
             {
-                var OpenFileDia = new OpenFileDialog();
-                OpenFileDia.FileName = (((object[])AValue)[0]) as string;
-                // The result is passed back whether or not the user cancelled, so the returned
-                // path is whatever FileName holds after the dialog closes.
-                OpenFileDia.ShowDialog();
-                (((object[])AValue)[1] as Action<string>)(OpenFileDia.FileName);
+                using (var OpenFileDia = new OpenFileDialog())
+                {
+                    OpenFileDia.FileName = (((object[])AValue)[0]) as string;
+                    // The result is passed back whether or not the user cancelled, so the returned
+                    // path is whatever FileName holds after the dialog closes.
+                    OpenFileDia.ShowDialog();
+                    (((object[])AValue)[1] as Action<string>)(OpenFileDia.FileName);
+                }
             }
 
         }

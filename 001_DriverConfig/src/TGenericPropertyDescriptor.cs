@@ -96,15 +96,15 @@ namespace DriverConfig
 
             //Есть ли разница между значением по умолчанию и текущим значением
             if (FValue is List<string>)
-                return ((TListTypeConverter) Converter).SelectedValue == DValue;
+                return ((TListTypeConverter) Converter).SelectedValue != DValue;
 
-            // This returns true when the selection equals the default, meaning the bold "modified"
-            // display is shown for default values.
+            // True when the selection differs from the default, so the bold "modified" display is
+            // shown for changed values.
             if (FValue is List<TDeviceNodeData>)
-                return ((TDevListTypeConverter)Converter).SelectedValue == DValue;
+                return ((TDevListTypeConverter)Converter).SelectedValue != DValue;
 
             //Обычное свойство
-            return DValue != "" && FValue.ToString().ToLower() == DValue;
+            return DValue != "" && FValue?.ToString().ToLower() != DValue.ToLower();
 
         }
 

@@ -307,8 +307,9 @@ namespace DriverConfig
                     Export = await FMainForm.SaveTreeToFile((TDeviceNodeData)FMainForm.TreeView.SelectedNode.Tag, FCallbackObject, FCancelTokenSource.Token);
                     Result = Export != null;
                 }
-                catch
+                catch (Exception ex)
                 {
+                    TLogCommonFunc.ErrorMes("Ошибка при выгрузке в файл: " + ex.Message);
                 }
                 if (Result)
                 {
@@ -322,10 +323,15 @@ namespace DriverConfig
                     {
                         Result = await FMainForm.GetGroupsForSaveToFile(Export, FCallbackObject, FCancelTokenSource.Token);
                     }
-                    catch
+                    catch (Exception ex)
                     {
+                        TLogCommonFunc.ErrorMes("Ошибка при выгрузке в файл: " + ex.Message);
                     }
                 }
+                // A failure while the tree or the groupings were built has been logged; the user
+                // is told that nothing was written.
+                if (!Result && !FCancelTokenSource.IsCancellationRequested)
+                    MessageBox.Show("Ошибка формирования данных для выгрузки в файл", Text, MessageBoxButtons.OK, MessageBoxIcon.Error);
 
                 if (Result)
                 {
@@ -350,9 +356,10 @@ namespace DriverConfig
                             if (FuncType == null) throw new Exception("Ошибка загрузки DLL: не получен тип");
                             IExtConfig Obj = (IExtConfig)Activator.CreateInstance(FuncType);
                             if (Obj == null) throw new Exception("Ошибка загрузки DLL: не создан инстанс");
-                            Tuple<Boolean, String> ResultFromDLL = await Obj.ConfigExport(Export.XMLTree.Value, FCallbackObject, FCancelTokenSource.Token);
+                            Tuple<Boolean, String> ResultFromDLL = await Obj.ConfigExport(Export.XMLTree.ToString(), FCallbackObject, FCancelTokenSource.Token);
                             if (ResultFromDLL == null) throw new Exception("ConfigExport во внешней DLL вернул null");
-                            Result = true;
+                            // If the user aborted meanwhile, nothing is saved.
+                            Result = !FCancelTokenSource.IsCancellationRequested;
                             if (!FCancelTokenSource.IsCancellationRequested)
                             {
                                 if (!ResultFromDLL.Item1)
@@ -361,10 +368,13 @@ namespace DriverConfig
                                     if (ResultFromDLL.Item2 != "") ErrorMsg = ResultFromDLL.Item2;
                                     MessageBox.Show(@"Ошибка обработки файла конфигурации." + Environment.NewLine + ErrorMsg, Text, MessageBoxButtons.OK, MessageBoxIcon.Error);
                                     Result = false;
+                                    FCanClose = true;
+                                    DialogResult = DialogResult.OK;
                                     return;
                                 }
                             }
-                            ParsedTree = Export.XMLTree.ToString();
+                            // The library's converted text is what goes to the file.
+                            ParsedTree = ResultFromDLL.Item2;
                         }
                         catch (Exception ex)
                         {
@@ -423,8 +433,6 @@ namespace DriverConfig
                     TDeviceNodeData Device = (TDeviceNodeData)TreeNode.Tag;
                     if (KeyValue.Key == Device?.BSubDevice?.SDN)
                     {
-                        IsGood = true;
-
                         try
                         {
                             List<TAddOrChangeItem> ChangingList = new List<TAddOrChangeItem>();

@@ -94,7 +94,8 @@ namespace DriverConfig
                     var ioCollection = new ArrayList();
                     // The ArrayList is passed to the handlers, and they add PropertyValueUIItem
                     // entries to it. Any other element type makes the ToArray conversion throw.
-                    FValueUIHandler(AContext, APropDesc, ioCollection);
+                    // Read again under the lock: the last handler may have gone since the check.
+                    FValueUIHandler?.Invoke(AContext, APropDesc, ioCollection);
                     return (PropertyValueUIItem[])ioCollection.ToArray(typeof(PropertyValueUIItem));
                 }
             }

@@ -2,13 +2,30 @@ using System;
 using System.ComponentModel;
 using System.IO;
 using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
 using System.Windows.Forms;
+using System.Xml.Linq;
 using Bastion.Core;
 using DriverConfig;
 using Xunit;
 
 namespace Zarya.Tests
 {
+    /// <summary>
+    /// The configurator's extension library that 900.xml names for its devices: the export puts
+    /// the tree under "Converted", or refuses while Refuse is set.
+    /// </summary>
+    public class TExportLibrary : IExtConfig
+    {
+        public static bool Refuse;
+
+        public Task<Tuple<bool, string>> ConfigImport(string AData, IExtConfigAsyncCallback ACallback, CancellationToken ACancel) => throw new NotSupportedException();
+
+        public Task<Tuple<bool, string>> ConfigExport(string AData, IExtConfigAsyncCallback ACallback, CancellationToken ACancel) =>
+            Task.FromResult(Refuse ? Tuple.Create(false, "Нет связи") : Tuple.Create(true, new XElement("Converted", XElement.Parse(AData).Elements()).ToString()));
+    }
+
     /// <summary>
     /// The operator's work in the configurator, opened by TDriverConfig.Show on the stand-in
     /// host's database for driver 258 with the driver's template.
@@ -86,6 +103,10 @@ namespace Zarya.Tests
                 TUi.Select(f, Controller + "\\Светильники");
                 TUi.Tool(f, "AddNodesButton").PerformClick();
                 Assert.Equal(new[] { "Светильник 1", "Светильник 2", "Светильник 3", "Светильник 4" }, f.TreeView.SelectedNode.Nodes.Cast<TreeNode>().Select(n => n.Text));
+                // A name may begin with the address, or hold a "%" of its own.
+                var LLamp = (TDeviceNodeData)f.TreeView.SelectedNode.Nodes[1].Tag;
+                Assert.Equal("2-й светильник", LLamp.GetDefaultName("%A-й светильник"));
+                Assert.Equal("Светильник 100%", LLamp.GetDefaultName("Светильник 100%"));
                 TUi.Tool(f, "SaveAllButton").PerformClick();
                 Assert.False(TUi.Tool(f, "SaveAllButton").Enabled);
             }, d => Add(d, 3));
@@ -152,19 +173,37 @@ namespace Zarya.Tests
         static void Edit(ConfigForm AForm, string ADisplayName, string AText)
         {
             var LGrid = TUi.Find<PropertyGrid>(AForm, "PropertyGrid");
-            GridItem Row()
-            {
-                GridItem LRoot = LGrid.SelectedGridItem;
-                while (LRoot.Parent != null) LRoot = LRoot.Parent;
-                return LRoot.GridItems.Cast<GridItem>().SelectMany(g => g.GridItems.Cast<GridItem>()).First(g => g.Label == ADisplayName);
-            }
-            LGrid.SelectedGridItem = Row();
+            LGrid.SelectedGridItem = Row(AForm, ADisplayName);
             // The form refreshes the grid on every change of row; the row stays selected.
             GridItem LItem = LGrid.SelectedGridItem;
             Assert.Equal(ADisplayName, LItem.Label);
             object LOld = LItem.Value;
             LItem.PropertyDescriptor.SetValue(LGrid.SelectedObject, LItem.PropertyDescriptor.Converter.ConvertFromString(AText));
             TUi.Call(AForm, "PropertyGrid_PropertyValueChanged", LGrid, new PropertyValueChangedEventArgs(LItem, LOld));
+        }
+
+        /// <summary>
+        /// The grid row ADisplayName of the selected device.
+        /// </summary>
+        static GridItem Row(ConfigForm AForm, string ADisplayName)
+        {
+            GridItem LRoot = TUi.Find<PropertyGrid>(AForm, "PropertyGrid").SelectedGridItem;
+            while (LRoot.Parent != null) LRoot = LRoot.Parent;
+            return LRoot.GridItems.Cast<GridItem>().SelectMany(g => g.GridItems.Cast<GridItem>()).First(g => g.Label == ADisplayName);
+        }
+
+        /// <summary>
+        /// Whether the grid shows the row ADisplayName as changed from its default.
+        /// </summary>
+        static bool Modified(ConfigForm AForm, string ADisplayName) => Row(AForm, ADisplayName).PropertyDescriptor.ShouldSerializeValue(TUi.Find<PropertyGrid>(AForm, "PropertyGrid").SelectedObject);
+
+        /// <summary>
+        /// Presses AKey in the grid, where the focus is while a row is edited.
+        /// </summary>
+        static void Press(ConfigForm AForm, Keys AKey)
+        {
+            var LGrid = TUi.Find<PropertyGrid>(AForm, "PropertyGrid");
+            TUi.Call<Control>(LGrid, "ProcessCmdKey", Message.Create(LGrid.Handle, 0x100, (IntPtr)AKey, IntPtr.Zero), AKey);
         }
 
         [Fact]
@@ -177,9 +216,12 @@ namespace Zarya.Tests
                 TUi.Select(f, "Заря\\Сервер интеграции");
                 var LGrid = TUi.Find<PropertyGrid>(f, "PropertyGrid");
                 LGuidReadOnly = TypeDescriptor.GetProperties(LGrid.SelectedObject).Cast<PropertyDescriptor>().Single(p => p.DisplayName == "GUID конфигурации").IsReadOnly;
+                Assert.False(Modified(f, "Порт HTTP"));
                 Edit(f, "Порт HTTP", "9090");
                 Edit(f, "Пароль", "secret");
                 Edit(f, "IP-адрес", "127.0.0.2");
+                Assert.True(Modified(f, "Порт HTTP"));
+                Assert.False(Modified(f, "Порт TCP"));
                 TUi.Tool(f, "SaveAllButton").PerformClick();
             });
             Assert.True(LGuidReadOnly);
@@ -287,6 +329,9 @@ namespace Zarya.Tests
                 Assert.Equal("TDirPathEditor", Editor("Папка").GetType().Name);
                 Assert.Equal("TCalcConverter", LProperties["Код"].Converter.GetType().Name);
                 Assert.Equal("TDefaultNameEditor", Editor("Название").GetType().Name);
+                // The formula: its own address, the parent's and the grandparent's (in lower case), after text.
+                GridItem LCode = Row(f, "Код");
+                Assert.Equal("Код устройства 2/1", LCode.PropertyDescriptor.Converter.ConvertToString((ITypeDescriptorContext)LCode, LCode.Value));
                 LScript = Path.GetTempFileName();
                 TUi.FileDialog(LScript);
                 Edit(f, "Сценарий", (string)Editor("Сценарий").EditValue(null, null, ""));
@@ -294,20 +339,29 @@ namespace Zarya.Tests
                 LFolder = (string)Editor("Папка").EditValue(null, null, Path.GetTempPath());
                 Edit(f, "Папка", LFolder);
                 Assert.True(f.TreeView.Enabled);
+                Assert.False(Modified(f, "Режим"));
                 Edit(f, "Режим", "День");
+                Assert.True(Modified(f, "Режим"));
                 Edit(f, "Уровень", "20");
                 Assert.False(f.TreeView.Enabled);
-                TUi.Call(f, "ProcessCmdKey", Message.Create(f.Handle, 0x100, (IntPtr)27, IntPtr.Zero), Keys.Escape);
+                Press(f, Keys.Escape);
                 Assert.True(f.TreeView.Enabled);
                 Assert.Equal("1,5", LProperties["Уровень"].GetValue(LGrid.SelectedObject));
                 Edit(f, "Уровень", "2,5");
                 TUi.Select(f, "Типы");
                 var LClasses = ((ToolStripMenuItem)typeof(ConfigForm).GetField("AddMenuItem", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(f)).DropDownItems;
-                Assert.Equal(new[] { "Устройство", "Выход" }, LClasses.Cast<ToolStripItem>().Select(i => i.Text));
+                Assert.Equal(new[] { "Устройство", "Выход", "Вход тревоги" }, LClasses.Cast<ToolStripItem>().Select(i => i.Text));
                 Assert.False(LClasses[0].Enabled);
                 TUi.Call(LClasses[1], "OnClick", EventArgs.Empty);
                 // The power is shown for a lamp only.
                 TUi.Select(f, "Типы\\Выход 3");
+                // Of the types that may still be added here, its own is the one chosen.
+                var LTypes = Row(f, "Тип устройства").PropertyDescriptor.Attributes.OfType<TValueListAttribute>().Single();
+                Assert.Equal(new[] { "Выход", "Тревожный вход" }, LTypes.ValueList);
+                Assert.Equal(0, LTypes.DefaultIndex);
+                // An address that is not a number is refused, as a bad value is.
+                Edit(f, "Адрес", "три");
+                Assert.Equal(3, ((TDeviceNodeData)f.TreeView.SelectedNode.Tag).Addr);
                 Assert.Contains(TypeDescriptor.GetProperties(LGrid.SelectedObject).Cast<PropertyDescriptor>(), p => p.DisplayName == "Мощность");
                 Edit(f, "Вид", "Реле");
                 Assert.DoesNotContain(TypeDescriptor.GetProperties(LGrid.SelectedObject).Cast<PropertyDescriptor>(), p => p.DisplayName == "Мощность");
@@ -316,21 +370,46 @@ namespace Zarya.Tests
                 Assert.True(TUi.Tool(f, "SaveAllButton").Enabled);
                 TUi.Tool(f, "SaveAllButton").PerformClick();
                 Assert.False(TUi.Tool(f, "SaveAllButton").Enabled);
+                // The device that a reference points at is deleted: the reference is cleared.
+                TUi.Select(f, "Типы\\Устройство 2");
+                TUi.Tool(f, "DelNodesButton").PerformClick();
+                TUi.Tool(f, "SaveAllButton").PerformClick();
             }, d =>
             {
                 if (!(d is MultipleAddForm)) return false;
                 Assert.Equal(3, d.Controls.OfType<NumericUpDown>().Single().Maximum);
                 return Add(d, 2);
-            }, 900, DialogResult.No, DialogResult.Yes);
+            }, 900, DialogResult.No, DialogResult.Yes, DialogResult.Yes);
             }
             finally
             {
                 System.Threading.Thread.CurrentThread.CurrentCulture = LCulture;
             }
-            Assert.Equal(new[] { "Конфигуратор драйвера \"Типы\"", "Конфигуратор драйвера \"Типы\"" }, LCaptions);
-            Assert.Equal(new[] { "Устройство 1", "Устройство 2", "Выход 3", "Выход 4" }, Names(LCore, 1));
+            Assert.Equal(Enumerable.Repeat("Конфигуратор драйвера \"Типы\"", 3), LCaptions);
+            Assert.Equal(new[] { "Устройство 1", "Выход 3", "Выход 4" }, Names(LCore, 1));
             var LParams = ((TSubDevice)LCore.Devices.GetSubDeviceBySdn(2)).Params;
-            Assert.Equal(new[] { "День", "2,5", LScript, Path.GetTempPath().TrimEnd('/') }, new[] { LParams.ReadStr("Mode"), LParams.ReadStr("Level"), LParams.ReadStr("Script"), LParams.ReadStr("Folder").TrimEnd('/') });
+            Assert.Equal(new[] { "День", "2,5", LScript, Path.GetTempPath().TrimEnd('/'), "0" }, new[] { LParams.ReadStr("Mode"), LParams.ReadStr("Level"), LParams.ReadStr("Script"), LParams.ReadStr("Folder").TrimEnd('/'), LParams.ReadStr("Partner") });
+        }
+
+        [Fact]
+        public void Export_ThroughTheTemplatesLibrary_WritesWhatItGives_ARefusalEndsTheExport()
+        {
+            var LCore = TUi.NewCore("Types.xml");
+            string LFile = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".xml");
+            var LCaptions = TUi.InConfigurator(LCore, f =>
+            {
+                TUi.Select(f, "Типы\\Устройство 1");
+                TUi.FileDialog(LFile);
+                TUi.Click(TUi.Find<Button>(f, "ExportButton"));
+                TExportLibrary.Refuse = true;
+                TUi.FileDialog(LFile + ".2");
+                TUi.Click(TUi.Find<Button>(f, "ExportButton"));
+            }, null, 900);
+            TExportLibrary.Refuse = false;
+            Assert.Equal("Converted", XElement.Load(LFile).Name.LocalName);
+            Assert.Contains(XElement.Load(LFile).Element("Params").Elements(), p => (string)p.Attribute("ID") == "Partner");
+            Assert.False(File.Exists(LFile + ".2"));
+            Assert.Equal(new[] { "Конфигуратор драйвера \"Типы\"", "Экспорт данных в файл" }, LCaptions);
         }
 
         [Fact]
@@ -343,6 +422,11 @@ namespace Zarya.Tests
             var LGUO = (THWOPSGroupInfo)LFrom.GetDriverInstHWGroupInfo(1);
             LGUO.Add(0, false);
             LGUO.Add(3, true).DeviceInfoList.Add(LFrom.Devices.GetSubDeviceBySdn(14), true);
+            var LSecondGroup = (TSubDevice)LFrom.Devices.GetSubDeviceBySdn(15).AddChild(13, true);
+            LSecondGroup.Name = "Группа светильников 2";
+            LSecondGroup.Address = 2;
+            foreach (var LGroup in new[] { LFrom.Devices.GetSubDeviceBySdn(16), LSecondGroup })
+                LGroup.AddGroupChild(1, LFrom.Devices.GetSubDeviceBySdn(14));
             var LCaptions = TUi.InConfigurator(LFrom, f =>
             {
                 TUi.Select(f, Server);
@@ -351,6 +435,8 @@ namespace Zarya.Tests
             });
             Assert.Single(LCaptions);
             Assert.Contains("GUOAddr=\"3\"", File.ReadAllText(LFile));
+            // Each lamp group has an ID of its own.
+            Assert.Equal(2, XElement.Load(LFile).Descendants("Group").Select(g => (string)g.Attribute("ID")).Distinct().Count());
 
             var LTo = TUi.NewCore();
             string[] LDeleting = null;

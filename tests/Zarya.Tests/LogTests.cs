@@ -56,16 +56,42 @@ namespace Zarya.Tests
         }
 
         [Fact]
-        public void TLogCommonFunc_WritesALine_AndRotatesALogPastTheLimit()
+        public void Logs_FileThatCannotBeWritten_IsReportedAndLoggingGoesOn()
         {
-            string LBase = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
-            string LLog = LBase + " (127.0.0.1).log";
-            using (var LFile = new FileStream(LLog, FileMode.Create)) LFile.SetLength(20 * 1048576 + 1);
-            TLogCommonFunc.WriteLog("Связь восстановлена", LBase, "127.0.0.1", "Заря");
-            Assert.Equal(20 * 1048576 + 1, new FileInfo(LBase + " (127.0.0.1)_00000001.log").Length);
-            Assert.EndsWith(": Заря: Связь восстановлена", File.ReadAllText(LLog).TrimEnd());
-            File.Delete(LLog);
-            File.Delete(LBase + " (127.0.0.1)_00000001.log");
+            string LBlocked = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "LorroTia.log");
+            Directory.CreateDirectory(LBlocked);
+            try
+            {
+                WithSettings("[LorroTia]\nConsole=False\nFile=True\nDebug=False\nChanges=False\nLogNo=0\n", () =>
+                {
+                    Assert.True(Logs.File);
+                    Logs.ErrorEvent("Нет связи с сервером");
+                });
+            }
+            finally
+            {
+                typeof(Logs).GetField("fFile", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, false);
+                Directory.Delete(LBlocked);
+            }
+        }
+
+        [Fact]
+        public void TLogCommonFunc_WritesALine_AndRotatesALogPastTheLimit_PastTheArchivesThatRemain()
+        {
+            // The driver's copy and the configurator's.
+            foreach (Type LType in new[] { typeof(TLogCommonFunc), Type.GetType("BastionCommonConst.TLogCommonFunc, DriverConfig") })
+            {
+                string LBase = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
+                string LLog = LBase + " (127.0.0.1).log";
+                using (var LFile = new FileStream(LLog, FileMode.Create)) LFile.SetLength(20 * 1048576 + 1);
+                // The first archive has been deleted, the second is still there.
+                File.WriteAllText(LBase + " (127.0.0.1)_00000002.log", "");
+                LType.GetMethod("WriteLog").Invoke(null, new object[] { "Связь восстановлена", LBase, "127.0.0.1", "Заря" });
+                Assert.Equal(20 * 1048576 + 1, new FileInfo(LBase + " (127.0.0.1)_00000003.log").Length);
+                Assert.EndsWith(": Заря: Связь восстановлена", File.ReadAllText(LLog).TrimEnd());
+                foreach (string LFile in Directory.GetFiles(Path.GetTempPath(), Path.GetFileName(LBase) + "*"))
+                    File.Delete(LFile);
+            }
         }
     }
 }

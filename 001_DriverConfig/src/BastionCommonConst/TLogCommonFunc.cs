@@ -36,9 +36,15 @@ namespace BastionCommonConst
                             // Counts every file in the log's folder and its subfolders whose name
                             // starts with the log's base name, including the live log itself. This
                             // count becomes the suffix number, e.g. with three matches the log
-                            // becomes "name_00000003.log".
+                            // becomes "name_00000003.log"; a number whose archive is still there is
+                            // passed over.
                             var fileList = Directory.GetFiles(fileDir, Path.GetFileNameWithoutExtension(AFilename) + "*", SearchOption.AllDirectories);
-                            File.Move(AFilename, Path.GetDirectoryName(AFilename) + Path.DirectorySeparatorChar + Path.GetFileNameWithoutExtension(AFilename) + ( "_" + String.Format("{0:00000000}", fileList.Length) + Path.GetExtension(AFilename) ) );
+                            var fileNo = fileList.Length;
+                            string archive;
+                            do
+                                archive = Path.GetDirectoryName(AFilename) + Path.DirectorySeparatorChar + Path.GetFileNameWithoutExtension(AFilename) + ( "_" + String.Format("{0:00000000}", fileNo++) + Path.GetExtension(AFilename) );
+                            while (File.Exists(archive));
+                            File.Move(AFilename, archive);
                         }
                     }
                 }
