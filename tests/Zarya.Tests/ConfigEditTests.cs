@@ -197,15 +197,6 @@ namespace Zarya.Tests
         /// </summary>
         static bool Modified(ConfigForm AForm, string ADisplayName) => Row(AForm, ADisplayName).PropertyDescriptor.ShouldSerializeValue(TUi.Find<PropertyGrid>(AForm, "PropertyGrid").SelectedObject);
 
-        /// <summary>
-        /// Presses AKey in the grid, where the focus is while a row is edited.
-        /// </summary>
-        static void Press(ConfigForm AForm, Keys AKey)
-        {
-            var LGrid = TUi.Find<PropertyGrid>(AForm, "PropertyGrid");
-            TUi.Call<Control>(LGrid, "ProcessCmdKey", Message.Create(LGrid.Handle, 0x100, (IntPtr)AKey, IntPtr.Zero), AKey);
-        }
-
         [Fact]
         public void Edit_ServerParameters_StringIntPassword_ReadOnlyStays()
         {
@@ -344,7 +335,8 @@ namespace Zarya.Tests
                 Assert.True(Modified(f, "Режим"));
                 Edit(f, "Уровень", "20");
                 Assert.False(f.TreeView.Enabled);
-                Press(f, Keys.Escape);
+                // Escape is pressed in the grid, where the focus is while the row is locked.
+                TUi.Call<Control>(LGrid, "ProcessCmdKey", Message.Create(LGrid.Handle, 0x100, (IntPtr)27, IntPtr.Zero), Keys.Escape);
                 Assert.True(f.TreeView.Enabled);
                 Assert.Equal("1,5", LProperties["Уровень"].GetValue(LGrid.SelectedObject));
                 Edit(f, "Уровень", "2,5");
@@ -406,8 +398,9 @@ namespace Zarya.Tests
                 TUi.Click(TUi.Find<Button>(f, "ExportButton"));
             }, null, 900);
             TExportLibrary.Refuse = false;
-            Assert.Equal("Converted", XElement.Load(LFile).Name.LocalName);
-            Assert.Contains(XElement.Load(LFile).Element("Params").Elements(), p => (string)p.Attribute("ID") == "Partner");
+            XElement LWritten = XElement.Load(LFile);
+            Assert.Equal("Converted", LWritten.Name.LocalName);
+            Assert.Contains(LWritten.Element("Params").Elements(), p => (string)p.Attribute("ID") == "Partner");
             Assert.False(File.Exists(LFile + ".2"));
             Assert.Equal(new[] { "Конфигуратор драйвера \"Типы\"", "Экспорт данных в файл" }, LCaptions);
         }
