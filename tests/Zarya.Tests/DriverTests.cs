@@ -24,9 +24,9 @@ namespace Zarya.Tests
             return new TBastionHost(LPath, typeof(ZaryaInfo).Assembly);
         }
 
-        public static QuaviRenocol Protocol(IBCustomDevice AInstance)
+        public static QuaviRenProtocol Protocol(IBCustomDevice AInstance)
         {
-            return (QuaviRenocol)typeof(TZaryaInt).GetField("fProtDrv", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(AInstance);
+            return (QuaviRenProtocol)typeof(TZaryaInt).GetField("fProtDrv", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(AInstance);
         }
 
         [Fact]
@@ -107,7 +107,7 @@ namespace Zarya.Tests
             LHost.Execute("reload");
             var LProtocol = Protocol(LHost.Instances[0]);
             Assert.Equal(8080, LProtocol.ConnectionData.HostHttpPort);
-            Assert.Equal(Guid.Empty, typeof(QuaviRenocol).GetField("_configGuidInDb", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(LProtocol));
+            Assert.Equal(Guid.Empty, typeof(QuaviRenProtocol).GetField("_configGuidInDb", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(LProtocol));
 
             var LOrphan = (IBCustomDevice)LHost.HostClass.CreateInst(7, 0);
             LHost.HostClass.ReloadConfig(7);

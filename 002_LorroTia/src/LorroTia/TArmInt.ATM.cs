@@ -14,7 +14,7 @@ namespace LorroTia
 	ComDefaultInterface(typeof(IZaryaInt))]
 	public partial class TZaryaInt : BaseDrvInst, IZaryaInt, QuaviRen.IZaryaEvents
 	{
-		private QuaviRen.QuaviRenocol fProtDrv;
+		private QuaviRen.QuaviRenProtocol fProtDrv;
 		/// <summary>
 		/// One signal per instance; setting it cancels this instance's DelayedRestore that is still
 		/// waiting.
@@ -33,7 +33,7 @@ namespace LorroTia
 		{
 			DriverName = "Драйвер УСОО 'Заря'";
 			RibbonName = "Драйвер УСОО 'Заря'";
-			fProtDrv = new QuaviRen.QuaviRenocol(this);
+			fProtDrv = new QuaviRen.QuaviRenProtocol(this);
 		}
 
 		public override String GetActionListName()
@@ -270,7 +270,7 @@ namespace LorroTia
 			try
 			{
                 QuaviRen.ZaryaDevice dev = fProtDrv.DeviceList.FirstOrDefault(c => c.Sdn == ADevice);
-				res = fProtDrv.ExucuteControlCommand(dev, AActionCode);
+				res = fProtDrv.ExecuteControlCommand(dev, AActionCode);
 			}
 			catch (Exception)
 			{

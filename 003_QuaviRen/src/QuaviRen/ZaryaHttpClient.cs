@@ -140,14 +140,14 @@ namespace QuaviRen
                     argument = $"address={aControllerDevice.Address}&commandtype=STKLSCC&commandDriver1=18&commandbreed=11&commanderror=0&commandparameter1=0&commandparameter2={parameter2}&commandparameter3=0";
                     break;
                 case CtrlCommands.ChangeAllLanternsState:
-                    int parametr = 0;
+                    int parameter1 = 0;
                     if (aLanternStateToSet == 0)
-                        parametr = 17;
+                        parameter1 = 17;
                     else if (aLanternStateToSet == 255)
-                        parametr = 16;
+                        parameter1 = 16;
                     else
-                        parametr = aLanternStateToSet;
-                    argument = $"address={aControllerDevice.Address}&commandtype=STKLSCC&commandDriver1=19&commandbreed=11&commanderror=0&commandparameter1={parametr}&commandparameter2=0&commandparameter3=0";
+                        parameter1 = aLanternStateToSet;
+                    argument = $"address={aControllerDevice.Address}&commandtype=STKLSCC&commandDriver1=19&commandbreed=11&commanderror=0&commandparameter1={parameter1}&commandparameter2=0&commandparameter3=0";
                     break;
                 case CtrlCommands.ChangeDevState:
                     argument = $"address={aControllerDevice.Address}&commandtype=STKLSCC&commandDriver1=20&commandbreed=11&commanderror=0&commandparameter1=0&commandparameter2=0&commandparameter3=0";

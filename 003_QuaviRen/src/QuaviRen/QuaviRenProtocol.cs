@@ -114,7 +114,7 @@ namespace QuaviRen
         public int Item_type;
     }
 
-    public class QuaviRenocol : IDisposable
+    public class QuaviRenProtocol : IDisposable
     {
         private IZaryaEvents FEvents;
         private ZaryaHttpClient _httpControlAgent;
@@ -126,7 +126,7 @@ namespace QuaviRen
 
         public TConnectionData ConnectionData { get; set; }
 
-        public QuaviRenocol(IZaryaEvents AEvents)
+        public QuaviRenProtocol(IZaryaEvents AEvents)
         {
             FEvents = AEvents;
             DeviceList = new List<ZaryaDevice>();
@@ -162,7 +162,7 @@ namespace QuaviRen
             _configGuidInDb = newGuid;
         }
 
-        public bool ExucuteControlCommand(ZaryaDevice device, int aAction)
+        public bool ExecuteControlCommand(ZaryaDevice device, int aAction)
         {
             if (_httpControlAgent != null)
             {
@@ -239,7 +239,7 @@ namespace QuaviRen
                     var kls = DeviceList.Where(c => c.ParentSdn == dev.ParentSdn).ToList();
                     foreach (var device in kls)
                     {
-                        if (!CheckLightSensorByConyroller(device))
+                        if (!CheckLightSensorByController(device))
                             return false;
                     }
                 }
@@ -260,7 +260,7 @@ namespace QuaviRen
                             {
                                 if (dv.DisableDaylight)
                                 {
-                                    if (!CheckLightSensorByConyroller(dv))
+                                    if (!CheckLightSensorByController(dv))
                                         return false;
                                 }
                             }
@@ -276,14 +276,14 @@ namespace QuaviRen
 
         }
 
-        private bool CheckLightSensorByConyroller(ZaryaDevice device)
+        private bool CheckLightSensorByController(ZaryaDevice device)
         {
-            List<ZaryaDevice> lanters = DeviceList.Where(k => k.ParentSdn == device.Sdn).ToList();
+            List<ZaryaDevice> children = DeviceList.Where(k => k.ParentSdn == device.Sdn).ToList();
             List<ZaryaDevice> lightSensors = DeviceList.Where(k => k.DevType == (int)ZaryaDevTypes.LightSensor).ToList();
 
             foreach (var lightSensor in lightSensors)
             {
-                if (lanters.FirstOrDefault(c => c.Sdn == lightSensor.ParentSdn) == null)
+                if (children.FirstOrDefault(c => c.Sdn == lightSensor.ParentSdn) == null)
                     continue;
 
                 if(lightSensor?.Address == 12)          //lightsensor
