@@ -166,13 +166,13 @@ namespace QuaviRen
         {
             if (_httpControlAgent != null)
             {
-                if(device.DevType == 10 || device.DevType == (int)ZaryaDevTypes.NetGroup || device.DevType == 12)
+                if(device.DevType == TDrvProtDevTypes.tpOut || device.DevType == TDrvProtDevTypes.tpAlarmInput || device.DevType == 12)
                 {
                     _httpControlAgent.ExecuteCommand((BastionZaryaCommands)aAction, device);
                     return true;
                 }
 
-                if(device.DevType == 0x30 || device.DevType == 13)
+                if(device.DevType == TDrvProtDevTypes.tpLamp || device.DevType == 13)
                 {
                     if(aAction == (int)BastionZaryaCommands.LanternActive)
                     {
@@ -232,7 +232,7 @@ namespace QuaviRen
 
         public bool CheckDisableDayAlarm(ZaryaDevice dev)
         {
-            if (dev.DevType == 5) //Controller
+            if (dev.DevType == TDrvProtDevTypes.tpCU) //Controller
             {
                 if (dev.DisableDaylight)
                 {

@@ -81,15 +81,15 @@ namespace QuaviRen
         public async void ExecuteCommand(BastionZaryaCommands aCmd, ZaryaDevice dev)
         {
             ZaryaDevice controller = null;
-            if(dev.DevType == (int)ZaryaDevTypes.KLS || dev.DevType == 0x05)
+            if(dev.DevType == (int)ZaryaDevTypes.KLS || dev.DevType == TDrvProtDevTypes.tpCU)
             {
                 controller = dev;
             }
-            else if(dev.DevType == (int)ZaryaDevTypes.LanterGroup || dev.DevType == 0x30 || dev.DevType == (int)ZaryaDevTypes.NetGroup || dev.DevType == 10 || dev.DevType == 12 || dev.DevType == 13)
+            else if(dev.DevType == (int)ZaryaDevTypes.LanterGroup || dev.DevType == TDrvProtDevTypes.tpLamp || dev.DevType == TDrvProtDevTypes.tpAlarmInput || dev.DevType == TDrvProtDevTypes.tpOut || dev.DevType == 12 || dev.DevType == 13)
             {
                 controller = _devices.Where(g => g.Sdn == dev.ParentSdn).FirstOrDefault();
                 // The device sits in a group under its controller: climb to the controller.
-                while (controller != null && controller.DevType != 0x05)
+                while (controller != null && controller.DevType != TDrvProtDevTypes.tpCU)
                     controller = _devices.Where(g => g.Sdn == controller.ParentSdn).FirstOrDefault();
             }
 
@@ -101,7 +101,7 @@ namespace QuaviRen
             }
             
             string response = "";
-            string argument = $"address={controller.Address}&commandtype=STDCC&commandDriver1=13&commandbreed=11&commanderror=0&commandparameter1={aCmd.GetHashCode()}&commandparameter2={dev.DevType}&commandparameter3={dev.Address}";
+            string argument = $"address={controller.Address}&commandtype=STDCC&commandDriver1=13&commandbreed=11&commanderror=0&commandparameter1={(int)aCmd}&commandparameter2={dev.DevType}&commandparameter3={dev.Address}";
             // A failed request is logged: an exception must not leave this async void method.
             try
             {
