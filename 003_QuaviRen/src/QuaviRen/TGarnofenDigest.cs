@@ -25,7 +25,7 @@ namespace QuaviRen
             {
                 // The decoded driver code becomes the PBKDF2 salt; a malformed code yields twenty
                 // zero bytes instead of an exception.
-                var DriverCode32 = ToBase32(_driverCode);
+                var DriverCode32 = FromBase32(_driverCode);
                 byte[] KeyDigest;
                 // PBKDF2 with 8192 iterations over the ASCII password; both sides must use the
                 // same count and encoding or digests differ.
@@ -34,9 +34,7 @@ namespace QuaviRen
                     // Twenty bytes, matching the HMAC-SHA1 output size, used as the HMAC key.
                     KeyDigest = rfc2898DeriveBytes.GetBytes(20);
                 }
-                var cre = GetSecureHeader(KeyDigest, _method, _requestAddr, _requestBody, _createdDT);
-
-                return cre;
+                return GetSecureHeader(KeyDigest, _method, _requestAddr, _requestBody, _createdDT);
             }
             catch (Exception)
             {
@@ -128,7 +126,7 @@ namespace QuaviRen
         /// Decodes 32 characters from the alphabet below, 5 bits each, into 20 bytes (32 × 5 = 160
         /// bits). Dashes are removed first; any other length returns all zeros.
         /// </summary>
-        private byte[] ToBase32(string AKey)
+        private byte[] FromBase32(string AKey)
         {
             byte[] bKey = new byte[20];
             AKey = AKey.Replace("-", "");
