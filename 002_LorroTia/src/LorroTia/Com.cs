@@ -11,7 +11,7 @@ namespace LorroTia
     [ComVisible(true)]
     public interface ILorroTiaNet
     {
-        NetProxy.NetHostProxy NetMessanger { get; }
+        NetProxy.NetHostProxy NetMessenger { get; }
     }
 
 

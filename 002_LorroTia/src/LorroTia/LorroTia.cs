@@ -177,7 +177,7 @@ namespace LorroTia {
                     // Answers always go to the first network instance's messenger, which then
                     // filters them by HostGuid.
                     if (msg.MsgType == NetMsgType.Answer) {
-                       (NetInstanceList.FirstOrDefault() as ILorroTiaNet)?.NetMessanger.ProcessServerResponse(aStr);
+                       (NetInstanceList.FirstOrDefault() as ILorroTiaNet)?.NetMessenger.ProcessServerResponse(aStr);
                     }
                 }               
             }

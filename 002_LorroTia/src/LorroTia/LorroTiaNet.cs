@@ -24,11 +24,11 @@ namespace LorroTia
     {
         private const int ZaryaDriverId = 258;
 
-        public NetHostProxy NetMessanger { get; set; }
+        public NetHostProxy NetMessenger { get; set; }
 
         public LorroTiaNet(IBNetManager aNetManager, int aHostNo)
         {
-            NetMessanger = new NetHostProxy(aNetManager, aHostNo);
+            NetMessenger = new NetHostProxy(aNetManager, aHostNo);
         }
 
         // вызов конфигурационного класса и вывод сообщений об ошибках при конфигурировании
@@ -181,7 +181,7 @@ namespace LorroTia
         {
             // A null response (no answer from the driver) makes this method return null instead of
             // a tuple.
-            var response = NetMessanger.SendNetRequest(socket, port, NetRequestType.GetDriverConfig, "", 60000);
+            var response = NetMessenger.SendNetRequest(socket, port, NetRequestType.GetDriverConfig, "", 60000);
             if (response != null)
             {
                 var resp = JsonConvert.DeserializeObject<NetMessage>(response);

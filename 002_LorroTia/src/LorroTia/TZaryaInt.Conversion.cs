@@ -30,25 +30,25 @@ namespace LorroTia
                     }
                     // Children of type 43 are read before anything is removed; entry 0 is kept as
                     // the controllers group and entry 1, if there is one, is deleted below.
-                    IBUnknownList list42 = GetChildDeviceList(DrvRootDev, 43, 1);
+                    IBUnknownList deviceGroups = GetChildDeviceList(DrvRootDev, 43, 1);
                     //Группа драйверов
-                    IBUnknownList l43 = GetChildDeviceList(DrvRootDev, 26, 1);
-                    IBUnknownList l5 = GetChildDeviceList(DrvRootDev, 42, 1);
+                    IBUnknownList servers = GetChildDeviceList(DrvRootDev, 26, 1);
+                    IBUnknownList slots = GetChildDeviceList(DrvRootDev, 42, 1);
                     // A missing or empty list of type 42 means there is nothing to convert and
                     // DBDataVersion stays unset; so does a tree without the server group (type 26)
                     // or the controllers group (type 43), before anything is removed.
-                    if (l5 == null) return;
-                    if (l5.Count > 0 && l43.Count > 0 && list42.Count > 0)
+                    if (slots == null) return;
+                    if (slots.Count > 0 && servers.Count > 0 && deviceGroups.Count > 0)
                     {
-                        IBSubDevice slot = l5[0] as IBSubDevice;
-                        if (list42.Count > 1) DrvRootDev.RemoveChild(list42[1] as IBSubDevice);
+                        IBSubDevice slot = slots[0] as IBSubDevice;
+                        if (deviceGroups.Count > 1) DrvRootDev.RemoveChild(deviceGroups[1] as IBSubDevice);
                         DrvRootDev.RemoveChild(slot);
 
                         List<IBSubDevice> drv = new List<IBSubDevice>();
                         // UpdateData expects entry 0 to be the type 26 group and entry 1 to be the
                         // type 43 group; when either source list is null, that order is lost.
-                        if (l43 != null) drv.Add(l43[0] as IBSubDevice);
-                        if (list42 != null) drv.Add(list42[0] as IBSubDevice);
+                        if (servers != null) drv.Add(servers[0] as IBSubDevice);
+                        if (deviceGroups != null) drv.Add(deviceGroups[0] as IBSubDevice);
 
                         // The version is written only when UpdateData succeeds, so an early return
                         // or a failure there leaves DBDataVersion unset.
@@ -67,44 +67,44 @@ namespace LorroTia
 
         private bool UpdateData(ref List<IBSubDevice> aDrv)
         {
-            IBSubDevice drv1 = aDrv[0];
-            if (drv1 == null) return false;
-            IBSubDevice drv2 = aDrv[1];
-            if (drv2 == null) return false;
+            IBSubDevice server = aDrv[0];
+            if (server == null) return false;
+            IBSubDevice controllersGroup = aDrv[1];
+            if (controllersGroup == null) return false;
             try
             {
-                (drv1.SpecificParams as IBSpecificParams)?.Reset();
-                (drv1.SpecificParams as IBSpecificParams)?.WriteStr("IPAddress", "127.0.0.1");
-                (drv1.SpecificParams as IBSpecificParams)?.WriteStr("PortHTTP", "8080");
-                (drv1.SpecificParams as IBSpecificParams)?.WriteStr("PortTCP", "8081");
-                (drv1.SpecificParams as IBSpecificParams)?.WriteStr("DriverCode", "");
-                (drv1.SpecificParams as IBSpecificParams)?.WriteStr("PassForDigest", "");
-                (drv1.SpecificParams as IBSpecificParams)?.WriteStr("GUID", "");
-                (drv1.SpecificParams as IBSpecificParams)?.WriteStr("Name", "Сервер интеграции");
-                (drv1.SpecificParams as IBSpecificParams)?.WriteStr("DevType", "Сервер");
-                (drv1.SpecificParams as IBSpecificParams)?.WriteStr("Address", "1");
-                drv1.Address = 1;
-                drv1.Name = "Сервер интеграции";
+                (server.SpecificParams as IBSpecificParams)?.Reset();
+                (server.SpecificParams as IBSpecificParams)?.WriteStr("IPAddress", "127.0.0.1");
+                (server.SpecificParams as IBSpecificParams)?.WriteStr("PortHTTP", "8080");
+                (server.SpecificParams as IBSpecificParams)?.WriteStr("PortTCP", "8081");
+                (server.SpecificParams as IBSpecificParams)?.WriteStr("DriverCode", "");
+                (server.SpecificParams as IBSpecificParams)?.WriteStr("PassForDigest", "");
+                (server.SpecificParams as IBSpecificParams)?.WriteStr("GUID", "");
+                (server.SpecificParams as IBSpecificParams)?.WriteStr("Name", "Сервер интеграции");
+                (server.SpecificParams as IBSpecificParams)?.WriteStr("DevType", "Сервер");
+                (server.SpecificParams as IBSpecificParams)?.WriteStr("Address", "1");
+                server.Address = 1;
+                server.Name = "Сервер интеграции";
                 // Adds the type 43 child first and then the type 40 child; the code below assumes
                 // this order, using Childs[0] as the lines group and Childs[1] as the network
                 // groups.
-                drv1.AddChild(43, true);
-                drv1.AddChild(40, true);
-                (drv1.Childs[0] as IBSubDevice).Address = 2;
-                (drv1.Childs[0] as IBSubDevice).Name = "Линии связи RS-485";
-                IBSpecificParams linesSpec = (IBSpecificParams)(drv1.Childs[0] as IBSubDevice)?.SpecificParams;
+                server.AddChild(43, true);
+                server.AddChild(40, true);
+                (server.Childs[0] as IBSubDevice).Address = 2;
+                (server.Childs[0] as IBSubDevice).Name = "Линии связи RS-485";
+                IBSpecificParams linesSpec = (IBSpecificParams)(server.Childs[0] as IBSubDevice)?.SpecificParams;
                 linesSpec?.WriteStr("Name", "Линии связи");
                 linesSpec?.WriteStr("DevType", "Группа устройств");
                 linesSpec?.WriteStr("Address", "2");
-                (drv1.Childs[1] as IBSubDevice).Address = 8;
-                (drv1.Childs[1] as IBSubDevice).Name = "Сетевые группы";
-                IBSpecificParams netGrpSpec = (IBSpecificParams)(drv1.Childs[1] as IBSubDevice)?.SpecificParams;
+                (server.Childs[1] as IBSubDevice).Address = 8;
+                (server.Childs[1] as IBSubDevice).Name = "Сетевые группы";
+                IBSpecificParams netGrpSpec = (IBSpecificParams)(server.Childs[1] as IBSubDevice)?.SpecificParams;
                 netGrpSpec?.WriteStr("Name", "Сетевые группы");
                 netGrpSpec?.WriteStr("DevType", "Сетевая группа");
                 netGrpSpec?.WriteStr("Address", "8");
                 // The new single line slot is created under the lines group and becomes the new
                 // parent of the controllers group.
-                IBSubDevice linesGrp = drv1.Childs[0];
+                IBSubDevice linesGrp = server.Childs[0];
                 linesGrp.AddChild(43, true);
                 IBSubDevice slot = (linesGrp.Childs[0] as IBSubDevice);
                 slot.Address = 1;
@@ -117,12 +117,12 @@ namespace LorroTia
                 slotSpec?.WriteStr("Name", "Линии связи");
                 slotSpec?.WriteStr("DevType", "Группа устройств");
                 slotSpec?.WriteStr("Address", "1");
-                var con = (drv2?.SpecificParams as IBSpecificParams);
-                drv2.Address = 3;
+                var con = (controllersGroup?.SpecificParams as IBSpecificParams);
+                controllersGroup.Address = 3;
                 con?.WriteStr("Name", "Контроллеры");
                 con?.WriteStr("DevType", "Группа устройств");
                 con?.WriteStr("Address", "3");
-                IBUnknownList list = GetChildDeviceList(drv2, 5, 1);
+                IBUnknownList list = GetChildDeviceList(controllersGroup, 5, 1);
                 // Each controller gets ItemType 2; its children are matched by their stored Name,
                 // and a child whose name matches no case is left as it was.
                 for (int i = 0; i < list.Count; i++)
@@ -184,12 +184,12 @@ namespace LorroTia
                                     IBSubDevice sector = sectorList[k] as IBSubDevice;
                                     if (sector != null)
                                     {
-                                        IBSpecificParams seciorParams = sector.SpecificParams as IBSpecificParams;
-                                        seciorParams.WriteStr("ID", "");
-                                        seciorParams.WriteStr("ItemType", "4");
-                                        seciorParams.WriteStr("Name", sector.Name);
-                                        seciorParams.WriteStr("DevType", "Раздел");
-                                        seciorParams.WriteStr("Address", sector.Address.ToString());
+                                        IBSpecificParams sectorParams = sector.SpecificParams as IBSpecificParams;
+                                        sectorParams.WriteStr("ID", "");
+                                        sectorParams.WriteStr("ItemType", "4");
+                                        sectorParams.WriteStr("Name", sector.Name);
+                                        sectorParams.WriteStr("DevType", "Раздел");
+                                        sectorParams.WriteStr("Address", sector.Address.ToString());
                                     }
                                 }
                                 break;
@@ -259,7 +259,7 @@ namespace LorroTia
                 }
                 // Moving the controllers group under the new slot makes the tree a single path:
                 // root, server, lines group, line 1, controllers.
-                drv2.ParentDevice = slot;
+                controllersGroup.ParentDevice = slot;
                 aDrv.RemoveAt(1);
                 // Save first and then reload, so the driver config is rebuilt from the converted
                 // data.

@@ -43,7 +43,7 @@ namespace LorroTia.NetProxy
         private static volatile ConcurrentDictionary<long, TaskCompletionSource<string>> msgAwaitersTasks = new ConcurrentDictionary<long, TaskCompletionSource<string>>();
 
         //Отправить всем зарям (по порту)
-        public string SendBroadcastNetRequest(NetRequestType msgType, string aData = "", int aResponceTimeout = 15000) {
+        public string SendBroadcastNetRequest(NetRequestType msgType, string aData = "", int aResponseTimeout = 15000) {
             var tempId = System.Threading.Interlocked.Increment(ref _netMsgId);
             var msg = new NetMessage() {
                 MsgType = NetMsgType.Query,
@@ -57,11 +57,11 @@ namespace LorroTia.NetProxy
 
             // Blocks the calling thread until the answer arrives or the timeout ends. On timeout
             // it returns null.
-            return GetResponceAsync(tempId, aResponceTimeout).GetAwaiter().GetResult();
+            return GetResponseAsync(tempId, aResponseTimeout).GetAwaiter().GetResult();
           
         }
 
-        private async Task<string> GetResponceAsync(int aRequestId, int duration) {
+        private async Task<string> GetResponseAsync(int aRequestId, int duration) {
       
             TaskCompletionSource<string> tcs = new TaskCompletionSource<string>();
             msgAwaitersTasks[aRequestId] = tcs;
@@ -85,7 +85,7 @@ namespace LorroTia.NetProxy
         /// <summary>
         /// Sends to one socket and port instead of broadcasting to all instances.
         /// </summary>
-        public string SendNetRequest(int socket, int port, NetRequestType msgType, string aData = "", int aResponceTimeout = 60000) {
+        public string SendNetRequest(int socket, int port, NetRequestType msgType, string aData = "", int aResponseTimeout = 60000) {
             var tempId = System.Threading.Interlocked.Increment(ref _netMsgId);
             var msg = new NetMessage() {
                 MsgType = NetMsgType.Query,
@@ -97,7 +97,7 @@ namespace LorroTia.NetProxy
             _netManager.SendMessage(JsonConvert.SerializeObject(msg), socket, TParameters.ZaryaID, port);
 
 
-            return GetResponceAsync(tempId, aResponceTimeout).GetAwaiter().GetResult();
+            return GetResponseAsync(tempId, aResponseTimeout).GetAwaiter().GetResult();
 
         }
     }
