@@ -84,7 +84,7 @@ namespace LorroTia {
         {
             DriverName = "Драйвер УСОО 'Заря'";
             DRIVERID = TParameters.ZaryaID;
-            RibbonName = "Драйвер УСОО 'Заря'";
+            RibbonName = TParameters.ZaryaRibbonName;
             DriverCID = TParameters.ZaryaCID;
 
             LicDevType = TParameters.LicensedDevType;
@@ -95,7 +95,7 @@ namespace LorroTia {
         public override IBNetDriver CreateClient(int APort, int ASocket) {
             // Core must implement IBCore3. Otherwise the cast gives null and the NetManager access
             // throws.
-            IBNetDriver ret = new LorroTiaNet(((Core as IBCore3)).NetManager, ASocket);
+            IBNetDriver ret = new LorroTiaNet((Core as IBCore3).NetManager, ASocket);
             // The instance joins NetInstanceList before CreateInit, so it is already listed while
             // it initialises.
             AddNetDriver(ret);

@@ -22,8 +22,6 @@ namespace LorroTia
     [ComVisible(true)]
     public class LorroTiaNet : BaseDrvNet, ILorroTiaNet
     {
-        private const int ZaryaDriverId = 258;
-
         public NetHostProxy NetMessenger { get; set; }
 
         public LorroTiaNet(IBNetManager aNetManager, int aHostNo)
@@ -68,7 +66,7 @@ namespace LorroTia
                                     // return of 2 (Cancel) releases the lock and aborts the
                                     // command.
                                     if (config?.Item2 == null)
-                                        if (((IDriverConfigExt)((IZaryaClass)OwnerClass).ZaryaConfig).ShowMessage("Не удалось подключиться к драйверу оборудования\r\nВсё равно запустить конфигуратор?", "Проблема при подключении к драйверу", 48, 1) == 2)
+                                        if (((IZaryaClass)OwnerClass).ZaryaConfig.ShowMessage("Не удалось подключиться к драйверу оборудования\r\nВсё равно запустить конфигуратор?", "Проблема при подключении к драйверу", 48, 1) == 2)
                                         {
                                             ConfigUnLock(lid);
                                             return false;
@@ -96,7 +94,7 @@ namespace LorroTia
                             // Russian plural ending: one name gives "драйвера", several give
                             // "драйверов".
                             string s = errCommunications.Count == 1 ? "а" : "ов";
-                            if (((IDriverConfigExt)((IZaryaClass)OwnerClass).ZaryaConfig).ShowMessage( $"Не удалось получить дерево устройств драйвер{s}:\r\n{string.Join(", ", errCommunications.ToArray())}\r\nЗапустить конфигуратор?", "Ошибка подключения к оборудованию", 48, 1) == 2)
+                            if (((IZaryaClass)OwnerClass).ZaryaConfig.ShowMessage( $"Не удалось получить дерево устройств драйвер{s}:\r\n{string.Join(", ", errCommunications.ToArray())}\r\nЗапустить конфигуратор?", "Ошибка подключения к оборудованию", 48, 1) == 2)
                             {
                                 ConfigUnLock(lid);
                                 // Cancel here releases the lock and ends the command without
@@ -109,7 +107,7 @@ namespace LorroTia
                             // Flags 32 and 3 are the question icon with Yes/No/Cancel. No (7)
                             // opens the configurator without the new hardware data, Cancel (2)
                             // aborts, and Yes passes the changed configurations on.
-                            switch (((IDriverConfigExt)((IZaryaClass)OwnerClass).ZaryaConfig).ShowMessage("Конфигурация оборудования не соответствует сохраненным настройкам драйвера\r\nОбновить конфигурацию драйвера?", "Изменения в конфигурации оборудования", 32, 3))
+                            switch (((IZaryaClass)OwnerClass).ZaryaConfig.ShowMessage("Конфигурация оборудования не соответствует сохраненным настройкам драйвера\r\nОбновить конфигурацию драйвера?", "Изменения в конфигурации оборудования", 32, 3))
                             {
                                 case 7:
                                     driverConfs.Clear();
@@ -127,7 +125,7 @@ namespace LorroTia
                             // returned, but the lock is still released.
                             if (OwnerClass is IZaryaClass)
                             {
-                                bl = ((IDriverConfigVer3)((IZaryaClass)OwnerClass).ZaryaConfig).Show((IBCore)OwnerClass.Core, ZaryaDriverId, driverConfs);
+                                bl = ((IZaryaClass)OwnerClass).ZaryaConfig.Show((IBCore)OwnerClass.Core, TParameters.ZaryaID, driverConfs);
                             }
                             return bl;
                         }
@@ -158,9 +156,9 @@ namespace LorroTia
             // Write locks are taken on this driver's devices and on the operator groups, and the
             // lock id comes back through lockId.
             var result = (OwnerClass.Core as IBCore3).LockManager.LockEx(
-                $"<devices id=\"{ZaryaDriverId}\" lockType=\"Write\" /><opsgroups lockType=\"Write\" />",
+                $"<devices id=\"{TParameters.ZaryaID}\" lockType=\"Write\" /><opsgroups lockType=\"Write\" />",
                 out lockId, out string message);
-            if (!result) ((IDriverConfigExt)((IZaryaClass)OwnerClass).ZaryaConfig).ShowMessage(message, "Драйвер УСОО 'Заря'", 48, 0);
+            if (!result) ((IZaryaClass)OwnerClass).ZaryaConfig.ShowMessage(message, "Драйвер УСОО 'Заря'", 48, 0);
             return result;
         }
 

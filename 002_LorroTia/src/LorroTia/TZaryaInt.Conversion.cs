@@ -30,10 +30,10 @@ namespace LorroTia
                     }
                     // Children of type 43 are read before anything is removed; entry 0 is kept as
                     // the controllers group and entry 1, if there is one, is deleted below.
-                    IBUnknownList deviceGroups = GetChildDeviceList(DrvRootDev, 43, 1);
+                    IBUnknownList deviceGroups = GetChildDeviceList(DrvRootDev, TBastionDevTypes.tpGroup, 1);
                     //Группа драйверов
-                    IBUnknownList servers = GetChildDeviceList(DrvRootDev, 26, 1);
-                    IBUnknownList slots = GetChildDeviceList(DrvRootDev, 42, 1);
+                    IBUnknownList servers = GetChildDeviceList(DrvRootDev, TBastionDevTypes.tpServer, 1);
+                    IBUnknownList slots = GetChildDeviceList(DrvRootDev, TBastionDevTypes.tpSerialPort, 1);
                     // A missing or empty list of type 42 means there is nothing to convert and
                     // DBDataVersion stays unset; so does a tree without the server group (type 26)
                     // or the controllers group (type 43), before anything is removed.
@@ -74,11 +74,11 @@ namespace LorroTia
             try
             {
                 (server.SpecificParams as IBSpecificParams)?.Reset();
-                (server.SpecificParams as IBSpecificParams)?.WriteStr("IPAddress", "127.0.0.1");
-                (server.SpecificParams as IBSpecificParams)?.WriteStr("PortHTTP", "8080");
-                (server.SpecificParams as IBSpecificParams)?.WriteStr("PortTCP", "8081");
-                (server.SpecificParams as IBSpecificParams)?.WriteStr("DriverCode", "");
-                (server.SpecificParams as IBSpecificParams)?.WriteStr("PassForDigest", "");
+                (server.SpecificParams as IBSpecificParams)?.WriteStr(TXMLParam.IP, "127.0.0.1");
+                (server.SpecificParams as IBSpecificParams)?.WriteStr(TXMLParam.PortHTTP, "8080");
+                (server.SpecificParams as IBSpecificParams)?.WriteStr(TXMLParam.PortTCP, "8081");
+                (server.SpecificParams as IBSpecificParams)?.WriteStr(TXMLParam.DriverKey, "");
+                (server.SpecificParams as IBSpecificParams)?.WriteStr(TXMLParam.PassForDigest, "");
                 (server.SpecificParams as IBSpecificParams)?.WriteStr("GUID", "");
                 (server.SpecificParams as IBSpecificParams)?.WriteStr("Name", "Сервер интеграции");
                 (server.SpecificParams as IBSpecificParams)?.WriteStr("DevType", "Сервер");
@@ -88,7 +88,7 @@ namespace LorroTia
                 // Adds the type 43 child first and then the type 40 child; the code below assumes
                 // this order, using Childs[0] as the lines group and Childs[1] as the network
                 // groups.
-                server.AddChild(43, true);
+                server.AddChild(TBastionDevTypes.tpGroup, true);
                 server.AddChild(40, true);
                 (server.Childs[0] as IBSubDevice).Address = 2;
                 (server.Childs[0] as IBSubDevice).Name = "Линии связи RS-485";
@@ -105,7 +105,7 @@ namespace LorroTia
                 // The new single line slot is created under the lines group and becomes the new
                 // parent of the controllers group.
                 IBSubDevice linesGrp = server.Childs[0];
-                linesGrp.AddChild(43, true);
+                linesGrp.AddChild(TBastionDevTypes.tpGroup, true);
                 IBSubDevice slot = (linesGrp.Childs[0] as IBSubDevice);
                 slot.Address = 1;
                 slot.Name = "Линия связи 1";
@@ -122,7 +122,7 @@ namespace LorroTia
                 con?.WriteStr("Name", "Контроллеры");
                 con?.WriteStr("DevType", "Группа устройств");
                 con?.WriteStr("Address", "3");
-                IBUnknownList list = GetChildDeviceList(controllersGroup, 5, 1);
+                IBUnknownList list = GetChildDeviceList(controllersGroup, TBastionDevTypes.tpCU, 1);
                 // Each controller gets ItemType 2; its children are matched by their stored Name,
                 // and a child whose name matches no case is left as it was.
                 for (int i = 0; i < list.Count; i++)
@@ -153,7 +153,7 @@ namespace LorroTia
                                 specific.WriteStr("Name", (list1[j] as IBSubDevice).Name);
                                 specific.WriteStr("DevType", "Группа устройств");
                                 specific.WriteStr("Address", (list1[j] as IBSubDevice).Address.ToString());
-                                IBUnknownList lampList = GetChildDeviceList((list1[j] as IBSubDevice), 48, 1);
+                                IBUnknownList lampList = GetChildDeviceList((list1[j] as IBSubDevice), TBastionDevTypes.tpLamp, 1);
                                 for (int l = 0; l < lampList.Count; l++)
                                 {
                                     IBSubDevice lamp = lampList[l] as IBSubDevice;
@@ -199,7 +199,7 @@ namespace LorroTia
                                 specific.WriteStr("Name", (list1[j] as IBSubDevice).Name);
                                 specific.WriteStr("DevType", "Группа устройств");
                                 specific.WriteStr("Address", (list1[j] as IBSubDevice).Address.ToString());
-                                IBUnknownList inList = GetChildDeviceList((list1[j] as IBSubDevice), 6, 1);
+                                IBUnknownList inList = GetChildDeviceList((list1[j] as IBSubDevice), TBastionDevTypes.tpAlarmInput, 1);
                                 for (int k = 0; k < inList.Count; k++)
                                 {
                                     IBSubDevice input = inList[k] as IBSubDevice;
@@ -239,7 +239,7 @@ namespace LorroTia
                                 specific.WriteStr("Name", (list1[j] as IBSubDevice).Name);
                                 specific.WriteStr("DevType", "Группа устройств");
                                 specific.WriteStr("Address", (list1[j] as IBSubDevice).Address.ToString());
-                                IBUnknownList outList = GetChildDeviceList((list1[j] as IBSubDevice), 10, 1);
+                                IBUnknownList outList = GetChildDeviceList((list1[j] as IBSubDevice), TBastionDevTypes.tpOut, 1);
                                 for (int k = 0; k < outList.Count; k++)
                                 {
                                     IBSubDevice output = outList[k] as IBSubDevice;

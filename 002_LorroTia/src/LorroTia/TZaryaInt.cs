@@ -32,7 +32,7 @@ namespace LorroTia
 		public TZaryaInt()
 		{
 			DriverName = "Драйвер УСОО 'Заря'";
-			RibbonName = "Драйвер УСОО 'Заря'";
+			RibbonName = TParameters.ZaryaRibbonName;
 			fProtDrv = new QuaviRen.QuaviRenProtocol(this);
 		}
 
@@ -69,7 +69,7 @@ namespace LorroTia
 				{
 					// Only children of type 26 are read as the driver group; a missing list ends
 					// the reload and the previous settings stay in place.
-					IBUnknownList l0 = GetChildDeviceList(DrvRootDev, 26, 0);
+					IBUnknownList l0 = GetChildDeviceList(DrvRootDev, TBastionDevTypes.tpServer, 0);
 					if (l0 == null) return;
 					// группа драйвера
 					for (Int32 j = 0; j < l0.Count; j++)
@@ -78,15 +78,15 @@ namespace LorroTia
 						IBSpecificParams list_ = (IBSpecificParams)drv.SpecificParams;
 						// Each group overwrites the same connection data, so with several groups
 						// the last one read wins.
-						fProtDrv.ConnectionData.HostIp = list_.ReadStr("IPAddress", "127.0.0.1");
-						String tmpPort = list_.ReadStr("PortHTTP", "8080");
+						fProtDrv.ConnectionData.HostIp = list_.ReadStr(TXMLParam.IP, "127.0.0.1");
+						String tmpPort = list_.ReadStr(TXMLParam.PortHTTP, "8080");
 						Int32 num;
 						// A port that does not parse as a number keeps the previous HostHttpPort
 						// rather than falling back to 8080.
 						if (Int32.TryParse(tmpPort, out num))
 							fProtDrv.ConnectionData.HostHttpPort = num;
-						fProtDrv.ConnectionData.DrvCryptoCode = list_.ReadStr("DriverCode", "");
-						String pass = list_.ReadStr("PassForDigest", "");
+						fProtDrv.ConnectionData.DrvCryptoCode = list_.ReadStr(TXMLParam.DriverKey, "");
+						String pass = list_.ReadStr(TXMLParam.PassForDigest, "");
 						if (pass != "")
 							fProtDrv.ConnectionData.ControlCmdPassword = BastionCommonConst.TEncryptorDecryptor.Decrypt(pass, null);
 						Guid guid;
@@ -321,7 +321,7 @@ namespace LorroTia
 				// Every request gets an answer broadcast, including request types not handled
 				// above, which go back unchanged.
 				aMsg.MsgType = NetProxy.NetMsgType.Answer;
-				Core.NetManager.BroadcastMessage(Newtonsoft.Json.JsonConvert.SerializeObject(aMsg), 258, this.Port, false);
+				Core.NetManager.BroadcastMessage(Newtonsoft.Json.JsonConvert.SerializeObject(aMsg), TParameters.ZaryaID, this.Port, false);
             }
             catch (Exception)
 			{

@@ -62,7 +62,7 @@ namespace TelnoLio.Drivers.BaseDrv
         {
             // Reports pstUnknown unless overridden; the constant is narrowed to sbyte, which fits
             // while values stay at or below 127.
-            return (int)TBastionDevStates.pstUnknown;
+            return TBastionDevStates.pstUnknown;
         }
 
         public virtual void DestroyDone()
