@@ -69,41 +69,41 @@ namespace LorroTia
 				{
 					// Only children of type 26 are read as the driver group; a missing list ends
 					// the reload and the previous settings stay in place.
-					IBUnknownList l0 = GetChildDeviceList(DrvRootDev, TBastionDevTypes.tpServer, 0);
-					if (l0 == null) return;
+					IBUnknownList servers = GetChildDeviceList(DrvRootDev, TBastionDevTypes.tpServer, 0);
+					if (servers == null) return;
 					// группа драйвера
-					for (Int32 j = 0; j < l0.Count; j++)
+					for (Int32 j = 0; j < servers.Count; j++)
 					{
-						IBSubDevice drv = l0[j] as IBSubDevice;
-						IBSpecificParams list_ = (IBSpecificParams)drv.SpecificParams;
+						IBSubDevice server = servers[j] as IBSubDevice;
+						IBSpecificParams serverParams = (IBSpecificParams)server.SpecificParams;
 						// Each group overwrites the same connection data, so with several groups
 						// the last one read wins.
-						fProtDrv.ConnectionData.HostIp = list_.ReadStr(TXMLParam.IP, "127.0.0.1");
-						String tmpPort = list_.ReadStr(TXMLParam.PortHTTP, "8080");
+						fProtDrv.ConnectionData.HostIp = serverParams.ReadStr(TXMLParam.IP, "127.0.0.1");
+						String tmpPort = serverParams.ReadStr(TXMLParam.PortHTTP, "8080");
 						Int32 num;
 						// A port that does not parse as a number keeps the previous HostHttpPort
 						// rather than falling back to 8080.
 						if (Int32.TryParse(tmpPort, out num))
 							fProtDrv.ConnectionData.HostHttpPort = num;
-						fProtDrv.ConnectionData.DrvCryptoCode = list_.ReadStr(TXMLParam.DriverKey, "");
-						String pass = list_.ReadStr(TXMLParam.PassForDigest, "");
+						fProtDrv.ConnectionData.DrvCryptoCode = serverParams.ReadStr(TXMLParam.DriverKey, "");
+						String pass = serverParams.ReadStr(TXMLParam.PassForDigest, "");
 						if (pass != "")
 							fProtDrv.ConnectionData.ControlCmdPassword = BastionCommonConst.TEncryptorDecryptor.Decrypt(pass, null);
 						Guid guid;
 						// A missing or malformed GUID is stored as Guid.Empty.
-						if (Guid.TryParse(list_.ReadStr("GUID", ""), out guid))
+						if (Guid.TryParse(serverParams.ReadStr("GUID", ""), out guid))
 							fProtDrv.SetNewConfigGUID(guid);
 						else
 							fProtDrv.SetNewConfigGUID(Guid.Empty);
 						// если есть подключенные sub- устройства
-						IBUnknownList l = GetChildDeviceList(drv, -1, 0);
+						IBUnknownList children = GetChildDeviceList(server, -1, 0);
 						// Returning here leaves DeviceList as it was, because the Clear below has
 						// not run yet.
-						if (l == null) return;
+						if (children == null) return;
 						// устройства
 						fProtDrv.DeviceList.Clear();
-						fProtDrv.DeviceList.Add(this.GetDevice(drv));
-						AddDeviceChildRecursive(drv);
+						fProtDrv.DeviceList.Add(this.GetDevice(server));
+						AddDeviceChildRecursive(server);
 					}
 				}
 			}
@@ -115,12 +115,12 @@ namespace LorroTia
 
 		private void AddDeviceChildRecursive(IBSubDevice device)
 		{
-			IBUnknownList ll1 = GetChildDeviceList(device, -1, 0);
-			if (ll1 == null) return;
-			for (Int32 j1 = 0; j1 < ll1.Count; j1++)
+			IBUnknownList children = GetChildDeviceList(device, -1, 0);
+			if (children == null) return;
+			for (Int32 i = 0; i < children.Count; i++)
 			{
-				fProtDrv.DeviceList.Add(this.GetDevice(ll1[j1] as IBSubDevice));
-				AddDeviceChildRecursive(ll1[j1] as IBSubDevice);
+				fProtDrv.DeviceList.Add(this.GetDevice(children[i] as IBSubDevice));
+				AddDeviceChildRecursive(children[i] as IBSubDevice);
 			}
 		}
 
