@@ -1,5 +1,5 @@
 // Stand-in for the Bastion host's type library: the host interfaces that the driver and the
-// configurator call and that 002_LorroTia does not declare. Only the members the code calls;
+// configurator call and that LorroTia does not declare. Only the members the code calls;
 // their GUIDs and vtable order are not known, so these are plain interfaces.
 using System;
 using System.Collections.Generic;
