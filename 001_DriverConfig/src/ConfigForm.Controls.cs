@@ -117,7 +117,7 @@ namespace DriverConfig
     ///<param name="e">Параметры.</param>
     private void ToolStripMenuItem_Click(object sender, EventArgs e)
     {
-      SetTooolbarTextView(ToolStripShowText.Checked);
+      SetToolbarTextView(ToolStripShowText.Checked);
       var FSender = (ToolStripMenuItem)sender;
       // Only items with a Tag are view-style entries. The current one gets Indeterminate, which
       // this form treats as "current style", and the rest get Unchecked.
@@ -310,7 +310,7 @@ namespace DriverConfig
 
     ///<summary>Задать вид пиктограмм тулбара.</summary>
     ///<param name="AIsShowText">Надо показывать текст возле пиктограммы.</param>
-    private void SetTooolbarTextView(bool AIsShowText)
+    private void SetToolbarTextView(bool AIsShowText)
     {
       for (int i = 0; i < ToolStrip.Items.Count; i++)
         if (AIsShowText) ToolStrip.Items[i].DisplayStyle = ToolStripItemDisplayStyle.ImageAndText;
@@ -381,12 +381,12 @@ namespace DriverConfig
           bool FIsNeedInGroup = true;
           // With a filter set (index above 0), a removed node goes back to the available list only
           // if the filter node is one of its ancestors.
-          if (GroupFilterСomboBox.SelectedIndex > 0)
+          if (GroupFilterComboBox.SelectedIndex > 0)
           {
             var FSelectedNode = FNode.Parent;
             while (FSelectedNode != null)
             {
-              FIsNeedInGroup = FSelectedNode == GroupFilterСomboBox.SelectedItem;
+              FIsNeedInGroup = FSelectedNode == GroupFilterComboBox.SelectedItem;
               FSelectedNode = FSelectedNode.Parent;
               if (FIsNeedInGroup) break;
             }
@@ -533,14 +533,14 @@ namespace DriverConfig
     ///<summary>Событие Выбран другой объект иерархии.</summary>
     ///<param name="sender">Источник вызова.</param>
     ///<param name="e">Параметры.</param>
-    private void GroupFilterСomboBox_SelectedValueChanged(object sender, EventArgs e)
+    private void GroupFilterComboBox_SelectedValueChanged(object sender, EventArgs e)
     {
       if (TreeView.SelectedNode != null)
       {
-        if (GroupFilterСomboBox.SelectedIndex == 0)
+        if (GroupFilterComboBox.SelectedIndex == 0)
           FillAvailableDevicesFromGroup((TDeviceNodeData)TreeView.SelectedNode.Tag, null);
         else FillAvailableDevicesFromGroup((TDeviceNodeData)TreeView.SelectedNode.Tag,
-          (TDeviceNodeData)GroupFilterСomboBox.SelectedItem);
+          (TDeviceNodeData)GroupFilterComboBox.SelectedItem);
       }
     }
 

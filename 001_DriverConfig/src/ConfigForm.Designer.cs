@@ -65,7 +65,7 @@ namespace DriverConfig
             GroupLayoutPanel = new TableLayoutPanel();
             GroupFilterPanel = new Panel();
             GroupFilterLabel = new Label();
-            GroupFilterСomboBox = new ComboBox();
+            GroupFilterComboBox = new ComboBox();
             GroupSelectedPanel = new Panel();
             GroupSelectedListBox = new ListBox();
             GroupSelectedLabel = new Label();
@@ -173,7 +173,7 @@ namespace DriverConfig
             TreeView.BeforeSelect += TreeView_BeforeSelect;
             TreeView.KeyDown += TreeView_KeyDown;
             TreeView.NodeMouseClick += TreeView_NodeMouseClick;
-            TreeView.NodeMouseHover += TreeView1_NodeMouseHover;
+            TreeView.NodeMouseHover += TreeView_NodeMouseHover;
             TreeView.MouseLeave += HideHint;
             // 
             // TabControl
@@ -232,18 +232,18 @@ namespace DriverConfig
             GroupFilterPanel.Name = "GroupFilterPanel";
             GroupFilterPanel.Dock = DockStyle.Top;
             GroupFilterPanel.Height = 30;
-            GroupFilterPanel.Controls.Add(GroupFilterСomboBox);
+            GroupFilterPanel.Controls.Add(GroupFilterComboBox);
             GroupFilterPanel.Controls.Add(GroupFilterLabel);
             GroupFilterLabel.Name = "GroupFilterLabel";
             GroupFilterLabel.Text = "Фильтр:";
             GroupFilterLabel.Location = new Point(3, 7);
             GroupFilterLabel.AutoSize = true;
-            GroupFilterСomboBox.Name = "GroupFilterСomboBox";
-            GroupFilterСomboBox.DropDownStyle = ComboBoxStyle.DropDownList;
-            GroupFilterСomboBox.DisplayMember = "Name";
-            GroupFilterСomboBox.Location = new Point(60, 4);
-            GroupFilterСomboBox.Width = 300;
-            GroupFilterСomboBox.SelectedValueChanged += GroupFilterСomboBox_SelectedValueChanged;
+            GroupFilterComboBox.Name = "GroupFilterComboBox";
+            GroupFilterComboBox.DropDownStyle = ComboBoxStyle.DropDownList;
+            GroupFilterComboBox.DisplayMember = "Name";
+            GroupFilterComboBox.Location = new Point(60, 4);
+            GroupFilterComboBox.Width = 300;
+            GroupFilterComboBox.SelectedValueChanged += GroupFilterComboBox_SelectedValueChanged;
             GroupLayoutPanel.Name = "GroupLayoutPanel";
             GroupLayoutPanel.Dock = DockStyle.Fill;
             GroupLayoutPanel.ColumnCount = 3;

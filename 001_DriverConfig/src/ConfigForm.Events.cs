@@ -294,7 +294,7 @@ namespace DriverConfig
 			else StatusLabel.Text = ((ToolStripSplitButton)sender).ToolTipText;
 		}
 
-		void TreeView1_NodeMouseHover(object sender, TreeNodeMouseHoverEventArgs e)
+		void TreeView_NodeMouseHover(object sender, TreeNodeMouseHoverEventArgs e)
 		{
 			StatusLabel.Text = (e.Node.Tag as TDeviceNodeData).Description;
 		}
@@ -553,8 +553,8 @@ namespace DriverConfig
 							string ValAttr = Param1.XMLNode?.Attributes?["IsVisible"]?.Value.ToLower();
 							if (!String.IsNullOrEmpty(ValAttr) && !bool.TryParse(ValAttr, out bool ParamIsVisibled))
 							{
-								string[] VisiblityAttirbutes = ValAttr.Split('=');
-								if (VisiblityAttirbutes[0] != "" && VisiblityAttirbutes[1] != "")
+								string[] VisibilityAttributes = ValAttr.Split('=');
+								if (VisibilityAttributes[0] != "" && VisibilityAttributes[1] != "")
 								{
 									ParamIsVisibles = true;
 									break;
@@ -723,7 +723,7 @@ namespace DriverConfig
 			{
 				for (int i = 0; i < AGridItem.PropertyDescriptor.Attributes.Count; i++)
 					if (AGridItem.PropertyDescriptor.Attributes[i].TypeId == typeof(TEditorTypeAttribute))
-						if (((TEditorTypeAttribute)AGridItem.PropertyDescriptor.Attributes[i]).AEditorType == TEditorType.Calc)
+						if (((TEditorTypeAttribute)AGridItem.PropertyDescriptor.Attributes[i]).EditorType == TEditorType.Calc)
 							((TEditorTypeAttribute)AGridItem.PropertyDescriptor.Attributes[i]).DefaultValue = AAddr.ToString();
 			}
 
@@ -836,13 +836,13 @@ namespace DriverConfig
 		/// </summary>
 		public bool ParamIsVisible(XmlAttributeCollection AAttributes, TDeviceNodeData ADevice)
 		{
-			string[] VisiblityAttirbutes = AAttributes?["IsVisible"]?.Value.Split('=');
-			if (VisiblityAttirbutes[0] != "")
+			string[] VisibilityAttributes = AAttributes?["IsVisible"]?.Value.Split('=');
+			if (VisibilityAttributes[0] != "")
 			{
-				TParam Param = ADevice.GetParamByID(VisiblityAttirbutes[0]);
+				TParam Param = ADevice.GetParamByID(VisibilityAttributes[0]);
 				if (Param != null)
 				{
-					string[] ParamList = VisiblityAttirbutes[1].Split(';');
+					string[] ParamList = VisibilityAttributes[1].Split(';');
 					foreach (string Vol in ParamList)
 						if (Param.Value == Vol)
 							return true;

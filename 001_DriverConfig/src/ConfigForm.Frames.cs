@@ -312,21 +312,21 @@ namespace DriverConfig
                 // Заполняем комбо бокс с фильтром фильтрами конкретных устройств, которые можно выделить в группу.
                 List<TDeviceNodeData> FilterListOfGroupID = new List<TDeviceNodeData>();
                 GetAllDevicesWithFilterGroupID(ADeviceNodeData.Driver, ADeviceNodeData.ParsedElement.GroupID, ref FilterListOfGroupID);
-                GroupFilterСomboBox.BeginUpdate();
+                GroupFilterComboBox.BeginUpdate();
                 try
                 {
-                    GroupFilterСomboBox.Items.Clear();
+                    GroupFilterComboBox.Items.Clear();
                     // Index 0 is the "all devices" entry. The other entries are device objects, so
                     // a non-zero selection can be passed on as a filter root.
-                    GroupFilterСomboBox.Items.Add("<все устройства>");
+                    GroupFilterComboBox.Items.Add("<все устройства>");
                     for (int i = 0; i < FilterListOfGroupID.Count; i++)
-                        GroupFilterСomboBox.Items.Add(FilterListOfGroupID[i]);
+                        GroupFilterComboBox.Items.Add(FilterListOfGroupID[i]);
                     // Selecting index 0 shows the unfiltered set by default.
-                    GroupFilterСomboBox.SelectedIndex = 0;
+                    GroupFilterComboBox.SelectedIndex = 0;
                 }
                 finally
                 {
-                    GroupFilterСomboBox.EndUpdate();
+                    GroupFilterComboBox.EndUpdate();
                 }
                 // Устройства, уже выделенные в другой группе, не попадают в доступные, если группа монопольная (IsMonopolyInGroup).
                 FillAvailableDevicesFromGroup(ADeviceNodeData);

@@ -115,7 +115,7 @@ namespace DriverConfig
         private ToolStripSeparator toolStripSeparator5;
         private Panel GroupFilterPanel;
         private TableLayoutPanel GroupLayoutPanel;
-        private ComboBox GroupFilterСomboBox;
+        private ComboBox GroupFilterComboBox;
         private Label GroupFilterLabel;
         private Panel GroupSelectedPanel;
         private ListBox GroupSelectedListBox;
@@ -190,7 +190,7 @@ namespace DriverConfig
             // A missing setting means toolbar text is hidden; a value other than True or False
             // makes Boolean.Parse throw.
             if (LStr == "") LStr = false.ToString();
-            SetTooolbarTextView(Boolean.Parse(LStr));
+            SetToolbarTextView(Boolean.Parse(LStr));
         }
 
         // Обработчики событий //

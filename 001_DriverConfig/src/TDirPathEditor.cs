@@ -16,7 +16,7 @@ namespace DriverConfig
     class TDirPathEditor : UITypeEditor
     {
         //IWindowsFormsEditorService object for showing editor dialog
-        private IWindowsFormsEditorService editorService;
+        private IWindowsFormsEditorService FEditorService;
         /// <summary>
         /// Set by the dialog thread's callback and read after Join.
         /// </summary>
@@ -27,10 +27,10 @@ namespace DriverConfig
                                           object value)
         {
             if (provider != null)
-                editorService =
+                FEditorService =
                    provider.GetService(typeof(IWindowsFormsEditorService)) as IWindowsFormsEditorService;
 
-            if (editorService != null)
+            if (FEditorService != null)
             {
                 // If a TEditorTypeAttribute is on the property, its DefaultValue replaces the
                 // current value as the starting folder. This only happens when the editor service
@@ -45,11 +45,11 @@ namespace DriverConfig
 
             // Blocks on a separate STA thread, because FolderBrowserDialog needs one. FPath is
             // filled before the method returns.
-            var t = new TDialogThread((string)value, SetFilePath);
+            var t = new TDialogThread((string)value, SetDirPath);
             return FPath;
         }
 
-        private void SetFilePath(string APath)
+        private void SetDirPath(string APath)
         {
             FPath = APath;
         }

@@ -109,7 +109,7 @@ namespace DriverConfig
                     Attrs.Add(new TypeConverterAttribute(typeof(TCalcConverter)));
                     // For Calc fields the default value doubles as the number that TCalcConverter
                     // parses and passes on to GetCalculatedStringForCalc.
-                    Attrs.Add(new TEditorTypeAttribute { DefaultValue = ADefaultValue, AEditorType = TEditorType.Calc });
+                    Attrs.Add(new TEditorTypeAttribute { DefaultValue = ADefaultValue, EditorType = TEditorType.Calc });
                     break;
             }
 
@@ -381,7 +381,7 @@ namespace DriverConfig
     [TEditorTypeAttribute]
     public class TEditorTypeAttribute : Attribute
     {
-        public TEditorType AEditorType;
+        public TEditorType EditorType;
         public string DefaultValue;
     }
 

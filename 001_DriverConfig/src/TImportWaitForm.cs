@@ -765,7 +765,7 @@ namespace DriverConfig
         /// <summary>
         /// Yes cancels the token and lets the close go ahead; No keeps the dialog open.
         /// </summary>
-        private void TWaitForm_FormClosing(Object sender, FormClosingEventArgs e)
+        private void TImportWaitForm_FormClosing(Object sender, FormClosingEventArgs e)
         {
             if (!FCanClose)
             {
@@ -904,7 +904,7 @@ namespace DriverConfig
             ShowInTaskbar = false;
             StartPosition = FormStartPosition.CenterParent;
             Text = "Импорт данных из файла конфигурации";
-            FormClosing += TWaitForm_FormClosing;
+            FormClosing += TImportWaitForm_FormClosing;
             Shown += TImportWaitForm_Shown;
             ((ISupportInitialize)Image2).EndInit();
             ((ISupportInitialize)Image1).EndInit();

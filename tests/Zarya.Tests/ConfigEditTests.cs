@@ -265,7 +265,7 @@ namespace Zarya.Tests
                 TUi.Select(f, Controller + "\\Группы светильников\\Группа светильников 1");
                 var LTabs = TUi.Find<TabControl>(f, "TabControl");
                 LTabs.SelectedTab = LTabs.TabPages["GroupTabPage"];
-                var LFilter = TUi.Find<ComboBox>(f, "GroupFilterСomboBox");
+                var LFilter = TUi.Find<ComboBox>(f, "GroupFilterComboBox");
                 Assert.Equal(new[] { "<все устройства>", "Контроллер 1" }, LFilter.Items.Cast<object>().Select(i => (i as TDeviceNodeData)?.Name ?? i.ToString()));
                 LFilter.SelectedIndex = 1;
                 var LAvailable = TUi.Find<ListBox>(f, "GroupAvailableListBox");
