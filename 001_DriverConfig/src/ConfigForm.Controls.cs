@@ -722,7 +722,7 @@ namespace DriverConfig
       {
         try
         {
-          var dialogThread = new TDialogThread(SetFilePath, AIsImport);
+          new TDialogThread(SetFilePath, AIsImport);
         }
         catch (Exception)
         {

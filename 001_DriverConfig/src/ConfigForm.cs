@@ -184,7 +184,7 @@ namespace DriverConfig
             if (LStr == "") LStr = ((int)View.Details).ToString();
             // The saved value is read as an integer View value; a missing setting falls back to
             // Details, and a value that is not a number makes int.Parse throw during construction.
-            ChangeChildViewStyle((int)(View)int.Parse(LStr), false);
+            ChangeChildViewStyle(int.Parse(LStr), false);
 
             LStr = LoadConfigParam("ShowTextOnToolbar");
             // A missing setting means toolbar text is hidden; a value other than True or False

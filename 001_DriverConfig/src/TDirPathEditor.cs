@@ -45,7 +45,7 @@ namespace DriverConfig
 
             // Blocks on a separate STA thread, because FolderBrowserDialog needs one. FPath is
             // filled before the method returns.
-            var t = new TDialogThread((string)value, SetDirPath);
+            new TDialogThread((string)value, SetDirPath);
             return FPath;
         }
 

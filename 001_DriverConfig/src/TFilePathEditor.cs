@@ -43,7 +43,7 @@ namespace DriverConfig
             // The dialog runs on its own STA thread because the file dialog needs a
             // single-threaded apartment. The call blocks until the thread ends, so FPath is set
             // before it is returned.
-            var t = new TDialogThread((string)value, SetFilePath);
+            new TDialogThread((string)value, SetFilePath);
             return FPath;
         }
 
