@@ -191,9 +191,9 @@ namespace DriverConfig
     ///<summary>Создание файла конфигурации.</summary>
     private string CreateConfigFile()
     {
-      string FPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "TELNOLIO");
+      string FPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), TConst.ConfigFilePath);
       if (!Directory.Exists(FPath)) Directory.CreateDirectory(FPath);
-      string FKeyPath = Path.Combine(FPath, "BastionConfigurator.xml");
+      string FKeyPath = Path.Combine(FPath, TConst.ConfigFileName);
       bool FConfiguratorCreated = true;
       try
       {

@@ -564,7 +564,7 @@ namespace DriverConfig
                             if (NewGroupName != "")
                                 ShowParamInFrame(ADynamicObject, LocalParam, LocalXMLNode, "\t" + NewGroupName, ADeviceNodeData);
                             else
-                                if (LocalParam.ID == "ID") ShowParamInFrame(ADynamicObject, LocalParam, LocalXMLNode, "\t\t\t\t\t\t\t\t\t\tОбщие параметры", ADeviceNodeData);
+                                if (LocalParam.ID == "ID") ShowParamInFrame(ADynamicObject, LocalParam, LocalXMLNode, TConst.CommonParamText, ADeviceNodeData);
                             else ShowParamInFrame(ADynamicObject, LocalParam, LocalXMLNode, "Прочие параметры", ADeviceNodeData);
                     }
                 }
@@ -585,7 +585,7 @@ namespace DriverConfig
                         switch (LocalParam.ID)
                         {
                             case "Name":
-                                ADynamicObject.AddNameProperty(LocalParam.ID, LocalParam.VisibleName, ADeviceNodeData.Name, "\t\t\t\t\t\t\t\t\t\tОбщие параметры",
+                                ADynamicObject.AddNameProperty(LocalParam.ID, LocalParam.VisibleName, ADeviceNodeData.Name, TConst.CommonParamText,
                                                                false, ADeviceNodeData.GetDefaultName(), GetHintText(null, LocalParam.ID));
                                 break;
                             case "DevType":
@@ -600,7 +600,7 @@ namespace DriverConfig
                                     if (ADeviceNodeData.Parent.AddingList.Count < 2) IsRedDevTypeCondition = true; else IsRedDevTypeCondition = ADeviceNodeData.ParsedElement.NodeParamID != "";
 
                                     if (IsRedDevTypeCondition)
-                                        ADynamicObject.AddProperty(LocalParam.ID, LocalParam.VisibleName, TConst.GetDevTypeByID(ADeviceNodeData.DevType), "\t\t\t\t\t\t\t\t\t\tОбщие параметры",
+                                        ADynamicObject.AddProperty(LocalParam.ID, LocalParam.VisibleName, TConst.GetDevTypeByID(ADeviceNodeData.DevType), TConst.CommonParamText,
                                                                    true, "", true, GetHintText(null, LocalParam.ID, true));
                                     else
                                     {
@@ -626,13 +626,13 @@ namespace DriverConfig
                                         // the type is shown read-only instead of as a one-item
                                         // list.
                                         if (DevTypeList.Count > 1)
-                                            ADynamicObject.AddListProperty(LocalParam.ID, LocalParam.VisibleName, DevTypeList, "\t\t\t\t\t\t\t\t\t\tОбщие параметры",
+                                            ADynamicObject.AddListProperty(LocalParam.ID, LocalParam.VisibleName, DevTypeList, TConst.CommonParamText,
                                                                            false, DevTypeList[SelectedIndex], GetHintText(null, LocalParam.ID), SelectedIndex);
-                                        else ADynamicObject.AddProperty(LocalParam.ID, LocalParam.VisibleName, TConst.GetDevTypeByID(ADeviceNodeData.DevType), "\t\t\t\t\t\t\t\t\t\tОбщие параметры",
+                                        else ADynamicObject.AddProperty(LocalParam.ID, LocalParam.VisibleName, TConst.GetDevTypeByID(ADeviceNodeData.DevType), TConst.CommonParamText,
                                                                         true, "", true, GetHintText(null, LocalParam.ID, true));
                                     }
                                 }
-                                else ADynamicObject.AddProperty(LocalParam.ID, LocalParam.VisibleName, TConst.GetDevTypeByID(ADeviceNodeData.DevType), "\t\t\t\t\t\t\t\t\t\tОбщие параметры",
+                                else ADynamicObject.AddProperty(LocalParam.ID, LocalParam.VisibleName, TConst.GetDevTypeByID(ADeviceNodeData.DevType), TConst.CommonParamText,
                                                                 true, "", true, GetHintText(null, LocalParam.ID));
                                 break;
                             case "Address":
@@ -676,9 +676,9 @@ namespace DriverConfig
                                         // own), it is shown read-only instead of as a one-item
                                         // list.
                                         if (AddrList.Count > 1)
-                                            ADynamicObject.AddListProperty(LocalParam.ID, LocalParam.VisibleName, AddrList, "\t\t\t\t\t\t\t\t\t\tОбщие параметры",
+                                            ADynamicObject.AddListProperty(LocalParam.ID, LocalParam.VisibleName, AddrList, TConst.CommonParamText,
                                                                            false, AddrList[SelectedId], GetHintText(null, LocalParam.ID), SelectedId);
-                                        else ADynamicObject.AddProperty(LocalParam.ID, LocalParam.VisibleName, ADeviceNodeData.Addr, "\t\t\t\t\t\t\t\t\t\tОбщие параметры",
+                                        else ADynamicObject.AddProperty(LocalParam.ID, LocalParam.VisibleName, ADeviceNodeData.Addr, TConst.CommonParamText,
                                                                         true, "", true, GetHintText(null, LocalParam.ID));
                                         break;
                                     // Адрес - целое число в диапазоне MinAddr..MaxAddr.
@@ -698,11 +698,11 @@ namespace DriverConfig
                                         // For free integer input the parameter value is synced to
                                         // the device's current address before the grid shows it.
                                         LocalParam.Value = ADeviceNodeData.Addr.ToString();
-                                        ADynamicObject.AddProperty(LocalParam.ID, LocalParam.VisibleName, ADeviceNodeData.Addr.ToString(), "\t\t\t\t\t\t\t\t\t\tОбщие параметры",
+                                        ADynamicObject.AddProperty(LocalParam.ID, LocalParam.VisibleName, ADeviceNodeData.Addr.ToString(), TConst.CommonParamText,
                                                                    false, ADeviceNodeData.Addr.ToString(), true, Hint);
                                         break;
                                     default:
-                                        ADynamicObject.AddProperty(LocalParam.ID, LocalParam.VisibleName, ADeviceNodeData.Addr, "\t\t\t\t\t\t\t\t\t\tОбщие параметры",
+                                        ADynamicObject.AddProperty(LocalParam.ID, LocalParam.VisibleName, ADeviceNodeData.Addr, TConst.CommonParamText,
                                                                    true, "", true, GetHintText(null, LocalParam.ID, true));
                                         break;
                                 }

@@ -285,7 +285,7 @@ namespace DriverConfig
                     if (LFiles.Any())
                     {
                         LXMLDocument.Load(LFiles[0]);
-                        Text = "Конфигуратор драйверов";
+                        Text = TConst.ConfigCaptionMany;
 
                         if (FCore != null)
                         {
@@ -295,7 +295,7 @@ namespace DriverConfig
                                 // title then stays in its default form; with exactly one logic
                                 // device the singular title is used.
                                 var LDriverLogicDevices = FCore.DeviceManager.LogicDeviceListByDriverID(FDrvID) as TelnoLio.Bastion.IKDv2.IBUnknownList;
-                                if (LDriverLogicDevices.Count == 1) Text = "Конфигуратор драйвера";
+                                if (LDriverLogicDevices.Count == 1) Text = TConst.ConfigCaptionOne;
                             }
                             catch
                             {
