@@ -435,7 +435,7 @@ namespace DriverConfig
         var FSelectedData = (TDeviceNodeData)TreeView.SelectedNode.Tag;
         // Marks new positions for reselection after the list box is refilled; indices line up with
         // GroupedList.
-        var FSelecteds = new bool[FSelectedData.GroupedList.Count];
+        var FIsSelected = new bool[FSelectedData.GroupedList.Count];
         // передвигаем объекты в списке
         if (AIsUp)
         {
@@ -451,7 +451,7 @@ namespace DriverConfig
               var FNode = FSelectedData.GroupedList[k];
               FSelectedData.GroupedList.Remove(FNode);
               FSelectedData.GroupedList.Insert(k - 1, FNode);
-              FSelecteds[k - 1] = true;
+              FIsSelected[k - 1] = true;
             }
             else return;
           }
@@ -465,7 +465,7 @@ namespace DriverConfig
               var FNode = FSelectedData.GroupedList[k];
               FSelectedData.GroupedList.Remove(FNode);
               FSelectedData.GroupedList.Insert(k + 1, FNode);
-              FSelecteds[k + 1] = true;
+              FIsSelected[k + 1] = true;
             }
             else return;
           }
@@ -478,7 +478,7 @@ namespace DriverConfig
           for (var i = 0; i < FSelectedData.GroupedList.Count; i++)
           {
             GroupSelectedListBox.Items.Add(FSelectedData.GroupedList[i]);
-            if (FSelecteds[i]) GroupSelectedListBox.SelectedItems.Add(FSelectedData.GroupedList[i]);
+            if (FIsSelected[i]) GroupSelectedListBox.SelectedItems.Add(FSelectedData.GroupedList[i]);
           }
         }
         finally

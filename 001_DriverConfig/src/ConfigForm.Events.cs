@@ -308,7 +308,7 @@ namespace DriverConfig
 		#region Сетка
 		void PropertyGrid_PropertyValueChanged(object AObject, PropertyValueChangedEventArgs e)
 		{
-			bool ParamIsVisibles = false;
+			bool HasVisibilityCondition = false;
 			if (TreeView.SelectedNode != null)
 			{
 				FFocusLockedProperty = null;
@@ -551,12 +551,12 @@ namespace DriverConfig
 						foreach (TParam Param1 in DeviceNodeData.Params)
 						{
 							string ValAttr = Param1.XMLNode?.Attributes?["IsVisible"]?.Value.ToLower();
-							if (!String.IsNullOrEmpty(ValAttr) && !bool.TryParse(ValAttr, out bool ParamIsVisibled))
+							if (!String.IsNullOrEmpty(ValAttr) && !bool.TryParse(ValAttr, out _))
 							{
 								string[] VisibilityAttributes = ValAttr.Split('=');
 								if (VisibilityAttributes[0] != "" && VisibilityAttributes[1] != "")
 								{
-									ParamIsVisibles = true;
+									HasVisibilityCondition = true;
 									break;
 								}
 							}
@@ -624,7 +624,7 @@ namespace DriverConfig
 				#region Актуализация свойств, если требуется
 				// Rebuilding the grid object discards the old grid items, so the focus lock is
 				// cleared because it would point at a stale item.
-				if (ParamIsVisibles)
+				if (HasVisibilityCondition)
 				{
 					TDynamicObject DynamicObject = new TDynamicObject(this);
 					GetParamsData(DynamicObject, DeviceNodeData);
@@ -891,11 +891,11 @@ namespace DriverConfig
 			ListContextMenu_Opening(null, null);
 			if (ChildListView.SelectedItems.Count > 0 && DelListMenuItem.Enabled)
 			{
-				string Question1 = "Удалить выделенные устройства?";
+				string Question = "Удалить выделенные устройства?";
 				if (ChildListView.SelectedItems.Count == 1)
-					Question1 = "Удалить \"" + ChildListView.SelectedItems[0].Text + "\"?";
+					Question = "Удалить \"" + ChildListView.SelectedItems[0].Text + "\"?";
 
-				if (MessageBox.Show(Question1, Text, MessageBoxButtons.YesNo, MessageBoxIcon.Question, MessageBoxDefaultButton.Button1)
+				if (MessageBox.Show(Question, Text, MessageBoxButtons.YesNo, MessageBoxIcon.Question, MessageBoxDefaultButton.Button1)
 					== DialogResult.Yes)
 				{
 					DelListMenuItem.Enabled = false;

@@ -28,8 +28,8 @@ namespace DriverConfig
                 bool[] IsVisibleArray = new bool[4];
                 for (int i = 0; i < DataOfTree.ParsedElement.XMLNode.ChildNodes.Count; i++)
                 {
-                    XmlNode IfNode = DataOfTree.ParsedElement.XMLNode.ChildNodes[i];
-                    switch (IfNode.Name.ToLower())
+                    XmlNode SectionNode = DataOfTree.ParsedElement.XMLNode.ChildNodes[i];
+                    switch (SectionNode.Name.ToLower())
                     {
                         // Секция параметров.
                         case "params":
@@ -41,7 +41,7 @@ namespace DriverConfig
                             // from the template, then Name, DevType and Address are ensured, and
                             // only then is the grid filled. GetParamsData also drops parameters
                             // that have no template.
-                            GetParamsFromTemplate(DataOfTree, IfNode);
+                            GetParamsFromTemplate(DataOfTree, SectionNode);
                             BuildStandardParams(DataOfTree);
                             GetParamsData(PropGridParam, DataOfTree);
                             PropertyGrid.SelectedObject = PropGridParam;
@@ -103,20 +103,20 @@ namespace DriverConfig
                             ImportGroupBox.Visible = false;
                             ExportGroupBox.Visible = false;
 
-                            for (int j = 0; j < IfNode.ChildNodes.Count; j++)
+                            for (int j = 0; j < SectionNode.ChildNodes.Count; j++)
                             {
-                                switch (IfNode.ChildNodes[j].Name)
+                                switch (SectionNode.ChildNodes[j].Name)
                                 {
                                     case "Load":
-                                        if (IfNode.ChildNodes[j].Attributes["Description"] != null) ImportLabel.Text = IfNode.ChildNodes[j].Attributes["Description"].Value;
+                                        if (SectionNode.ChildNodes[j].Attributes["Description"] != null) ImportLabel.Text = SectionNode.ChildNodes[j].Attributes["Description"].Value;
                                         // ShowClear must be a literal "true" or "false".
                                         // bool.Parse throws on any other text.
-                                        if (IfNode.ChildNodes[j].Attributes["ShowClear"] != null) ImportClearLink.Visible = bool.Parse(IfNode.ChildNodes[j].Attributes["ShowClear"].Value);
+                                        if (SectionNode.ChildNodes[j].Attributes["ShowClear"] != null) ImportClearLink.Visible = bool.Parse(SectionNode.ChildNodes[j].Attributes["ShowClear"].Value);
                                         ImportGroupBox.Visible = true;
                                         IsConfigPages = true;
                                         break;
                                     case "Save":
-                                        if (IfNode.ChildNodes[j].Attributes["Description"] != null) ExportLabel.Text = IfNode.ChildNodes[j].Attributes["Description"].Value;
+                                        if (SectionNode.ChildNodes[j].Attributes["Description"] != null) ExportLabel.Text = SectionNode.ChildNodes[j].Attributes["Description"].Value;
                                         ExportGroupBox.Visible = true;
                                         IsConfigPages = true;
                                         break;
@@ -771,27 +771,27 @@ namespace DriverConfig
                     // Ищем ноду param внутри params. ID параметра совпал - дальше цикл выполнять не будем.
                     for (int j = 0; j < AXMLNode.ChildNodes[i].ChildNodes.Count; j++)
                     {
-                        XmlNode ChildForSuspectedForDevice = AXMLNode.ChildNodes[i].ChildNodes[j];
-                        switch (ChildForSuspectedForDevice.Name.ToLower()) // Одиночный параметр или группа параметров.
+                        XmlNode ParamsChild = AXMLNode.ChildNodes[i].ChildNodes[j];
+                        switch (ParamsChild.Name.ToLower()) // Одиночный параметр или группа параметров.
                         {
                             // Одиночный параметр: если ID совпадает с ID запрашиваемого параметра, возвращаем его как найденный.
                             case "param": 
                                 // A plain param match does not set the group name, so the caller
                                 // files it under the common or other group.
-                                if (ChildForSuspectedForDevice.Attributes != null && ChildForSuspectedForDevice.Attributes["ID"] != null && ChildForSuspectedForDevice.Attributes["ID"].Value == AParam.ID)
-                                    LocalReturnNode = ChildForSuspectedForDevice;
+                                if (ParamsChild.Attributes != null && ParamsChild.Attributes["ID"] != null && ParamsChild.Attributes["ID"].Value == AParam.ID)
+                                    LocalReturnNode = ParamsChild;
                                 break;
                             // Группа параметров.
                             case "paramgroup":
                                 // Ищем ноду param внутри paramgroup.
-                                for (int k = 0; k < ChildForSuspectedForDevice.ChildNodes.Count; k++)
-                                    if (ChildForSuspectedForDevice.ChildNodes[k].Attributes != null &&
-                                        ChildForSuspectedForDevice.ChildNodes[k].Attributes["ID"] != null && ChildForSuspectedForDevice.ChildNodes[k].Attributes["ID"].Value == AParam.ID)
+                                for (int k = 0; k < ParamsChild.ChildNodes.Count; k++)
+                                    if (ParamsChild.ChildNodes[k].Attributes != null &&
+                                        ParamsChild.ChildNodes[k].Attributes["ID"] != null && ParamsChild.ChildNodes[k].Attributes["ID"].Value == AParam.ID)
                                     {
-                                        LocalReturnNode = ChildForSuspectedForDevice.ChildNodes[k];
-                                        if (ChildForSuspectedForDevice.Attributes["Name"] != null)
+                                        LocalReturnNode = ParamsChild.ChildNodes[k];
+                                        if (ParamsChild.Attributes["Name"] != null)
                                         {
-                                            AGroupName = ChildForSuspectedForDevice.Attributes["Name"].Value;
+                                            AGroupName = ParamsChild.Attributes["Name"].Value;
                                             // Каждое "\t" в названии группы заменяется символом табуляции в начале названия.
                                             // Чем больше табуляций, тем выше группа в пропертиграде.
                                             while (AGroupName.Contains("\\t"))
@@ -939,15 +939,15 @@ namespace DriverConfig
         /// </summary>
 		private void AddNodeClick(object sender, EventArgs e)
         {
-            TAddingElementFromMenu GetAddingElementFromMenu;
+            TAddingElementFromMenu AddingElementFromMenu;
             // A toolbar button and a menu item both carry the add descriptor in Tag. Any other
             // ToolStripItem is cast directly, and a Tag of another type makes the cast throw.
             ToolStripButton AddButton = (sender as ToolStripButton);
             if (AddButton != null)
-                GetAddingElementFromMenu = (TAddingElementFromMenu)AddButton.Tag;
+                AddingElementFromMenu = (TAddingElementFromMenu)AddButton.Tag;
             else
-                GetAddingElementFromMenu = (TAddingElementFromMenu)(sender as ToolStripItem).Tag;
-            ShowMultipleAddForm(GetAddingElementFromMenu.Node, GetAddingElementFromMenu.MaxCount);
+                AddingElementFromMenu = (TAddingElementFromMenu)(sender as ToolStripItem).Tag;
+            ShowMultipleAddForm(AddingElementFromMenu.Node, AddingElementFromMenu.MaxCount);
         }
     }
 }
